@@ -35,8 +35,8 @@ internal static class FarmStaleRenewableHarvestTuning
 				_log?.LogWarning((object)"[FARM-STALE] Stale renewable harvest bindings unavailable; farmers retain stock crop-family targeting.");
 				return;
 			}
-			harmony.Patch((MethodBase)sameCropFamilyMethod, (HarmonyMethod)null, new HarmonyMethod(typeof(FarmStaleRenewableHarvestTuning), "SameCropFamilyPostfix", null) { priority = 0 }, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
-			harmony.Patch((MethodBase)setPickedMethod, (HarmonyMethod)null, new HarmonyMethod(typeof(FarmStaleRenewableHarvestTuning), "SetPickedPostfix", null) { priority = 0 }, (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+			harmony.Patch((MethodBase)sameCropFamilyMethod, (HarmonyMethod)null, new HarmonyMethod(typeof(FarmStaleRenewableHarvestTuning), "SameCropFamilyPostfix", null) { priority = 0 }, (HarmonyMethod)null, (HarmonyMethod)null);
+			harmony.Patch((MethodBase)setPickedMethod, (HarmonyMethod)null, new HarmonyMethod(typeof(FarmStaleRenewableHarvestTuning), "SetPickedPostfix", null) { priority = 0 }, (HarmonyMethod)null, (HarmonyMethod)null);
 			if (_log != null)
 			{
 				VerboseLogBridge.LogVerbose(_log, "[FARM-STALE] Ripe mismatched wild renewables inside Farm Markers may be harvested once; after a successful pick they are deleted instead of entering another invisible respawn cycle. Matching renewables keep normal regrowth.");

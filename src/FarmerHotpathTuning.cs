@@ -148,7 +148,7 @@ namespace GalmeRex
                 // FindRipest gets all four hooks at once. The prefix opens the cache scope, the
                 // transpiler reroutes calls into it, the postfix closes it, and the finalizer
                 // clears it if the search throws.
-                harmony.Patch(_findRipest, baseline, instrument, filter, end, null);
+                harmony.Patch(_findRipest, baseline, instrument, filter, end);
                 // Install counts as complete only when FindRipest had exactly one CanBePicked call
                 // and one IsSameCropFamily call replaced, and the Sowable predicate had exactly
                 // one SeedHeld gate replaced. Any other count leaves OptimizationActive false, so

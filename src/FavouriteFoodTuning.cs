@@ -128,11 +128,11 @@ internal static class FavouriteFoodTuning
 		}
 		try
 		{
-			harmony.Patch((MethodBase)findFoodSourceMethod, new HarmonyMethod(typeof(FavouriteFoodTuning), "FindFoodSourcePrefix", null), new HarmonyMethod(typeof(FavouriteFoodTuning), "FindFoodSourcePostfix", null), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
-			harmony.Patch((MethodBase)foodValueMethod, (HarmonyMethod)null, new HarmonyMethod(typeof(FavouriteFoodTuning), "FoodValuePostfix", null), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
-			harmony.Patch((MethodBase)findCarriedFoodMethod, (HarmonyMethod)null, new HarmonyMethod(typeof(FavouriteFoodTuning), "FindCarriedFoodPostfix", null), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
-			harmony.Patch((MethodBase)tryStartEatingMethod, (HarmonyMethod)null, new HarmonyMethod(typeof(FavouriteFoodTuning), "TryStartEatingPostfix", null), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
-			harmony.Patch((MethodBase)settleMethod, (HarmonyMethod)null, new HarmonyMethod(typeof(FavouriteFoodTuning), "SettlePostfix", null), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+			harmony.Patch((MethodBase)findFoodSourceMethod, new HarmonyMethod(typeof(FavouriteFoodTuning), "FindFoodSourcePrefix", null), new HarmonyMethod(typeof(FavouriteFoodTuning), "FindFoodSourcePostfix", null), (HarmonyMethod)null, (HarmonyMethod)null);
+			harmony.Patch((MethodBase)foodValueMethod, (HarmonyMethod)null, new HarmonyMethod(typeof(FavouriteFoodTuning), "FoodValuePostfix", null), (HarmonyMethod)null, (HarmonyMethod)null);
+			harmony.Patch((MethodBase)findCarriedFoodMethod, (HarmonyMethod)null, new HarmonyMethod(typeof(FavouriteFoodTuning), "FindCarriedFoodPostfix", null), (HarmonyMethod)null, (HarmonyMethod)null);
+			harmony.Patch((MethodBase)tryStartEatingMethod, (HarmonyMethod)null, new HarmonyMethod(typeof(FavouriteFoodTuning), "TryStartEatingPostfix", null), (HarmonyMethod)null, (HarmonyMethod)null);
+			harmony.Patch((MethodBase)settleMethod, (HarmonyMethod)null, new HarmonyMethod(typeof(FavouriteFoodTuning), "SettlePostfix", null), (HarmonyMethod)null, (HarmonyMethod)null);
 			_available = true;
 			VerboseLogBridge.LogVerbose(_log, "[FAVOURITE-FOOD] Residents have a persistent hidden favourite chosen from cheap/common vanilla foods. Favourite preference is applied inside Solbero's stock food scoring, so it cannot replace a valid stock source with an invalid one. Eating it gives +2 happiness and morale reason 'Ate favourite food'.");
 		}

@@ -122,6 +122,7 @@ namespace GalmeRex
             FarmerHotpathTuning.Initialize(Logger, _harmony);
             FarmerCargoTuning.Initialize(Logger, _harmony);
             FarmerMenuVisualTuning.Initialize(Logger, _harmony);
+            FarmSowDiagnosticsTuning.Initialize(Logger, _harmony);
             FarmMarkerInteractionTuning.Initialize(Logger, _harmony);
             FarmFieldStatusTuning.Initialize(Logger, _harmony);
             FiddleheadCleanupTuning.Initialize(Logger, _harmony);
@@ -135,7 +136,6 @@ namespace GalmeRex
             WorkAreaAnchorCacheTuning.Initialize(Config, Logger, _harmony);
             ForagerChaseTuning.Initialize(Config, Logger, _harmony);
             ForagerStockTargetTuning.Initialize(Logger, _harmony);
-            ForagerHoneyTuning.Initialize(Logger, _harmony);
             FishermanWaterTuning.Initialize(Logger, _harmony);
             // These initializers are guarded so a failure leaves that stock behaviour in place
             // while the remaining fixes still load.
@@ -183,13 +183,10 @@ namespace GalmeRex
             EmergencyRescueProgressTuning.Initialize(Config, Logger, _harmony);
             CombatTargetTuning.Initialize(Config, Logger, _harmony);
             StorageApproachTuning.Initialize(Config, Logger, _harmony);
-            CookStationReachTuning.Initialize(Logger, _harmony);
             SeatApproachTuning.Initialize(Config, Logger, _harmony);
             InteractionGestureTuning.Initialize(Config, Logger, _harmony);
             MealFoodVisualTuning.Initialize(Config, Logger, _harmony);
             BedExitPositionTuning.Initialize(Logger, _harmony);
-            CookSupplySafetyTuning.Initialize(Logger, _harmony);
-            CookStatusDisplayTuning.Initialize(Logger, _harmony);
             CookPreparedRecipeTuning.Initialize(Logger, _harmony);
             CompactResidentStateTuning.Initialize(Logger, _harmony);
             FrithResidentAssignmentTuning.Initialize(Logger, _harmony);
@@ -388,7 +385,7 @@ namespace GalmeRex
                 BetterOrganisationIntegration.Shutdown();
             }
             // Unpatching errors during shutdown are ignored.
-            try { _harmony?.UnpatchSelf(); } catch { }
+            try { _harmony?.UnpatchAll(_harmony.Id); } catch { }
         }
 
         private void Patch(MethodInfo target, string patchMethod, bool prefix)

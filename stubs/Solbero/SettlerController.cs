@@ -1,0 +1,15 @@
+// Stand-in for Solbero's settler controller: the component on every settler.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Solbero
+{
+    public class SettlerController : MonoBehaviour
+    {
+        public static readonly List<SettlerController> Instances = new List<SettlerController>();
+
+        private void Awake() { Instances.Add(this); }
+
+        private void OnDestroy() { Instances.Remove(this); }
+    }
+}

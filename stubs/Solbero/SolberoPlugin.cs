@@ -1,0 +1,16 @@
+// Stand-in for the settler mod Solbero 0.1.9 (plug-in GUID com.yololo.solbero): the plug-in
+// class and the settler controller that GalmeRex's version check finds. Later parts of the
+// stand-in hold the members each GalmeRex module binds.
+using BepInEx;
+
+namespace Solbero
+{
+    [BepInPlugin("com.yololo.solbero", "Solbero", "0.1.9")]
+    public class SolberoPlugin : BaseUnityPlugin
+    {
+        private void Awake()
+        {
+            Logger.LogInfo("Solbero stand-in loaded.");
+        }
+    }
+}
