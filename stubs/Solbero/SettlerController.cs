@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Solbero
 {
-    public class SettlerController : MonoBehaviour
+    public partial class SettlerController : MonoBehaviour
     {
         public static readonly List<SettlerController> Instances = new List<SettlerController>();
 
