@@ -84,7 +84,7 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data)
         {
             string text = data?.ToString() ?? "";
-            Console.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName.PadLeft(10) + "] " + text);
+            Console.WriteLine("[" + level + ":" + SourceName + "] " + text);
             LineWritten?.Invoke(level, SourceName, text);
         }
 
