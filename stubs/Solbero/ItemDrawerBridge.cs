@@ -1,0 +1,72 @@
+// Stand-in for Solbero's bridge to item drawers: a drawer holds one kind of item up to a
+// capacity; the bridge finds the settlement's drawers and answers whether one can take an item.
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace Solbero
+{
+    public static partial class ItemDrawerBridge
+    {
+        /// <summary>A drawer seen through the bridge.</summary>
+        public class Target
+        {
+            internal static readonly List<Target> Live = new List<Target>();
+
+            public Target(GameObject drawer, string itemName, int capacity)
+            {
+                GameObject = drawer;
+                ItemName = itemName;
+                Capacity = capacity;
+                Live.Add(this);
+            }
+
+            public GameObject GameObject { get; }
+            /// <summary>Shared name of the item the drawer holds, how many, and how many fit.</summary>
+            public string ItemName { get; }
+            public int Amount { get; private set; }
+            public int Capacity { get; }
+
+            public bool IsValid { get { return GameObject != null && GameObject.activeInHierarchy; } }
+            public Vector3 Position { get { return GameObject.transform.position; } }
+            public ZNetView View { get { return GameObject != null ? GameObject.GetComponent<ZNetView>() : null; } }
+
+            /// <summary>Puts amount items in; false when they do not fit.</summary>
+            public bool Add(int amount, int quality)
+            {
+                if (!IsValid || amount <= 0 || Amount + amount > Capacity) return false;
+                Amount += amount;
+                return true;
+            }
+        }
+
+        /// <summary>The valid drawers within the settler's settlement radius.</summary>
+        public static IEnumerable<Target> FindTargets(SettlerController settler)
+        {
+            Target.Live.RemoveAll(t => t.GameObject == null);
+            return Target.Live.Where(t => t.IsValid && Vector3.Distance(t.Position, settler.transform.position) <= SettlerController.SettlementRadius).ToList();
+        }
+
+        /// <summary>The drawer holds this item and has room for the stack.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool CanStore(ItemDrop.ItemData item, Target target)
+        {
+            return item != null && target != null && target.IsValid && item.m_shared.m_name == target.ItemName
+                   && target.Amount + item.m_stack <= target.Capacity;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool CanReach(SettlerController settler, Target target, float reach)
+        {
+            return target != null && target.IsValid && Vector3.Distance(settler.transform.position, target.Position) <= reach;
+        }
+
+        /// <summary>The settler may use the drawer: it is valid and not behind a ward it lacks access to.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool IsManaged(SettlerController settler, Target drawer)
+        {
+            return settler != null && drawer != null && drawer.IsValid && PrivateArea.CheckAccess(drawer.Position, 0f, false);
+        }
+    }
+}
