@@ -3,6 +3,7 @@
 // runs frames (Update, with Time advancing) and destroys them at the end (OnDestroy).
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using BepInEx;
 using UnityEngine;
 
@@ -15,9 +16,10 @@ namespace GalmeRex.Example
         public static BaseUnityPlugin Solbero { get; private set; }
         public static Plugin GalmeRex { get; private set; }
 
-        /// <summary>Starts the game's managers and both plug-ins, with the .cfg files kept in
-        /// configDir (default: a config folder beside the program).</summary>
-        public static void Start(string configDir = null)
+        /// <summary>Starts the game's managers and the plug-ins (Solbero, the optional Better
+        /// Organisation unless left out, then GalmeRex), with the .cfg files kept in configDir
+        /// (default: a config folder beside the program).</summary>
+        public static void Start(string configDir = null, bool withBetterOrganisation = true)
         {
             Paths.ConfigPath = configDir ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config");
             Managers = new GameObject("_GameMain");
@@ -28,7 +30,15 @@ namespace GalmeRex.Example
             Managers.AddComponent<Pathfinding>();
             Loader = new GameObject("BepInEx_Manager");
             Solbero = Loader.AddComponent<global::Solbero.SolberoPlugin>();
+            if (withBetterOrganisation) StartBetterOrganisation();
             GalmeRex = Loader.AddComponent<Plugin>();
+        }
+
+        // Kept apart so that a start without Better Organisation never loads its assembly.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void StartBetterOrganisation()
+        {
+            Loader.AddComponent<global::ChestCategories.ChestCategoriesPlugin>();
         }
 
         public static void RunFrames(int count, float deltaTime = 0.1f)

@@ -111,6 +111,9 @@ namespace GalmeRex
             get { return Plugin.Enabled != null && Plugin.Enabled.Value; }
         }
 
+        // Low priority runs this after BetterOrganisationRules' IsSortable postfix, which would
+        // otherwise make a favourite sortable again.
+        [HarmonyPriority(Priority.Low)]
         private static void IsSortablePostfix(ItemDrop.ItemData __0,
             ref bool __result)
         {

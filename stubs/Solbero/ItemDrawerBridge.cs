@@ -10,7 +10,7 @@ namespace Solbero
     public static partial class ItemDrawerBridge
     {
         /// <summary>A drawer seen through the bridge.</summary>
-        public class Target
+        public partial class Target
         {
             internal static readonly List<Target> Live = new List<Target>();
 
@@ -42,18 +42,19 @@ namespace Solbero
         }
 
         /// <summary>The valid drawers within the settler's settlement radius.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static IEnumerable<Target> FindTargets(SettlerController settler)
         {
             Target.Live.RemoveAll(t => t.GameObject == null);
             return Target.Live.Where(t => t.IsValid && Vector3.Distance(t.Position, settler.transform.position) <= SettlerController.SettlementRadius).ToList();
         }
 
-        /// <summary>The drawer holds this item and has room for the stack.</summary>
+        /// <summary>The drawer holds this item, has room for the stack, and the stack carries no custom data.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool CanStore(ItemDrop.ItemData item, Target target)
         {
             return item != null && target != null && target.IsValid && item.m_shared.m_name == target.ItemName
-                   && target.Amount + item.m_stack <= target.Capacity;
+                   && item.m_customData.Count == 0 && target.Amount + item.m_stack <= target.Capacity;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,0 +1,211 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ChestCategories.Categories;
+using ChestCategories.Chests;
+using ChestCategories.Features;
+using Solbero;
+using UnityEngine;
+using Xunit;
+
+namespace GalmeRex.Tests
+{
+    [Collection("Host")]
+    public class BetterOrganisationTests : IDisposable
+    {
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<Container> _chests = new List<Container>();
+
+        public BetterOrganisationTests()
+        {
+            foreach (string name in new[] { "Wood", "Stone", "Resin" }) Item(name);
+        }
+
+        private GameObject Item(string prefab)
+        {
+            GameObject go = ObjectDB.instance.GetItemPrefab(prefab);
+            if (go != null) return go;
+            go = new GameObject(prefab);
+            ItemDrop drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = "$item_" + prefab.ToLowerInvariant();
+            drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
+            drop.m_itemData.m_shared.m_maxStackSize = 50;
+            drop.m_itemData.m_dropPrefab = go;
+            ObjectDB.instance.m_items.Add(go);
+            return go;
+        }
+
+        private Container Chest(Vector3 at, ChestConfig config)
+        {
+            GameObject go = new GameObject("chest");
+            go.transform.position = at;
+            go.AddComponent<ZNetView>();
+            Container chest = go.AddComponent<Container>();
+            ChestConfigStore.Put(chest, config);
+            _made.Add(go);
+            _chests.Add(chest);
+            return chest;
+        }
+
+        private static ChestConfig Config(int priority, params string[] include)
+        {
+            ChestConfig config = new ChestConfig { Priority = priority };
+            config.IncludeItems.AddRange(include);
+            return config;
+        }
+
+        public void Dispose()
+        {
+            // A chest's rules are cached until the chest is refreshed; clearing its rules and
+            // letting the rolling refresh pass keeps later tests free of this test's chests.
+            foreach (Container chest in _chests) ChestConfigStore.Put(chest, new ChestConfig());
+            GalmeRex.Example.Host.RunFrames(200);
+            foreach (GameObject go in _made) UnityEngine.Object.Destroy(go);
+        }
+
+        [Fact]
+        public void ManagedChestAnswersFromBetterOrganisationRules()
+        {
+            Container managed = Chest(new Vector3(5, 0, 0), Config(3, "Wood"));
+            Container catchAll = Chest(new Vector3(6, 0, 0), null);
+            Container native = Chest(new Vector3(7, 0, 0), null);
+            native.GetComponent<ZNetView>().GetZDO().Set("inn_sort_configured", true);
+            native.GetComponent<ZNetView>().GetZDO().Set("inn_sort_items", "$item_wood");
+
+            Assert.True(ChestSortRules.IsConfigured(managed));
+            Assert.Equal(0, ChestSortRules.KindsOf(managed));
+            Assert.Equal(new[] { "$item_wood" }, ChestSortRules.ReadItems(managed).ToArray());
+            Assert.True(ChestSortRules.Accepts(managed, "$item_wood"));
+            Assert.False(ChestSortRules.Accepts(managed, "$item_stone"));
+            Assert.False(ChestSortRules.Accepts(managed, ""));
+            Assert.Equal(3, ChestSortRules.Precision(managed, "$item_wood"));
+            Assert.Equal(int.MaxValue, ChestSortRules.Precision(managed, "$item_stone"));
+
+            // A chest without any rule takes anything, except what a managed chest takes.
+            Assert.False(ChestSortRules.Accepts(catchAll, "$item_wood"));
+            Assert.True(ChestSortRules.Accepts(catchAll, "$item_stone"));
+            Assert.Equal(int.MaxValue, ChestSortRules.Precision(catchAll, "$item_wood"));
+            // A chest with Solbero's own rule keeps it.
+            Assert.True(ChestSortRules.Accepts(native, "$item_wood"));
+        }
+
+        [Fact]
+        public void AcceptedSetFollowsLinksExcludesStashAndPriorityBounds()
+        {
+            CategoryGroup building = new CategoryGroup("building");
+            Category resins = new Category("resins", new CategoryGroup("misc"), "$item_resin");
+            Category timber = new Category("timber", building, "$item_wood");
+            CategoryService.All.Add(resins);
+            CategoryService.All.Add(timber);
+            try
+            {
+                ChestConfig byCategory = Config(150);
+                byCategory.Links.Add("resins");
+                ChestConfig byGroup = Config(0);
+                byGroup.Links.Add("building");
+                ChestConfig everythingButWood = Config(5);
+                everythingButWood.AcceptsEverything = true;
+                everythingButWood.ExcludeItems.Add("wood");
+                ChestConfig noStash = Config(5, "Stone");
+                noStash.AcceptsStash = false;
+
+                Container a = Chest(new Vector3(100, 0, 0), byCategory);
+                Container b = Chest(new Vector3(101, 0, 0), byGroup);
+                Container c = Chest(new Vector3(102, 0, 0), everythingButWood);
+                Container d = Chest(new Vector3(103, 0, 0), noStash);
+
+                Assert.Equal(new[] { "$item_resin" }, ChestSortRules.ReadItems(a).ToArray());
+                Assert.Equal(99, ChestSortRules.Precision(a, "$item_resin"));
+                Assert.Equal(new[] { "$item_wood" }, ChestSortRules.ReadItems(b).ToArray());
+                Assert.Equal(1, ChestSortRules.Precision(b, "$item_wood"));
+                Assert.True(ChestSortRules.Accepts(c, "$item_stone"));
+                Assert.False(ChestSortRules.Accepts(c, "$item_wood"));
+                Assert.True(ChestSortRules.IsConfigured(d));
+                Assert.False(ChestSortRules.Accepts(d, "$item_stone"));
+            }
+            finally
+            {
+                CategoryService.All.Remove(resins);
+                CategoryService.All.Remove(timber);
+            }
+        }
+
+        [Fact]
+        public void MatchingDrawerNearTheSettlementBeatsAChestOfPriorityTwoOrMore()
+        {
+            GameObject settlerObject = new GameObject("settler");
+            _made.Add(settlerObject);
+            SettlerController settler = settlerObject.AddComponent<SettlerController>();
+            settler.Home = Vector3.zero;
+            settler.SettlementScanRadius = 30f;
+            GameObject drawer = new GameObject("drawer");
+            drawer.transform.position = new Vector3(2, 0, 0);
+            _made.Add(drawer);
+            new ItemDrawerBridge.Target(drawer, "$item_wood", 100);
+            Container priority3 = Chest(new Vector3(35, 0, 0), Config(3, "Wood"));
+            Container priority1 = Chest(new Vector3(36, 0, 0), Config(1, "Wood"));
+            Container far = Chest(new Vector3(45, 0, 0), Config(3, "Wood"));
+            Assert.Equal(3, ChestSortRules.Precision(priority3, "$item_wood"));
+
+            ItemDrawerBridge.FindTargets(settler);
+
+            Assert.Equal(int.MaxValue, ChestSortRules.Precision(priority3, "$item_wood"));
+            Assert.Equal(1, ChestSortRules.Precision(priority1, "$item_wood"));
+            Assert.Equal(3, ChestSortRules.Precision(far, "$item_wood"));
+            // The record of the scan is trusted for two seconds.
+            GalmeRex.Example.Host.RunFrames(25);
+            Assert.Equal(3, ChestSortRules.Precision(priority3, "$item_wood"));
+        }
+
+        private static ItemDrop.ItemData Stack(string prefab, params string[] keys)
+        {
+            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_stack = 10;
+            foreach (string key in keys) item.m_customData[key] = "1";
+            return item;
+        }
+
+        [Fact]
+        public void FavouritesStayOutOfSortingAndTheirKeyLeavesSortingCargo()
+        {
+            ItemFavorites.Names.Add("$item_stone");
+            try
+            {
+                // A managed chest that takes stone widens sortability; a favourite stays unsortable.
+                Container stoneChest = Chest(new Vector3(200, 0, 0), Config(5, "Stone"));
+                Assert.True(ChestSortRules.Accepts(stoneChest, "$item_stone"));
+                Assert.True(ChestSortRules.IsSortable(Stack("Stone")));
+                Assert.False(ChestSortRules.IsSortable(Stack("Stone", ItemFavorites.Key)));
+
+                ItemDrop.ItemData cargo = Stack("Stone", ItemFavorites.Key, "inn_sort_cargo");
+                new Inventory("pack", null, 4, 2).AddItem(cargo);
+                Assert.Equal(new[] { "inn_sort_cargo" }, cargo.m_customData.Keys.ToArray());
+                ItemDrop.ItemData kept = Stack("Stone", ItemFavorites.Key);
+                new Inventory("pack", null, 4, 2).AddItem(kept);
+                Assert.True(kept.m_customData.ContainsKey(ItemFavorites.Key));
+            }
+            finally
+            {
+                ItemFavorites.Names.Remove("$item_stone");
+            }
+        }
+
+        [Fact]
+        public void DrawerTakesAStackWhoseOnlyMetadataIsAStaleFavouriteKey()
+        {
+            GameObject drawer = new GameObject("drawer");
+            _made.Add(drawer);
+            ItemDrawerBridge.Target target = new ItemDrawerBridge.Target(drawer, "$item_resin", 100) { PrefabName = "Resin" };
+            ItemDrop.ItemData stale = Stack("Resin", ItemFavorites.Key);
+
+            Assert.True(ItemDrawerBridge.CanStore(stale, target));
+            Assert.False(ItemDrawerBridge.CanStore(Stack("Resin", ItemFavorites.Key, "other"), target));
+            target.PrefabName = "Wood";
+            Assert.False(ItemDrawerBridge.CanStore(stale, target));
+            target.PrefabName = "Resin";
+            ItemFavorites.Names.Add("$item_resin");
+            try { Assert.False(ItemDrawerBridge.CanStore(stale, target)); }
+            finally { ItemFavorites.Names.Remove("$item_resin"); }
+        }
+    }
+}
