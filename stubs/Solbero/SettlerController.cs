@@ -8,7 +8,14 @@ namespace Solbero
     {
         public static readonly List<SettlerController> Instances = new List<SettlerController>();
 
-        private void Awake() { Instances.Add(this); }
+        /// <summary>The settler's network view (on the same GameObject).</summary>
+        private ZNetView _nview;
+
+        private void Awake()
+        {
+            _nview = GetComponent<ZNetView>();
+            Instances.Add(this);
+        }
 
         private void OnDestroy() { Instances.Remove(this); }
     }
