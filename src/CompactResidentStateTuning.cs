@@ -242,7 +242,8 @@ namespace GalmeRex
         private static bool SetStringPrefix(ZDO __instance, object[] __args)
         {
             if (!_available || _rawStringAccess || __instance == null || __args == null || __args.Length < 2 ||
-                !(__args[0] is string key) || !(__args[1] is string logical)) return true;
+                !(__args[0] is string key) || (__args[1] != null && !(__args[1] is string))) return true;
+            string logical = __args[1] as string;
 
             // While the 0.1.9 restore is active, stock writers keep the stock keys
             // so this migrator does not erase the restored fields.

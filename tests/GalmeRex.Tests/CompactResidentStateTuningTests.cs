@@ -75,6 +75,11 @@ namespace GalmeRex.Tests
                 Assert.Equal("$inn_doing_chopping", zdo.GetString("inn_status"));
                 Assert.Equal(morale, zdo.GetString("inn_morale_reasons"));
                 Assert.Equal("$item_honey", zdo.GetString("inn_last_food"));
+
+                // A null write clears the status like an empty one.
+                zdo.Set("inn_status", (string)null);
+                Assert.Equal(0, zdo.GetInt("isl_status_id", int.MinValue));
+                Assert.Equal("", zdo.GetString("inn_status"));
             }
             finally { ResidentSetup.Destroy(ada); }
         }
