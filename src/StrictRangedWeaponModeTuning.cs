@@ -240,7 +240,7 @@ internal static class StrictRangedWeaponModeTuning
             // Sheathe the empty bow so the strict Ranged resident waits for
             // ammo.
             Humanoid? body = _bodyField!.GetValue(__instance) as Humanoid;
-            if (StrictRanged(__instance) && body != null && !body.InAttack())
+            if (Active && StrictRanged(__instance) && body != null && !body.InAttack())
             {
                 ItemDrop.ItemData? equipped = body.GetCurrentWeapon();
                 if (equipped != null && IsBow(equipped)) body.UnequipItem(equipped, false);
