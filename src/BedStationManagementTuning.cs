@@ -1096,7 +1096,7 @@ namespace GalmeRex
                 return;
             }
             ZNetView view = ViewOf(__instance);
-            if (view == null || !view.IsValid() || !BedEligibleForSolbero(__instance, view))
+            if (view == null || !view.IsValid() || !BedEligibleForSolbero(__instance, view) || !WithinBedRange(selected, __instance))
             {
                 return;
             }

@@ -266,6 +266,27 @@ public class CookingStation : MonoBehaviour
 {
     public string m_name = "";
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    /// <summary>What is on the station, by item name.</summary>
+    public readonly List<string> m_cooking = new List<string>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() { return m_name; }
+
+    /// <summary>Puts the first raw item the user carries on the station; false if none.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || user == null) return false;
+        foreach (ItemConversion c in m_conversion)
+        {
+            string name = c.m_from != null ? c.m_from.m_itemData.m_shared.m_name : null;
+            if (name == null || user.GetInventory().CountItems(name) <= 0) continue;
+            user.GetInventory().RemoveItem(name, 1);
+            m_cooking.Add(name);
+            return true;
+        }
+        return false;
+    }
 
     public class ItemConversion
     {
@@ -287,6 +308,22 @@ public class Fireplace : MonoBehaviour
     public bool m_infiniteFuel;
     public float m_maxFuel = 10f;
     public ItemDrop m_fuelItem;
+    public float m_fuel;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText() { return m_name; }
+
+    /// <summary>Adds one fuel item the user carries; false if none or full.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || user == null || m_fuelItem == null || m_fuel + 1f > m_maxFuel) return false;
+        string name = m_fuelItem.m_itemData.m_shared.m_name;
+        if (user.GetInventory().CountItems(name) <= 0) return false;
+        user.GetInventory().RemoveItem(name, 1);
+        m_fuel += 1f;
+        return true;
+    }
 }
 
 public class Container : MonoBehaviour

@@ -68,8 +68,10 @@ public class WearNTear : MonoBehaviour { }
 
 public class Bed : MonoBehaviour
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() { return "Bed"; }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid human, bool repeat, bool alt) { return true; }
 }
 
@@ -78,8 +80,10 @@ public class Chair : MonoBehaviour
     public Transform m_attachPoint;
     public string m_name = "Chair";
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() { return m_name; }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid human, bool repeat, bool alt)
     {
         if (human != null) human.m_sitting = true;
@@ -91,8 +95,10 @@ public class Switch : MonoBehaviour
 {
     public string m_hoverText = "";
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() { return m_hoverText; }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt) { return true; }
 }
 
