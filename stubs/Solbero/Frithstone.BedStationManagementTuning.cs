@@ -1,6 +1,7 @@
 // Stand-in for Solbero's Frithstone: the settlement stone whose area it covers, its founder and
 // the players it lets manage the settlement.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace Solbero
@@ -23,11 +24,13 @@ namespace Solbero
         private void OnDestroy() { Instances.Remove(this); }
 
         /// <summary>True when the point lies within Radius plus margin of the stone (flat).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CoversPoint(Vector3 point, float margin)
         {
             return Utils.DistanceXZ(transform.position, point) <= Radius + margin;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanManage(long playerId)
         {
             return playerId != 0L && (playerId == OwnerId || Access.Contains(playerId));

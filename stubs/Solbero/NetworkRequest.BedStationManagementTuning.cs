@@ -1,11 +1,13 @@
 // Stand-in for Solbero's network request checks: a request naming a player is accepted only
 // from the peer that owns that player's character.
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace Solbero
 {
     public static partial class NetworkRequest
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool AuthenticatePlayer(long sender, long playerId, string action)
         {
             if (playerId == 0L) return false;

@@ -1,6 +1,7 @@
 // Stand-in for Solbero's settlement storage list: the chests a resident's settlement manages.
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace Solbero.Jobs
@@ -11,6 +12,7 @@ namespace Solbero.Jobs
         public const float ManagedRadius = 60f;
 
         /// <summary>The live chests with a valid view within ManagedRadius of the resident.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static List<Container> Managed(SettlerController settler)
         {
             if (settler == null) return new List<Container>();

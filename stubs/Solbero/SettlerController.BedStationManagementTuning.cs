@@ -1,9 +1,9 @@
 // Stand-in for Solbero's settler controller: the resident members (rest, names, identity, home,
 // management rights, settlement area, hover text and interaction) that
 // BedStationManagementTuning binds.
-using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System;
 using UnityEngine;
 
 namespace Solbero
@@ -29,12 +29,14 @@ namespace Solbero
         }
 
         /// <summary>The player may manage a frith that covers the resident's home.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanManage(long playerId)
         {
             return Frithstone.Instances.Any(f => f != null && f.isActiveAndEnabled && f.CoversPoint(HomePosition, 0f) && f.CanManage(playerId));
         }
 
         /// <summary>The point lies in the settlement around the resident's home.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool InSettlementArea(Vector3 point)
         {
             return Frithstone.Instances.Any(f => f != null && f.isActiveAndEnabled && f.CoversPoint(HomePosition, 0f) && f.CoversPoint(point, 0f));

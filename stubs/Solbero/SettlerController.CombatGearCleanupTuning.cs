@@ -1,9 +1,9 @@
 // Stand-in for Solbero's settler controller: the storage and gear-restock members (network view,
 // combat flag, gear restock, withdrawing, walking to a chest, holding still, status, the
 // per-frame update) that CombatGearCleanupTuning binds.
-using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System;
 using UnityEngine;
 
 namespace Solbero
@@ -53,6 +53,7 @@ namespace Solbero
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Hold() { _moveTarget = null; }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetStatus(string status) { _status = status ?? ""; }
 
         /// <summary>Draws the best blade at once.</summary>

@@ -25,6 +25,7 @@ namespace Solbero
         public WeaponMode CurrentWeaponMode { get; set; } = WeaponMode.Mixed;
         public SettlerRole CurrentRole { get; set; }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool IsWeaponType(ItemDrop.ItemData item)
         {
             if (item == null || item.m_shared == null) return false;
@@ -33,11 +34,13 @@ namespace Solbero
                    t == ItemDrop.ItemData.ItemType.TwoHandedWeapon || t == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool IsBow(ItemDrop.ItemData item)
         {
             return item != null && item.m_shared != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool IsTwoHandedWeapon(ItemDrop.ItemData item)
         {
             if (item == null || item.m_shared == null) return false;
@@ -47,6 +50,7 @@ namespace Solbero
         }
 
         /// <summary>The sum of a weapon's combat damage types (chop and pickaxe are tool damage).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static float TotalDamage(ItemDrop.ItemData item)
         {
             if (item == null || item.m_shared == null) return 0f;
@@ -55,12 +59,14 @@ namespace Solbero
         }
 
         /// <summary>A weapon that is not broken.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool IsUsableWeapon(ItemDrop.ItemData item)
         {
             return IsWeaponType(item) && (!item.m_shared.m_useDurability || item.m_durability > 0f);
         }
 
         /// <summary>Arrows carried for the bow.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public int AmmoCount(ItemDrop.ItemData bow)
         {
             if (bow == null || _inv == null) return 0;

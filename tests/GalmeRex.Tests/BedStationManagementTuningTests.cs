@@ -102,7 +102,8 @@ namespace GalmeRex.Tests
             Fireplace fire = Make("fire", new Vector3(4f, 0f, 0f), 42L).AddComponent<Fireplace>();
             CookingStation wild = Make("wild", new Vector3(6f, 0f, 0f), 0L).AddComponent<CookingStation>();
             ZDO zdo = Zdo(fire);
-            Assert.True(wild.Interact(_player, false, false) == false && !Zdo(wild).GetBool("inn_lagfix_ignore_station"));
+            Assert.False(wild.Interact(_player, false, false)); // not player-built: stock use
+            Assert.False(Zdo(wild).GetBool("inn_lagfix_ignore_station"));
 
             Player member = NewPlayer(7L);
             _frith.Access.Add(7L);
