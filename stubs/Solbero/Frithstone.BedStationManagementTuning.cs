@@ -6,22 +6,14 @@ using UnityEngine;
 
 namespace Solbero
 {
-    public partial class Frithstone : MonoBehaviour
+    public partial class Frithstone
     {
-        public static readonly List<Frithstone> Instances = new List<Frithstone>();
-
         /// <summary>Radius of the settlement around the stone (flat).</summary>
         public float Radius { get; set; } = 32f;
         /// <summary>The founder's player id.</summary>
         public long OwnerId { get; set; }
         /// <summary>Players besides the founder who may manage the settlement.</summary>
         public readonly List<long> Access = new List<long>();
-
-        public ZNetView Net { get { return GetComponent<ZNetView>(); } }
-
-        private void Awake() { Instances.Add(this); }
-
-        private void OnDestroy() { Instances.Remove(this); }
 
         /// <summary>True when the point lies within Radius plus margin of the stone (flat).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -5,12 +5,6 @@ namespace Solbero
 {
     public partial class Frithstone
     {
-        /// <summary>The player who placed the stone.</summary>
-        public long OwnerId { get; set; }
-
-        /// <summary>How far the settlement reaches from the stone.</summary>
-        public float Radius = 32f;
-
         /// <summary>The nearest live stone of that owner whose area holds the point, or null.</summary>
         public static Frithstone FindFor(Vector3 center, long ownerId)
         {

@@ -15,7 +15,6 @@ namespace Solbero
         public Humanoid _panelOpenFor;
 
         public SettlerRest Rest { get { return _rest ?? (_rest = new SettlerRest(this)); } }
-        public string PanelName { get; set; } = "";
         public string StableIdentity { get; set; } = Guid.NewGuid().ToString("N");
         public Vector3 HomePosition { get; set; }
 

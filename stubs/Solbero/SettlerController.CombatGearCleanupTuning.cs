@@ -10,8 +10,6 @@ namespace Solbero
 {
     public partial class SettlerController
     {
-        /// <summary>The resident's network view.</summary>
-        public ZNetView _nview;
         /// <summary>Where the resident is walking to, if anywhere.</summary>
         public Vector3? _moveTarget;
         public bool _running;

@@ -5,9 +5,6 @@ namespace Solbero
 {
     public partial class SettlerController
     {
-        /// <summary>The name the settler panel shows.</summary>
-        public string PanelName { get { return gameObject.name; } }
-
         /// <summary>The work only the settler's owner does each tick; other peers skip it.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RunOwnerTick()

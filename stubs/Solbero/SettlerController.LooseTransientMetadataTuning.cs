@@ -6,9 +6,6 @@ namespace Solbero
 {
     public partial class SettlerController
     {
-        /// <summary>What the settler carries.</summary>
-        private readonly Inventory _inv = new Inventory("Settler", null, 8, 4);
-
         /// <summary>Takes the loose item into the inventory, as it is (custom data included), and
         /// removes the drop from the world. False when there is nothing to take or no room.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -10,8 +10,6 @@ namespace Solbero
 {
     public partial class SettlerController
     {
-        /// <summary>What the resident carries.</summary>
-        public Inventory _inv = new Inventory("Settler", null, 8, 4);
         /// <summary>The resident's body, which wears and wields.</summary>
         public Humanoid _body;
         /// <summary>Time.time before which no new ammo restock is tried.</summary>

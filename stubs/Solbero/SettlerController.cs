@@ -9,7 +9,19 @@ namespace Solbero
         public static readonly List<SettlerController> Instances = new List<SettlerController>();
 
         /// <summary>The settler's network view (on the same GameObject).</summary>
-        private ZNetView _nview;
+        public ZNetView _nview;
+
+        /// <summary>What the settler carries.</summary>
+        public Inventory _inv = new Inventory("Settler", null, 8, 4);
+
+        private string _panelName;
+
+        /// <summary>The name the settler panel shows: the one given, else the object's name.</summary>
+        public string PanelName
+        {
+            get { return string.IsNullOrEmpty(_panelName) ? gameObject.name : _panelName; }
+            set { _panelName = value; }
+        }
 
         private void Awake()
         {
