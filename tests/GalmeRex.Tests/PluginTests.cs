@@ -237,5 +237,99 @@ namespace GalmeRex.Tests
                 Assert.Equal(Me, Claim(oven));
             }
         }
+            [Fact]
+        public void DiagnosticsSummaryComesEveryMaxOfTwoAndSummarySeconds()
+        {
+            ConfigEntry<bool> diag = PeerScope.Config("Diagnostics", "Enabled", false);
+            ConfigEntry<float> every = PeerScope.Config("Diagnostics", "SummarySeconds", 10f);
+            using (PeerScope peer = new PeerScope(true, true, 1L, 42L))
+            {
+                try
+                {
+                    diag.Value = true;
+                    every.Value = 0.5f;
+                    Assert.False(Ownership.Take(peer.Station("summary_probe", Vector3.zero, 42L)));
+                    int before = PeerScope.Count("[SUMMARY][SERVER]");
+                    for (int i = 0; i < 120 && PeerScope.Count("[SUMMARY][SERVER]") == before; i++) Host.RunFrames(1);
+                    Assert.Equal(before + 1, PeerScope.Count("[SUMMARY][SERVER]"));
+                    Host.RunFrames(45);
+                    Assert.Equal(before + 3, PeerScope.Count("[SUMMARY][SERVER]"));
+                    string last;
+                    lock (HostFixture.Lines) last = HostFixture.Lines.Last(l => l.Contains("[SUMMARY][SERVER]"));
+                    Assert.Contains("stockSettlerOwnership=true blockedObjectTakeovers=", last);
+                    Assert.Contains("summary_probe=1", last);
+                }
+                finally
+                {
+                    diag.Value = false;
+                    every.Value = 10f;
+                }
+            }
+        }
+
+        [Fact]
+        public void SolberoClaimOwnershipIsLoggedAndBlockedForStationClaimOnAClientStation()
+        {
+            ConfigEntry<bool> diag = PeerScope.Config("Diagnostics", "Enabled", false);
+            MethodInfo own = typeof(StationClaim).GetMethod("Own", BindingFlags.NonPublic | BindingFlags.Static);
+            GameObject settlerPrefab = new GameObject("Solbero_Settler");
+            ZNetScene.instance.m_prefabs.Add(settlerPrefab);
+            try
+            {
+                diag.Value = true;
+                using (PeerScope peer = new PeerScope(true, false, 1L))
+                {
+                    ZNetView oven = peer.Station("piece_oven", Vector3.zero, 42L);
+                    own.Invoke(null, new object[] { oven });
+                    Assert.Equal(1L, oven.GetZDO().GetOwner());
+                    Assert.True(HostFixture.Logged("[CLAIM][HOST] Solbero ClaimOwnership prefab=piece_oven id=" + oven.GetZDO().m_uid + " owner=42->1 caller=Solbero.StationClaim.Own"));
+
+                    ZNetView settler = peer.Station("settler", Vector3.zero, 1L);
+                    settler.GetZDO().SetPrefab("Solbero_Settler".GetStableHashCode());
+                    settler.GetZDO().SetOwner(7L);
+                    Assert.True(HostFixture.Logged("[OWNER][HOST] Solbero_Settler id=" + settler.GetZDO().m_uid + " 1->7 requested=7"));
+                }
+                using (PeerScope peer = new PeerScope(false, false, 5L, 1L))
+                {
+                    peer.LocalPlayer(Vector3.zero);
+                    ZNetView oven = peer.Station("piece_oven", Vector3.zero, 77L);
+                    own.Invoke(null, new object[] { oven });
+                    Assert.Equal(77L, oven.GetZDO().GetOwner());
+                }
+            }
+            finally
+            {
+                diag.Value = false;
+                ZNetScene.instance.m_prefabs.Remove(settlerPrefab);
+                UnityEngine.Object.Destroy(settlerPrefab);
+            }
+        }
+
+        [Fact]
+        public void ClientWithoutLivePlayerDropsLeasesAndResumesWhenThePlayerIsBack()
+        {
+            ConfigEntry<bool> diag = PeerScope.Config("Diagnostics", "Enabled", false);
+            using (PeerScope peer = new PeerScope(false, false, 5L, 1L))
+            {
+                try
+                {
+                    diag.Value = true;
+                    Player player = peer.LocalPlayer(Vector3.zero);
+                    ZNetView oven = peer.Station("piece_oven", Vector3.zero, 77L);
+                    Assert.True(StationClaim.Take(oven, Me, 30f));
+                    StationClaim.Release(oven, Me);
+                    int suspended = PeerScope.Count("[CLIENT-SUSPEND]"), ready = PeerScope.Count("[CLIENT-READY]");
+                    player.m_health = 0f;
+                    Host.RunFrames(12);
+                    Assert.Equal(suspended + 1, PeerScope.Count("[CLIENT-SUSPEND]"));
+                    player.m_health = 100f;
+                    Host.RunFrames(12);
+                    Assert.Equal(ready + 1, PeerScope.Count("[CLIENT-READY]"));
+                    Assert.Single(Rpcs(oven));
+                    Assert.False(StationClaim.Holds(oven, Me));
+                }
+                finally { diag.Value = false; }
+            }
+        }
     }
 }
