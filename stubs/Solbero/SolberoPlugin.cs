@@ -10,6 +10,7 @@ namespace Solbero
     {
         private void Awake()
         {
+            InnConfig.DebugLog = Config.Bind("Debug", "DebugLog", false, "Write Solbero's verbose log lines.");
             Logger.LogInfo("Solbero stand-in loaded.");
         }
     }
