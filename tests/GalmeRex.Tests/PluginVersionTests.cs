@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Logging;
+using GalmeRex.Example;
+using HarmonyLib;
+using Solbero;
+using UnityEngine;
+using Xunit;
+
+namespace GalmeRex.Tests
+{
+    /// <summary>Starts the example host once more inside a new AppDomain whose base directory holds
+    /// the Solbero stand-in built under another version (solbero-&lt;version&gt;/, made by the test
+    /// project's BuildOtherSolberoVersions target), and returns its log lines and what it saw.</summary>
+    public sealed class VersionProbe : MarshalByRefObject
+    {
+        public static string[] Run(string solberoVersion, string config)
+        {
+            string bin = Path.GetDirectoryName(new Uri(typeof(VersionProbe).Assembly.CodeBase).LocalPath);
+            string dir = solberoVersion == null ? bin : Path.Combine(bin, "solbero-" + solberoVersion);
+            AppDomain domain = AppDomain.CreateDomain("Solbero " + (solberoVersion ?? "0.1.9.0"), null, new AppDomainSetup { ApplicationBase = dir });
+            try
+            {
+                VersionProbe probe = (VersionProbe)domain.CreateInstanceAndUnwrap(typeof(VersionProbe).Assembly.FullName, typeof(VersionProbe).FullName);
+                return probe.Start(config);
+            }
+            finally { AppDomain.Unload(domain); }
+        }
+
+        public string[] Start(string config)
+        {
+            List<string> lines = new List<string>();
+            ManualLogSource.LineWritten += (level, source, text) => lines.Add("[" + level + ":" + source + "] " + text);
+            string configDir = Path.Combine(Path.GetTempPath(), "galmerex-version-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(configDir);
+            File.WriteAllText(Path.Combine(configDir, Plugin.Guid + ".cfg"), config);
+            Host.Start(configDir);
+            // A resident whose status was compacted to id 29 by GalmeRex on 0.1.9.
+            GameObject settler = new GameObject("Solbero_Settler(Clone)");
+            ZDO zdo = settler.AddComponent<ZNetView>().GetZDO();
+            settler.AddComponent<SettlerController>();
+            zdo.Set("isl_status_id", 29);
+            Host.RunFrames(30);
+            lines.Add("solbero=" + typeof(SettlerController).Assembly.GetName().Version);
+            lines.Add("enabled=" + Host.GalmeRex.enabled);
+            lines.Add("patched=" + Harmony.GetAllPatchedMethods().Count());
+            lines.Add("inn_status=" + zdo.GetString("inn_status") + " restored=" + zdo.GetInt("isl_020_strings_restored_v1"));
+            Host.Stop();
+            return lines.ToArray();
+        }
+    }
+
+    [Collection("Host")]
+    public class PluginVersionTests
+    {
+        private const string Diagnostics = "[Diagnostics]\nEnabled = true\nSummarySeconds = 2\n";
+
+        [Fact]
+        public void OtherSolberoVersionGetsNoPatchesAndDisablesThePlugin()
+        {
+            string[] log = VersionProbe.Run("0.3.0.0", Diagnostics);
+            Assert.Contains("solbero=0.3.0.0", log);
+            Assert.Contains(log, l => l.StartsWith("[Error") && l.Contains("[COMPAT] GalmeRex r158 patches Solbero 0.1.9.x only. Loaded Solbero assembly version=0.3.0.0."));
+            Assert.Contains("enabled=False", log);
+            Assert.Contains("patched=0", log);
+            Assert.Contains("inn_status= restored=0", log);
+            Assert.DoesNotContain(log, l => l.Contains("[SUMMARY]"));
+        }
+
+        [Fact]
+        public void Solbero020RunsOnlyTheRestoreTicksWithoutPatches()
+        {
+            string[] log = VersionProbe.Run("0.2.0.0", Diagnostics);
+            Assert.Contains("solbero=0.2.0.0", log);
+            Assert.Contains(log, l => l.Contains("[020-RESTORE] Solbero 0.2.0.x detected (assembly 0.2.0.0)."));
+            Assert.Contains("enabled=True", log);
+            Assert.Contains("patched=0", log);
+            Assert.Contains("inn_status=$inn_doing_chopping restored=7", log);
+            Assert.DoesNotContain(log, l => l.Contains("[SUMMARY]"));
+        }
+
+        [Fact]
+        public void Solbero019RollbackSettingWarnsAtStart()
+        {
+            string[] log = VersionProbe.Run(null, "[Compatibility]\nRestoreSolbero019Data = true\n");
+            Assert.Contains(log, l => l.Contains("[COMPAT] Solbero 0.1.9.x contract confirmed (assembly 0.1.9.0)"));
+            Assert.Contains(log, l => l.StartsWith("[Warning") && l.Contains("[019-RESTORE] Manual rollback mode is ENABLED."));
+            Assert.Contains("enabled=True", log);
+        }
+    }
+}
