@@ -16,7 +16,7 @@ namespace GalmeRex.Tests
         [Fact]
         public void Solbero020StartRestoresResidentStockFieldsOnce()
         {
-            string dir = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Solbero020RestoreTests).Assembly.CodeBase).LocalPath), "solbero020");
+            string dir = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Solbero020RestoreTests).Assembly.CodeBase).LocalPath), "solbero-0.2.0.0");
             AppDomain domain = AppDomain.CreateDomain("solbero020", null, new AppDomainSetup { ApplicationBase = dir });
             try
             {
