@@ -1,0 +1,29 @@
+// Stand-in for Solbero's SettlerController: the pack, storage and farm cargo a farmer uses.
+using System.Linq;
+using UnityEngine;
+
+namespace Solbero
+{
+    public partial class SettlerController
+    {
+        /// <summary>The custom-data key that marks a stack as farm cargo to haul.</summary>
+        public const string FarmCargoKey = "inn_farm_cargo";
+
+        /// <summary>The settler's pack.</summary>
+        public Inventory Inv { get; set; } = new Inventory("Settler", null, 8, 4);
+
+        /// <summary>The storage the settler unloads into: the nearest container within 50 m.</summary>
+        public Container ResolveStorage()
+        {
+            return Object.FindObjectsByType<Container>(FindObjectsSortMode.None)
+                .Where(c => Vector3.Distance(c.transform.position, transform.position) <= 50f)
+                .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
+        }
+
+        /// <summary>Items in the pack marked as farm cargo.</summary>
+        public int FarmCargoCount()
+        {
+            return Inv.GetAllItems().Where(i => i.m_customData != null && i.m_customData.ContainsKey(FarmCargoKey)).Sum(i => i.m_stack);
+        }
+    }
+}
