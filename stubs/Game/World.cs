@@ -26,7 +26,10 @@ public class Pickable : MonoBehaviour
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
 
     public bool GetPicked() { return m_picked; }
-    public bool CanBePicked() { return !m_picked; }
+    /// <summary>How many times CanBePicked was asked.</summary>
+    public int m_pickChecks;
+
+    public bool CanBePicked() { m_pickChecks++; return !m_picked; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetPicked(bool picked)
