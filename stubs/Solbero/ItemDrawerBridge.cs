@@ -42,6 +42,7 @@ namespace Solbero
         }
 
         /// <summary>The valid drawers within the settler's settlement radius.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static IEnumerable<Target> FindTargets(SettlerController settler)
         {
             Target.Live.RemoveAll(t => t.GameObject == null);

@@ -46,6 +46,7 @@ namespace Solbero
         public void SetStatus(string status) { CurrentStatusText = status ?? ""; }
 
         /// <summary>Stops where it stands.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Hold()
         {
             Goal = null;
@@ -53,6 +54,7 @@ namespace Solbero
         }
 
         /// <summary>Walks towards point; false when no route leads there.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool GoToChecked(Vector3 point, float stopDistance, bool run)
         {
             SettlerAI ai = Ai;
@@ -69,6 +71,7 @@ namespace Solbero
         }
 
         /// <summary>Within storage reach: horizontal StorageReach and vertical StorageVerticalReach.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanReachStorage(GameObject target)
         {
             if (target == null) return false;
