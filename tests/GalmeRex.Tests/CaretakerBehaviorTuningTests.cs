@@ -53,6 +53,12 @@ namespace GalmeRex.Tests
                 Assert.True(job.Pursue(settler));
                 Assert.Equal(2, drawer.Amount); // stock: still walking to within 1.5 m
                 Assert.Equal(CaretakerJob.Chore.Nothing, job._chore);
+
+                settler.Inv.AddItem(CaretakerKit.Item("$item_wood", 2)); // not sorting cargo: no shortcut
+                job = new CaretakerJob { _chore = CaretakerJob.Chore.SortToDrawer, _target = drawerGo, _drawerTarget = drawer, _wantedItem = "$item_wood", _remaining = 2 };
+                settler.Ai.PathBlocked = true;
+                Assert.True(job.Pursue(settler)); // stock: no route, the job is abandoned
+                Assert.Equal(4, drawer.Amount);
             }
             finally { CaretakerKit.Destroy(settler, drawerGo.transform); }
         }
