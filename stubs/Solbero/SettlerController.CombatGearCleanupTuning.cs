@@ -16,8 +16,6 @@ namespace Solbero
         /// <summary>The status line shown over the resident.</summary>
         public string _status = "";
 
-        /// <summary>How close a chest must be to be used.</summary>
-        public const float StorageReach = 2.5f;
         /// <summary>Walking speed, metres per second.</summary>
         public const float WalkSpeed = 4f;
 
@@ -35,21 +33,12 @@ namespace Solbero
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool CanReachStorage(GameObject storage)
-        {
-            return storage != null && Vector3.Distance(transform.position, storage.transform.position) <= StorageReach;
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void ApproachStorage(GameObject storage, bool run)
         {
             if (storage == null) return;
             _moveTarget = storage.transform.position;
             _running = run;
         }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Hold() { _moveTarget = null; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetStatus(string status) { _status = status ?? ""; }

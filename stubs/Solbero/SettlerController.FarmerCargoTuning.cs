@@ -10,7 +10,6 @@ namespace Solbero
         public const string FarmCargoKey = "inn_farm_cargo";
 
         /// <summary>The settler's pack.</summary>
-        public Inventory Inv { get; set; } = new Inventory("Settler", null, 8, 4);
 
         /// <summary>The storage the settler unloads into: the nearest container within 50 m.</summary>
         public Container ResolveStorage()

@@ -21,7 +21,6 @@ namespace Solbero
         public const int AmmoTarget = 50;
 
         public WeaponMode CurrentWeaponMode { get; set; } = WeaponMode.Mixed;
-        public SettlerRole CurrentRole { get; set; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool IsWeaponType(ItemDrop.ItemData item)

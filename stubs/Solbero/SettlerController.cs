@@ -14,6 +14,10 @@ namespace Solbero
         /// <summary>What the settler carries.</summary>
         public Inventory _inv = new Inventory("Settler", null, 8, 4);
 
+        public Inventory Inv { get { return _inv; } set { _inv = value; } }
+
+        public SettlerRole CurrentRole { get; set; }
+
         private string _panelName;
 
         /// <summary>The name the settler panel shows: the one given, else the object's name.</summary>

@@ -1,5 +1,5 @@
-// Stand-in for Solbero's resident roles (the job a settler does).
+// Stand-in for Solbero's settler roles: the job a resident is given.
 namespace Solbero
 {
-    public enum SettlerRole { None = 0, Guard, Follower, Hunter, Lumberjack, Miner, Builder, Caretaker, Farmer, Fisherman, Cook }
+    public enum SettlerRole { None = 0, Guard, Follower, Hunter, Lumberjack, Miner, Builder, Caretaker, Farmer, Fisherman, Cook, Forager }
 }
