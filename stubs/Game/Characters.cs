@@ -27,7 +27,7 @@ public class EffectList
 {
     public readonly List<Vector3> Played = new List<Vector3>();
 
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID ownerId = default)
     {
         Played.Add(basePos);
         return new GameObject[0];
@@ -236,11 +236,12 @@ public class Player : Humanoid
 
 public class VisEquipment : MonoBehaviour
 {
-    public string m_rightItem = "";
+    /// <summary>Stable hash of the right-hand item's prefab name (0: empty hand).</summary>
+    public int m_rightItem;
     public GameObject m_rightItemInstance;
     public Transform m_rightHand;
 
-    public void SetRightItem(string name) { m_rightItem = name ?? ""; }
+    public void SetRightItem(string name) { m_rightItem = string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode(); }
 
     private void UpdateVisuals() { }
 }
