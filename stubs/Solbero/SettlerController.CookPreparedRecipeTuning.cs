@@ -1,4 +1,5 @@
 // Stand-in for Solbero's SettlerController: its status line, storage, cargo and holding still.
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
@@ -15,11 +16,14 @@ namespace Solbero
         public void SetStatus(string status) { _status = status ?? ""; }
 
         /// <summary>The nearest container inside the settlement.</summary>
-        public Container ResolveStorage()
+        public Container ResolveStorage() { return ResolveIntakeStorages().FirstOrDefault(); }
+
+        /// <summary>The settlement's containers, nearest first.</summary>
+        public IEnumerable<Container> ResolveIntakeStorages()
         {
             return Object.FindObjectsByType<Container>(FindObjectsSortMode.None)
                 .Where(c => InSettlementArea(c.transform.position))
-                .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
+                .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).ToList();
         }
 
         /// <summary>Items in the pack marked as cargo to deliver to storage.</summary>

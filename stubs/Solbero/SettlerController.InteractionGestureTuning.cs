@@ -33,6 +33,56 @@ namespace Solbero
             return moved;
         }
 
+        /// <summary>Moves up to amount (one if onlyOne) of the named item from the container into the pack; returns the count moved.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public int WithdrawFromStorage(Container storage, string sharedName, int amount, bool onlyOne, string purpose, int quality)
+        {
+            int want = onlyOne ? 1 : amount;
+            int moved = 0;
+            foreach (ItemDrop.ItemData item in storage.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == sharedName && (quality <= 0 || i.m_quality == quality)).ToArray())
+            {
+                int take = System.Math.Min(want - moved, item.m_stack);
+                if (take <= 0) break;
+                ItemDrop.ItemData part = item.Clone();
+                part.m_stack = take;
+                if (!_inv.AddItem(part)) break;
+                storage.GetInventory().RemoveItem(item, take);
+                moved += take;
+            }
+            return moved;
+        }
+
+        /// <summary>Moves up to amount of the named item from the pack into the container; returns the count moved.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public int DepositInventoryItem(Container storage, string sharedName, int amount)
+        {
+            int moved = 0;
+            foreach (ItemDrop.ItemData item in _inv.GetAllItems().Where(i => i.m_shared.m_name == sharedName).ToArray())
+            {
+                int take = System.Math.Min(amount - moved, item.m_stack);
+                if (take <= 0) break;
+                ItemDrop.ItemData part = item.Clone();
+                part.m_stack = take;
+                if (!storage.GetInventory().AddItem(part)) break;
+                _inv.RemoveItem(item, take);
+                moved += take;
+            }
+            return moved;
+        }
+
+        /// <summary>Picks a pickable and puts what it gives into the pack.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool PickHarvest(Pickable pickable)
+        {
+            ItemDrop drop = pickable != null && pickable.m_itemPrefab != null ? pickable.m_itemPrefab.GetComponent<ItemDrop>() : null;
+            if (drop == null || !pickable.CanBePicked()) return false;
+            ItemDrop.ItemData item = drop.m_itemData.Clone();
+            item.m_stack = pickable.m_amount;
+            if (!_inv.AddItem(item)) return false;
+            pickable.SetPicked(true);
+            return true;
+        }
+
         /// <summary>Takes a loose item into the pack and removes it from the world.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryPickup(ItemDrop drop, bool autoEquip)

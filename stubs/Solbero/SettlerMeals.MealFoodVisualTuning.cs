@@ -34,6 +34,15 @@ namespace Solbero
             _mealSource = null;
         }
 
+        /// <summary>Starts looking for a meal of the given kind, dropping any earlier one.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void StartLookingFor(int mealKind, int day)
+        {
+            ClearMealState();
+            ZDO zdo = _settler._nview != null ? _settler._nview.GetZDO() : null;
+            if (zdo != null) zdo.Set("inn_meal_kind", mealKind);
+        }
+
         /// <summary>Plays the eat animation.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void PlayEatAnimation()
