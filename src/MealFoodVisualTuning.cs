@@ -315,9 +315,11 @@ namespace GalmeRex
                 // owner's fallback decision is recreated locally from ZDO without
                 // touching the owner-only native right-hand VisEquipment contract.
                 MealVisualState remoteState = States.GetOrCreateValue((object)__instance);
-                remoteState.PrefabName = networkedPrefab;
                 remoteState.UseFallback = true;
+                // The name is recorded after EnsureFallback, which compares it with the copy
+                // already shown, so a switch to another food rebuilds the copy.
                 EnsureFallback(__instance, networkedPrefab);
+                remoteState.PrefabName = networkedPrefab;
             }
             catch (Exception ex) { LogOnce("fallback-sync", ex); }
         }

@@ -466,7 +466,8 @@ namespace GalmeRex
             __state = new StoragePostSearchState { PreviousActive = _activeStorageSearchSettler, CachedFailure = false, PreviousFailures = 0 };
             _activeStorageSearchSettler = __instance;
             if (!Active || storage == null || __instance == null) return true;
-            if (IsDrawer(storage)) return true;
+            // Drawers keep Solbero's own candidate geometry, so no settler is active for them.
+            if (IsDrawer(storage)) { _activeStorageSearchSettler = null; return true; }
             Component settler = __instance as Component;
             if (settler == null) return true;
             long key = StorageSearchKey(settler, storage);

@@ -105,6 +105,18 @@ namespace GalmeRex.Tests
                 s.Zdo.Set("isl_meal_visual_fallback", true);
                 Host.RunFrames(1);
                 Assert.NotNull(s.Visual);
+                GameObject bread = new GameObject("Bread", typeof(ItemDrop));
+                bread.AddComponent<MeshFilter>().sharedMesh = new Mesh();
+                bread.AddComponent<MeshRenderer>();
+                ObjectDB.instance.m_items.Add(bread);
+                try
+                {
+                    s.Zdo.Set("isl_meal_visual_prefab", "Bread"); // the owner switched food
+                    Host.RunFrames(1);
+                    Assert.Null(s.Visual);
+                    Assert.NotNull(s.Hand.Find("SolberoMealVisual_Bread"));
+                }
+                finally { ObjectDB.instance.m_items.Remove(bread); Object.Destroy(bread); }
 
                 s.Meals.PlayEatAnimation();
                 Assert.Single(s.Meals._settler._body.m_consumeItemEffects.Played);

@@ -62,7 +62,7 @@ namespace GalmeRex.Tests
         }
 
         [Fact]
-        public void StockCandidatesUseSettlerFloorAndHalfReach()
+        public void StockCandidatesUseSettlerFloorAndHalfReachButNotForDrawers()
         {
             try
             {
@@ -70,6 +70,10 @@ namespace GalmeRex.Tests
                 SettlerController settler = Settler(Make("settler", new Vector3(3, 0, 0)));
                 Assert.True(settler.SearchStoragePost(chest, out Vector3 post));
                 Near(new Vector3(1.6f, 0, 0), post);
+                GameObject drawer = Make("drawer", new Vector3(0, 2, 10), typeof(kg_ItemDrawers.DrawerComponent));
+                settler.transform.position = new Vector3(3, 0, 10);
+                Assert.True(settler.SearchStoragePost(drawer, out post));
+                Near(new Vector3(2, 2, 10), post); // drawers keep Solbero's own post geometry
             }
             finally { Clean(); }
         }
