@@ -56,17 +56,19 @@ namespace GalmeRex.Tests
         }
 
         [Fact]
-        public void NonSeatGoToReleasesLingeringSit()
+        public void NonSeatGoToReleasesLingeringSitToAPointBehindTheChair()
         {
             try
             {
-                SettlerController settler = Settler(Vector3.zero);
-                settler.Meals.StartMealSit(Chair(new Vector3(1, 0, 0)));
+                // Seated with no remembered entry point (e.g. sat down before a reload).
+                SettlerController settler = Settler(new Vector3(1, 0.5f, 0));
+                settler.Meals._mealChair = Chair(new Vector3(1, 0, 0));
+                settler.Meals._mealSitting = true;
                 settler.GoTo(new Vector3(1, 0, 0), 1f, false, SettlerWork.TargetKind.Seat, "", "");
                 Assert.True(settler.Meals._mealSitting);
                 settler.GoTo(new Vector3(9, 0, 0), 1f, false, SettlerWork.TargetKind.Work, "", "");
                 Assert.False(settler.Meals._mealSitting);
-                Assert.Equal(new Vector3(0, 0.03f, 0), settler.transform.position);
+                Assert.True((settler.transform.position - new Vector3(1, 0.03f, -1.05f)).magnitude < 0.01f, settler.transform.position.ToString());
             }
             finally { Clean(); }
         }
