@@ -5,8 +5,6 @@ namespace Solbero.Jobs
 {
     public partial class CaretakerJob
     {
-        public string _wantedItem;
-
         /// <summary>Puts one wanted item from the settler's pack into the machine.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Feed(SettlerController settler)

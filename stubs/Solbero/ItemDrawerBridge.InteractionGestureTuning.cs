@@ -6,16 +6,8 @@ using UnityEngine;
 
 namespace Solbero
 {
-    public partial class ItemDrawerBridge
+    public static partial class ItemDrawerBridge
     {
-        /// <summary>A drawer, the kind of item it holds and how many.</summary>
-        public partial class Target
-        {
-            public Component Drawer;
-            public ItemDrop.ItemData Item;
-            public int Amount { get; set; }
-        }
-
         /// <summary>Moves up to amount of the named item from the pack into the drawer; returns the count moved.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static int Deposit(Inventory from, Target target, string sharedName, string prefabName, int amount, int quality)

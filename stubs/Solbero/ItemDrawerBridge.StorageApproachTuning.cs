@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Solbero
 {
-    public partial class ItemDrawerBridge
+    public static partial class ItemDrawerBridge
     {
         /// <summary>The drawers mod's drawer component (the mod is present in this stand-in).</summary>
         private static Type _drawerComponentType = typeof(kg_ItemDrawers.DrawerComponent);
@@ -15,7 +15,7 @@ namespace Solbero
         public static bool CanReach(SettlerController settler, Target target, float reach)
         {
             Vector3 feet = settler.transform.position;
-            Vector3 drawer = target.Drawer.transform.position;
+            Vector3 drawer = target.Position;
             return Vector3.Distance(feet, drawer) <= reach || Vector3.Distance(feet + Vector3.up * 1.2f, drawer) <= reach;
         }
     }

@@ -9,24 +9,31 @@ namespace Solbero
 {
     public static partial class ItemDrawerBridge
     {
-        /// <summary>A drawer seen through the bridge.</summary>
-        public class Target
+        /// <summary>A drawer seen through the bridge: the drawer component (or its object), the
+        /// item it holds, how many, and how many fit.</summary>
+        public partial class Target
         {
             internal static readonly List<Target> Live = new List<Target>();
 
-            public Target(GameObject drawer, string itemName, int capacity)
+            public Target() { Live.Add(this); }
+
+            public Target(GameObject drawer, string itemName, int capacity) : this()
             {
-                GameObject = drawer;
-                ItemName = itemName;
+                _gameObject = drawer;
+                _itemName = itemName;
                 Capacity = capacity;
-                Live.Add(this);
             }
 
-            public GameObject GameObject { get; }
-            /// <summary>Shared name of the item the drawer holds, how many, and how many fit.</summary>
-            public string ItemName { get; }
-            public int Amount { get; private set; }
-            public int Capacity { get; }
+            private GameObject _gameObject;
+            private string _itemName;
+            public Component Drawer;
+            public ItemDrop.ItemData Item;
+
+            public GameObject GameObject { get { return _gameObject != null ? _gameObject : Drawer != null ? Drawer.gameObject : null; } }
+            /// <summary>Shared name of the item the drawer holds.</summary>
+            public string ItemName { get { return _itemName ?? Item?.m_shared.m_name; } }
+            public int Amount { get; set; }
+            public int Capacity { get; } = int.MaxValue;
 
             public bool IsValid { get { return GameObject != null && GameObject.activeInHierarchy; } }
             public Vector3 Position { get { return GameObject.transform.position; } }
@@ -55,12 +62,6 @@ namespace Solbero
         {
             return item != null && target != null && target.IsValid && item.m_shared.m_name == target.ItemName
                    && target.Amount + item.m_stack <= target.Capacity;
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool CanReach(SettlerController settler, Target target, float reach)
-        {
-            return target != null && target.IsValid && Vector3.Distance(settler.transform.position, target.Position) <= reach;
         }
 
         /// <summary>The settler may use the drawer: it is valid and not behind a ward it lacks access to.</summary>

@@ -20,7 +20,5 @@ namespace Solbero
             return total;
         }
 
-        /// <summary>Forgets this frame's counts for the settler's settlement.</summary>
-        public static void Invalidate(SettlerController settler) { Counted.Clear(); }
     }
 }

@@ -10,6 +10,10 @@ namespace Solbero
         public static int Revision { get; private set; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void Invalidate(SettlerController settler) { Revision++; }
+        public static void Invalidate(SettlerController settler)
+        {
+            Revision++;
+            Counted.Clear();
+        }
     }
 }

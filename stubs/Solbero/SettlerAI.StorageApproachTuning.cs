@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace Solbero
 {
-    public partial class SettlerAI : BaseAI
+    public partial class SettlerAI : MonsterAI
     {
         public SettlerController _controller;
         public Vector3 _requestedTarget;

@@ -34,11 +34,13 @@ namespace Solbero
             return Frithstone.Instances.Any(f => f != null && f.isActiveAndEnabled && f.CoversPoint(HomePosition, 0f) && f.CanManage(playerId));
         }
 
-        /// <summary>The point lies in the settlement around the resident's home.</summary>
+        /// <summary>The point lies in the settlement around the resident's home: the area of the
+        /// Frithstone that covers the home, or without one, SettlementAreaRadius around it.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool InSettlementArea(Vector3 point)
         {
-            return Frithstone.Instances.Any(f => f != null && f.isActiveAndEnabled && f.CoversPoint(HomePosition, 0f) && f.CoversPoint(point, 0f));
+            Frithstone stone = Frithstone.Instances.FirstOrDefault(f => f != null && f.isActiveAndEnabled && f.CoversPoint(HomePosition, 0f));
+            return stone != null ? stone.CoversPoint(point, 0f) : Utils.DistanceXZ(point, HomePosition) <= SettlementAreaRadius;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -9,10 +9,6 @@ namespace Solbero
 {
     public partial class SettlerController : MonoBehaviour
     {
-        /// <summary>Horizontal and vertical reach for storage interaction.</summary>
-        public static float StorageReach { get { return 3.2f; } }
-        public static float StorageVerticalReach { get { return 3f; } }
-
         /// <summary>Chests and drawers within this distance belong to the settler's settlement.</summary>
         public const float SettlementRadius = 30f;
 
@@ -41,33 +37,16 @@ namespace Solbero
         {
             Goal = null;
             _moveTarget = null;
-            Ai?.StopMoving();
-        }
-
-        /// <summary>Walks towards point; false when no route leads there.</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool GoToChecked(Vector3 point, float stopDistance, bool run)
-        {
             SettlerAI ai = Ai;
-            if (ai != null && ai.PathBlocked) return false;
-            Goal = point;
-            GoalStop = stopDistance;
-            return true;
+            if (ai == null) return;
+            ai._requestedTarget = transform.position;
+            ai.StopMoving();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanInteractWith(GameObject target, float reach)
         {
             return target != null && Vector3.Distance(transform.position, target.transform.position) <= reach;
-        }
-
-        /// <summary>Within storage reach: horizontal StorageReach and vertical StorageVerticalReach.</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool CanReachStorage(GameObject target)
-        {
-            if (target == null) return false;
-            Vector3 d = target.transform.position - transform.position;
-            return Mathf.Sqrt(d.x * d.x + d.z * d.z) <= StorageReach && Mathf.Abs(d.y) <= StorageVerticalReach;
         }
 
         /// <summary>The shared name of the sorting cargo carried (a stack tagged inn_sort_cargo).</summary>

@@ -33,14 +33,6 @@ namespace Solbero
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ApproachStorage(GameObject storage, bool run)
-        {
-            if (storage == null) return;
-            _moveTarget = storage.transform.position;
-            _running = run;
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetStatus(string status) { _status = status ?? ""; }
 
         /// <summary>Draws the best blade at once.</summary>

@@ -9,16 +9,6 @@ namespace Solbero
         /// <summary>The custom-data key that marks a stack as farm cargo to haul.</summary>
         public const string FarmCargoKey = "inn_farm_cargo";
 
-        /// <summary>The settler's pack.</summary>
-
-        /// <summary>The storage the settler unloads into: the nearest container within 50 m.</summary>
-        public Container ResolveStorage()
-        {
-            return Object.FindObjectsByType<Container>(FindObjectsSortMode.None)
-                .Where(c => Vector3.Distance(c.transform.position, transform.position) <= 50f)
-                .OrderBy(c => Vector3.Distance(c.transform.position, transform.position)).FirstOrDefault();
-        }
-
         /// <summary>Items in the pack marked as farm cargo.</summary>
         public int FarmCargoCount()
         {

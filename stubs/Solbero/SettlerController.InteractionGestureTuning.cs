@@ -7,9 +7,6 @@ namespace Solbero
 {
     public partial class SettlerController
     {
-        /// <summary>The settler's pack.</summary>
-        public Inventory _inv = new Inventory("Settler", null, 8, 4);
-
         public int InventoryItemCount(string name) { return _inv.CountItems(name); }
 
         /// <summary>Plays the stock "interact" animation.</summary>
@@ -29,25 +26,6 @@ namespace Solbero
                 int stack = item.m_stack;
                 storage.GetInventory().MoveItemToThis(_inv, item);
                 if (!_inv.ContainsItem(item)) moved += stack;
-            }
-            return moved;
-        }
-
-        /// <summary>Moves up to amount (one if onlyOne) of the named item from the container into the pack; returns the count moved.</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public int WithdrawFromStorage(Container storage, string sharedName, int amount, bool onlyOne, string purpose, int quality)
-        {
-            int want = onlyOne ? 1 : amount;
-            int moved = 0;
-            foreach (ItemDrop.ItemData item in storage.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == sharedName && (quality <= 0 || i.m_quality == quality)).ToArray())
-            {
-                int take = System.Math.Min(want - moved, item.m_stack);
-                if (take <= 0) break;
-                ItemDrop.ItemData part = item.Clone();
-                part.m_stack = take;
-                if (!_inv.AddItem(part)) break;
-                storage.GetInventory().RemoveItem(item, take);
-                moved += take;
             }
             return moved;
         }
@@ -80,16 +58,6 @@ namespace Solbero
             item.m_stack = pickable.m_amount;
             if (!_inv.AddItem(item)) return false;
             pickable.SetPicked(true);
-            return true;
-        }
-
-        /// <summary>Takes a loose item into the pack and removes it from the world.</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool TryPickup(ItemDrop drop, bool autoEquip)
-        {
-            if (drop == null || !_inv.CanAddItem(drop.m_itemData)) return false;
-            _inv.AddItem(drop.m_itemData);
-            Destroy(drop.gameObject);
             return true;
         }
 

@@ -12,15 +12,6 @@ namespace Solbero
         public SettlerMeals Meals => _meals ?? (_meals = new SettlerMeals { _settler = this });
         public SettlerSeats Seats => _seats ?? (_seats = new SettlerSeats { _settler = this });
 
-        public ZDOID MyZdoid
-        {
-            get
-            {
-                ZNetView view = GetComponent<ZNetView>();
-                return view != null && view.GetZDO() != null ? view.GetZDO().m_uid : ZDOID.None;
-            }
-        }
-
         /// <summary>Commits the settler to walk to a point for the given kind of target.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void GoTo(Vector3 point, float stopDistance, bool run, SettlerWork.TargetKind kind, string status, string detail)

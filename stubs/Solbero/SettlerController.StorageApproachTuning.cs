@@ -10,20 +10,14 @@ namespace Solbero
         /// <summary>How far a settler reaches into storage, horizontally and vertically.</summary>
         public static float StorageReach { get; set; } = 3.2f;
         public static float StorageVerticalReach { get; set; } = 3f;
-        /// <summary>Radius of the settlement around its centre.</summary>
-        public const float SettlementRadius = 50f;
+        /// <summary>Radius of the settlement around its home when no Frithstone covers it.</summary>
+        public const float SettlementAreaRadius = 50f;
 
-        public Vector3 _settlementCentre;
         /// <summary>The standing post chosen for the current storage trip.</summary>
         public Vector3 _storagePost;
         public GameObject _storagePostTarget;
         public bool _storagePostValid;
         public float _storagePostExpires;
-
-        public string PanelName => name;
-        public SettlerAI Ai => GetComponent<SettlerAI>();
-
-        public bool InSettlementArea(Vector3 point) { return Utils.DistanceXZ(point, _settlementCentre) <= SettlementRadius; }
 
         /// <summary>A post must lie in the settlement and not inside the target's footprint.</summary>
         public bool PostAllowed(Vector3 post, Vector3 targetPosition)
@@ -39,6 +33,7 @@ namespace Solbero
             return verticalReach <= 0f || Mathf.Abs(t.y - post.y) <= verticalReach;
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanReachStorage(GameObject storage)
         {
             return CanInteractFrom(transform.position, storage, StorageReach, StorageVerticalReach, true);
@@ -71,11 +66,18 @@ namespace Solbero
             return points;
         }
 
-        /// <summary>Sends the AI to the walkable point nearest the given one.</summary>
+        /// <summary>Walks to the walkable point nearest the given one; false when no route leads there.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool GoToChecked(Vector3 point, float stopDistance, bool run)
         {
             SettlerAI ai = Ai;
-            if (ai == null || !CivilPathPlanner.TryProjectWalkPoint(point, transform, out Vector3 walk, false)) return false;
+            if (ai != null && ai.PathBlocked) return false;
+            if (!CivilPathPlanner.TryProjectWalkPoint(point, transform, out Vector3 walk, false)) return false;
+            Goal = walk;
+            GoalStop = stopDistance;
+            _moveTarget = walk;
+            _running = run;
+            if (ai == null) return true;
             ai._requestedTarget = walk;
             ai._stopDistance = stopDistance;
             ai._run = run;

@@ -10,11 +10,13 @@ namespace Solbero
     {
         public const long SolberoBedOwner = 424242L;
 
-        private readonly SettlerController _settler;
+        public SettlerController _settler;
         public bool _sleeping;
         /// <summary>Flat distance from home to the claimed bed, and why it was claimed.</summary>
         public float _bedDistance;
         public string _claimReason = "";
+
+        public SettlerRest() { }
 
         public SettlerRest(SettlerController settler) { _settler = settler; }
 
@@ -27,8 +29,6 @@ namespace Solbero
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void StopSleep() { _sleeping = false; }
 
         /// <summary>Gives up the bed the resident holds; the bed's claim is cleared only while it
         /// is still this resident's.</summary>

@@ -6,7 +6,6 @@ namespace Solbero
 {
     public partial class SettlerRest
     {
-        public SettlerController _settler;
         private Transform _bed;
 
         /// <summary>Lays the settler on the bed.</summary>
@@ -14,6 +13,7 @@ namespace Solbero
         public void StartSleep(Transform bed)
         {
             _bed = bed;
+            _sleeping = true;
             if (_settler != null && bed != null) _settler.transform.position = bed.position + Vector3.up * 0.5f;
         }
 
@@ -21,6 +21,7 @@ namespace Solbero
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StopSleep()
         {
+            _sleeping = false;
             if (_settler != null && _bed != null) _settler.transform.position = _bed.position + _bed.right;
             _bed = null;
         }

@@ -99,7 +99,7 @@ namespace GalmeRex.Tests
                 chest.GetInventory().AddItem(meat);
                 SettlementProduction.Targets["$item_rawmeat"] = 10;
                 SettlerController settler = Cook(new Vector3(60, 0, 1));
-                settler._settlementCentre = new Vector3(60, 0, 0);
+                settler.HomePosition = new Vector3(60, 0, 0);
                 CookJob job = new CookJob();
 
                 Assert.Null(job.PickSomethingToCook(settler, chest, out CookingStation station, out bool blocked));

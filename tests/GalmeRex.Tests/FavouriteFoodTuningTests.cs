@@ -1,3 +1,4 @@
+using System.Linq;
 using Solbero;
 using UnityEngine;
 using Xunit;
@@ -73,7 +74,8 @@ namespace GalmeRex.Tests
                 Assert.Equal(72f, zdo.GetFloat("inn_happiness", 70f));
 
                 new SettlerNeeds { _settler = meals._settler }.Settle(false, 5, true, true);
-                Assert.Equal("Hungry|Ate favourite food", zdo.GetString("inn_morale_reasons"));
+                // The reasons are kept as a set (CompactResidentStateTuning stores them as a mask).
+                Assert.Equal(new[] { "Ate favourite food", "Hungry" }, zdo.GetString("inn_morale_reasons").Split('|').OrderBy(r => r, System.StringComparer.Ordinal).ToArray());
             }
             finally { ObjectDB.instance.m_items.Remove(prefab); Object.Destroy(prefab); Object.Destroy(go); }
         }
