@@ -26,7 +26,10 @@ public class Pickable : MonoBehaviour
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
 
     public bool GetPicked() { return m_picked; }
-    public bool CanBePicked() { return !m_picked; }
+    /// <summary>How many times CanBePicked was asked.</summary>
+    public int m_pickChecks;
+
+    public bool CanBePicked() { m_pickChecks++; return !m_picked; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetPicked(bool picked)
@@ -68,8 +71,10 @@ public class WearNTear : MonoBehaviour { }
 
 public class Bed : MonoBehaviour
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() { return "Bed"; }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid human, bool repeat, bool alt) { return true; }
 }
 
@@ -78,8 +83,10 @@ public class Chair : MonoBehaviour
     public Transform m_attachPoint;
     public string m_name = "Chair";
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() { return m_name; }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid human, bool repeat, bool alt)
     {
         if (human != null) human.m_sitting = true;
@@ -91,8 +98,10 @@ public class Switch : MonoBehaviour
 {
     public string m_hoverText = "";
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() { return m_hoverText; }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt) { return true; }
 }
 

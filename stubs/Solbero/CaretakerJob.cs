@@ -100,6 +100,7 @@ namespace Solbero.Jobs
         }
 
         /// <summary>The goal still exists and its chests (target and source) are still managed.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TargetStillValid(SettlerController settler)
         {
             if (_target == null || !_target.activeInHierarchy) return false;

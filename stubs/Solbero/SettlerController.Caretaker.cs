@@ -9,14 +9,8 @@ namespace Solbero
 {
     public partial class SettlerController : MonoBehaviour
     {
-        /// <summary>Horizontal and vertical reach for storage interaction.</summary>
-        public static float StorageReach { get { return 3.2f; } }
-        public static float StorageVerticalReach { get { return 3f; } }
-
         /// <summary>Chests and drawers within this distance belong to the settler's settlement.</summary>
         public const float SettlementRadius = 30f;
-
-        private Inventory _inv;
 
         /// <summary>The settler's persistent id: its ZDO id.</summary>
         public ZDOID PersistentId
@@ -29,51 +23,30 @@ namespace Solbero
             }
         }
 
-        public string PanelName { get { return name; } }
-
-        public SettlerRole CurrentRole { get; set; }
-
-        public Inventory Inv { get { return _inv ?? (_inv = new Inventory("Settler", null, 8, 4)); } }
-
         public SettlerAI Ai { get { return GetComponent<SettlerAI>(); } }
-
-        public string CurrentStatusText { get; private set; } = "";
 
         /// <summary>Where the settler is walking, with its stop distance; null while held.</summary>
         public Vector3? Goal { get; private set; }
         public float GoalStop { get; private set; }
 
-        public void SetStatus(string status) { CurrentStatusText = status ?? ""; }
+        public string CurrentStatusText { get { return _status; } }
 
         /// <summary>Stops where it stands.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Hold()
         {
             Goal = null;
-            Ai?.StopMoving();
-        }
-
-        /// <summary>Walks towards point; false when no route leads there.</summary>
-        public bool GoToChecked(Vector3 point, float stopDistance, bool run)
-        {
+            _moveTarget = null;
             SettlerAI ai = Ai;
-            if (ai != null && ai.PathBlocked) return false;
-            Goal = point;
-            GoalStop = stopDistance;
-            return true;
+            if (ai == null) return;
+            ai._requestedTarget = transform.position;
+            ai.StopMoving();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanInteractWith(GameObject target, float reach)
         {
             return target != null && Vector3.Distance(transform.position, target.transform.position) <= reach;
-        }
-
-        /// <summary>Within storage reach: horizontal StorageReach and vertical StorageVerticalReach.</summary>
-        public bool CanReachStorage(GameObject target)
-        {
-            if (target == null) return false;
-            Vector3 d = target.transform.position - transform.position;
-            return Mathf.Sqrt(d.x * d.x + d.z * d.z) <= StorageReach && Mathf.Abs(d.y) <= StorageVerticalReach;
         }
 
         /// <summary>The shared name of the sorting cargo carried (a stack tagged inn_sort_cargo).</summary>

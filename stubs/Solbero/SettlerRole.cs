@@ -1,5 +1,5 @@
-// Stand-in for Solbero's settler roles (the value of SettlerController.CurrentRole).
+// Stand-in for Solbero's settler roles: the job a resident is given.
 namespace Solbero
 {
-    public enum SettlerRole { None, Caretaker, Lumberjack, Miner, Farmer, Forager, Hunter, Fisherman, Cook, Builder, Guard, Follower }
+    public enum SettlerRole { None = 0, Guard, Follower, Hunter, Lumberjack, Miner, Builder, Caretaker, Farmer, Fisherman, Cook, Forager }
 }
