@@ -261,10 +261,10 @@ internal static class BetterOrganisationChestPanelCompat
                 if (note is not null)
                 {
                     if (!note.activeSelf) { note.SetActive(true); changed = true; }
-                    // The note takes the hidden picker's slot in the column, so it appears where
-                    // Search and the material rows were.
+                    // The note stands before the hidden picker, so it appears where Search and the
+                    // material rows were; only a note found after the picker is moved.
                     var index = picking.GetSiblingIndex();
-                    if (note.transform.GetSiblingIndex() != index)
+                    if (note.transform.GetSiblingIndex() > index)
                     {
                         note.transform.SetSiblingIndex(index);
                         changed = true;

@@ -356,6 +356,10 @@ public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
     public Recipe m_craftRecipe;
+    /// <summary>Whether the inventory window is open; the host or a test sets it.</summary>
+    public bool m_visible;
+
+    public static bool IsVisible() { return instance != null && instance.m_visible; }
 
     private void Awake() { instance = this; }
 

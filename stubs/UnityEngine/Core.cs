@@ -157,7 +157,11 @@ namespace UnityEngine
             {
                 Component clone = copy.AddComponent(c.GetType());
                 foreach (FieldInfo f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                    if (f.DeclaringType != typeof(Component) && f.DeclaringType != typeof(Object)) f.SetValue(clone, f.GetValue(c));
+                {
+                    if (f.DeclaringType == typeof(Component) || f.DeclaringType == typeof(Object)) continue;
+                    object value = f.GetValue(c);
+                    f.SetValue(clone, value is Events.UnityEvent e ? e.Copy() : value);
+                }
             }
             foreach (Transform child in source.transform.Children) CloneTree(child.gameObject, copy.transform);
             return copy;

@@ -276,6 +276,14 @@ namespace UnityEngine.Events
         public void AddListener(Action call) { _listeners.Add(call); }
         public void RemoveAllListeners() { _listeners.Clear(); }
         public void Invoke() { foreach (Action a in _listeners.ToArray()) a(); }
+
+        /// <summary>A copy with the same listeners, as an instantiated object gets.</summary>
+        internal UnityEvent Copy()
+        {
+            UnityEvent copy = new UnityEvent();
+            copy._listeners.AddRange(_listeners);
+            return copy;
+        }
     }
 }
 
@@ -302,6 +310,12 @@ namespace UnityEngine.UI
     {
         public Sprite sprite { get; set; }
         public bool preserveAspect { get; set; }
+    }
+
+    public class LayoutElement : Behaviour
+    {
+        public float flexibleHeight { get; set; } = -1f;
+        public float preferredHeight { get; set; } = -1f;
     }
 
     public class Button : Behaviour

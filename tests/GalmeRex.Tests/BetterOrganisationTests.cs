@@ -207,5 +207,71 @@ namespace GalmeRex.Tests
             try { Assert.False(ItemDrawerBridge.CanStore(stale, target)); }
             finally { ItemFavorites.Names.Remove("$item_resin"); }
         }
+
+        [Fact]
+        public void ManagedChestPanelShowsTheBetterOrganisationShortcutInsteadOfThePicker()
+        {
+            Container managed = Chest(new Vector3(300, 0, 0), Config(5, "Wood"));
+            Container plain = Chest(new Vector3(301, 0, 0), null);
+            GameObject panelObject = new GameObject("ChestSortPanel");
+            _made.Add(panelObject);
+            ChestSortPanel panel = panelObject.AddComponent<ChestSortPanel>();
+            GameObject oldRow = new GameObject("old row");
+            oldRow.transform.SetParent(panel.Grid, false);
+
+            panel.Open(managed);
+
+            Assert.Equal(new[] { "__pho_bo_managed__" }, panel.Selected.ToArray());
+            Assert.False(panel.Picking.gameObject.activeSelf);
+            Assert.Equal(0, panel.Grid.childCount);
+            Transform note = panel.Column.Find("pho_bo_compat_note");
+            Transform button = panel.Column.Find("pho_bo_compat_button");
+            Assert.Equal("Override: Storage Rules managed by Better Organisation", note.GetComponent<UnityEngine.UI.Text>().text);
+            Assert.Equal(20, note.GetComponent<UnityEngine.UI.Text>().fontSize);
+            string[] order = { "Header", "pho_bo_compat_note", "pho_bo_compat_button", "Picking", "Footer" };
+            Assert.Equal(order, panel.Column.Cast<Transform>().Select(t => t.name).ToArray());
+            int layouts = panel.Layouts;
+            panel.Refresh();
+            // A refresh with nothing new keeps the order and forces no relayout of its own.
+            Assert.Equal(order, panel.Column.Cast<Transform>().Select(t => t.name).ToArray());
+            Assert.Equal(layouts + 1, panel.Layouts);
+            Assert.Equal("Open Better Organisation", button.GetComponentInChildren<UnityEngine.UI.Text>().text);
+            Assert.Equal(1f, panel.Column.Find("Footer").GetComponent<UnityEngine.UI.LayoutElement>().flexibleHeight);
+
+            ChestCategories.UI.ModUi ui = ChestCategories.UI.ModUi.Instance;
+            int shown = ui.Gui.Shown.Count;
+            button.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.False(panelObject.activeSelf);
+            Assert.Same(managed, ui.EditorChest);
+            Assert.Equal(shown + 1, ui.Gui.Shown.Count);
+            ui.ToggleEditor(managed);
+
+            panel.Open(plain);
+            Assert.False(note.gameObject.activeSelf);
+            Assert.False(button.gameObject.activeSelf);
+            Assert.Empty(panel.Selected);
+            Assert.Equal(ObjectDB.instance.m_items.Count(i => i.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Material), panel.Grid.childCount);
+        }
+
+        [Fact]
+        public void RollingRefreshRestoresChestSortingFromAnOldMirror()
+        {
+            Container chest = Chest(new Vector3(400, 0, 0), null);
+            ZDO zdo = chest.GetComponent<ZNetView>().GetZDO();
+            zdo.Set("pho_bo_inn_mirror", true);
+            zdo.Set("pho_bo_inn_b_cfg", true);
+            zdo.Set("pho_bo_inn_b_kinds", 6);
+            zdo.Set("pho_bo_inn_b_items", "$item_wood,$item_stone");
+            zdo.Set("pho_bo_inn_b_legacy", 2);
+
+            GalmeRex.Example.Host.RunFrames(200);
+
+            Assert.True(zdo.GetBool("inn_sort_configured"));
+            Assert.Equal(6, zdo.GetInt("inn_sort_kinds"));
+            Assert.Equal("$item_wood,$item_stone", zdo.GetString("inn_sort_items"));
+            Assert.Equal(2, zdo.GetInt("inn_chest_sort_kind"));
+            Assert.False(zdo.GetBool("pho_bo_inn_mirror"));
+            Assert.True(zdo.GetBool("pho_bo_inn_b_cfg"));
+        }
     }
 }

@@ -16,7 +16,7 @@ namespace GalmeRex.Tests
     /// project's BuildOtherSolberoVersions target), and returns its log lines and what it saw.</summary>
     public sealed class VersionProbe : MarshalByRefObject
     {
-        public static string[] Run(string solberoVersion, string config)
+        public static string[] Run(string solberoVersion, string config, bool withBetterOrganisation = true)
         {
             string bin = Path.GetDirectoryName(new Uri(typeof(VersionProbe).Assembly.CodeBase).LocalPath);
             string dir = solberoVersion == null ? bin : Path.Combine(bin, "solbero-" + solberoVersion);
@@ -24,19 +24,19 @@ namespace GalmeRex.Tests
             try
             {
                 VersionProbe probe = (VersionProbe)domain.CreateInstanceAndUnwrap(typeof(VersionProbe).Assembly.FullName, typeof(VersionProbe).FullName);
-                return probe.Start(config);
+                return probe.Start(config, withBetterOrganisation);
             }
             finally { AppDomain.Unload(domain); }
         }
 
-        public string[] Start(string config)
+        public string[] Start(string config, bool withBetterOrganisation)
         {
             List<string> lines = new List<string>();
             ManualLogSource.LineWritten += (level, source, text) => lines.Add("[" + level + ":" + source + "] " + text);
             string configDir = Path.Combine(Path.GetTempPath(), "galmerex-version-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(configDir);
             File.WriteAllText(Path.Combine(configDir, Plugin.Guid + ".cfg"), config);
-            Host.Start(configDir);
+            Host.Start(configDir, withBetterOrganisation);
             // A resident whose status was compacted to id 29 by GalmeRex on 0.1.9.
             GameObject settler = new GameObject("Solbero_Settler(Clone)");
             ZDO zdo = settler.AddComponent<ZNetView>().GetZDO();
@@ -47,6 +47,9 @@ namespace GalmeRex.Tests
             lines.Add("enabled=" + Host.GalmeRex.enabled);
             lines.Add("patched=" + Harmony.GetAllPatchedMethods().Count());
             lines.Add("inn_status=" + zdo.GetString("inn_status") + " restored=" + zdo.GetInt("isl_020_strings_restored_v1"));
+            lines.Add("bo-loaded=" + AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "ChestCategories"));
+            lines.Add("bo-setting=" + File.ReadAllText(Path.Combine(configDir, Plugin.Guid + ".cfg")).Contains("IntegrateWithSolbero"));
+            lines.Add("chest-rules-patched=" + typeof(ChestSortRules).GetMethods().Count(m => Harmony.GetPatchInfo(m) != null));
             Host.Stop();
             return lines.ToArray();
         }
@@ -81,10 +84,25 @@ namespace GalmeRex.Tests
             Assert.DoesNotContain(log, l => l.Contains("[SUMMARY]"));
         }
 
+        // One 0.1.9 start in its own AppDomain, with the rollback setting on and without Better
+        // Organisation, serves the two tests below.
+        private static readonly Lazy<string[]> Rollback019WithoutBetterOrganisation =
+            new Lazy<string[]>(() => VersionProbe.Run(null, "[Compatibility]\nRestoreSolbero019Data = true\n", false));
+
+        [Fact]
+        public void WithoutBetterOrganisationSolberosOwnChestRulesStayUnpatched()
+        {
+            string[] log = Rollback019WithoutBetterOrganisation.Value;
+            Assert.Contains("bo-loaded=False", log);
+            Assert.Contains("bo-setting=False", log);
+            Assert.Contains("chest-rules-patched=0", log);
+            Assert.Contains(log, l => l.Contains("[COMPAT] Solbero 0.1.9.x contract confirmed"));
+        }
+
         [Fact]
         public void Solbero019RollbackSettingWarnsAtStart()
         {
-            string[] log = VersionProbe.Run(null, "[Compatibility]\nRestoreSolbero019Data = true\n");
+            string[] log = Rollback019WithoutBetterOrganisation.Value;
             Assert.Contains(log, l => l.Contains("[COMPAT] Solbero 0.1.9.x contract confirmed (assembly 0.1.9.0)"));
             Assert.Contains(log, l => l.StartsWith("[Warning") && l.Contains("[019-RESTORE] Manual rollback mode is ENABLED."));
             Assert.Contains("enabled=True", log);
