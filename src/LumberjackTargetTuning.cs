@@ -407,7 +407,7 @@ namespace GalmeRex
                 if (standingCandidate == null) return;
                 object standingSqrValue = standingArgs[3];
                 float standingDistanceSqr = standingSqrValue is float ? (float)standingSqrValue : float.MaxValue;
-                float standingDistance = standingDistanceSqr;
+                float standingDistance = Mathf.Sqrt(standingDistanceSqr);
 
                 if (felledDistance <= standingDistance + PreferenceMeters) return;
                 // A null result makes NearestFelled report no felled timber, so stock FindTree
