@@ -164,6 +164,8 @@ public class Player : Humanoid
     private static readonly List<Player> s_players = new List<Player>();
     public long m_playerID;
     private CraftingStation m_currentStation;
+    /// <summary>What the player's crosshair rests on; the host sets it.</summary>
+    public GameObject m_hovering;
 
     protected override void Awake()
     {
@@ -189,6 +191,7 @@ public class Player : Humanoid
     }
 
     public long GetPlayerID() { return m_playerID; }
+    public GameObject GetHoverObject() { return m_hovering; }
 
     public CraftingStation GetCurrentCraftingStation() { return m_currentStation; }
     public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
