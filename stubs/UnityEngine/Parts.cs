@@ -234,19 +234,30 @@ namespace UnityEngine.AI
         public bool valid { get { return NavMesh.IsLinkValid(this); } }
     }
 
-    /// <summary>Every point is walkable ground: sampling answers the point itself.</summary>
+    /// <summary>Every point is walkable ground (sampling answers the point itself), unless a
+    /// host lays down Ground points: then sampling answers the nearest of them within range.</summary>
     public static class NavMesh
     {
         public const int AllAreas = -1;
         private static readonly Dictionary<int, NavMeshLinkData> Links = new Dictionary<int, NavMeshLinkData>();
         private static int _nextLink = 1;
 
+        /// <summary>The walkable points a host has laid down; none means everywhere is walkable.</summary>
+        public static readonly List<Vector3> Ground = new List<Vector3>();
+
         public static IReadOnlyCollection<NavMeshLinkData> ActiveLinks { get { return Links.Values; } }
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = new NavMeshHit { position = sourcePosition, hit = true, distance = 0f };
-            return true;
+            if (Ground.Count == 0) return true;
+            hit = default(NavMeshHit);
+            foreach (Vector3 p in Ground)
+            {
+                float d = Vector3.Distance(p, sourcePosition);
+                if (d <= maxDistance && (!hit.hit || d < hit.distance)) hit = new NavMeshHit { position = p, hit = true, distance = d };
+            }
+            return hit.hit;
         }
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter)

@@ -1,6 +1,8 @@
+using GalmeRex.Example;
 using Solbero;
 using Solbero.Jobs;
 using UnityEngine;
+using UnityEngine.AI;
 using Xunit;
 
 namespace GalmeRex.Tests
@@ -88,6 +90,45 @@ namespace GalmeRex.Tests
                 Assert.False(settler.Collectable(other, false));
             }
             finally { Object.Destroy(go); Object.Destroy(felled); Object.Destroy(drop.gameObject); Object.Destroy(other.gameObject); }
+        }
+            [Fact]
+        public void ElevatedLogAndDropAreAbandonedAfterDwellAtLowerGround()
+        {
+            var high = new Vector3(0, 20, 0);
+            var log = new GameObject("log");
+            log.AddComponent<TreeLog>();
+            log.transform.position = high;
+            var drop = new GameObject("wood");
+            drop.transform.position = high;
+            drop.AddComponent<ZNetView>();
+            var loose = drop.AddComponent<ItemDrop>();
+            var go = new GameObject("settler");
+            try
+            {
+                NavMesh.Ground.Add(new Vector3(1, 14, 0));
+                go.transform.position = new Vector3(1, 14, 0);
+                var settler = go.AddComponent<SettlerController>();
+                var chopper = new LumberjackJob { _tree = new ChopTarget(log) };
+                var gatherer = new LumberjackJob { _loose = loose };
+
+                chopper.Chop(settler, Item("axe"));
+                gatherer.GatherLoose(settler);
+                Assert.NotNull(chopper._tree);
+                Assert.Same(loose, gatherer._loose);
+                Assert.False(settler._holding);
+
+                Host.RunFrames(1, 3f);
+                chopper.Chop(settler, Item("axe"));
+                gatherer.GatherLoose(settler);
+
+                Assert.Null(chopper._tree);
+                Assert.Null(gatherer._loose);
+                Assert.Contains(loose, settler._dropBlacklist);
+                Assert.True(settler._holding);
+                Assert.Equal(0f, settler._nextChopScan);
+                Assert.Equal(0f, settler._nextDropScan);
+            }
+            finally { NavMesh.Ground.Clear(); Object.Destroy(go); Object.Destroy(log); Object.Destroy(drop); }
         }
     }
 }
