@@ -225,9 +225,9 @@ namespace GalmeRex
         }
         static bool CarriesSomethingBuiltPrefix(TreeBase __0, ref bool __result)
         {
-            // Outside a NearestStanding scan the stock CarriesSomethingBuilt runs unchanged, so
-            // other callers keep the player-piece overlap check.
-            if (_nearestStandingScope <= 0) return true;
+            // Outside a NearestStanding scan, or with the plugin off, the stock CarriesSomethingBuilt
+            // runs unchanged, so other callers keep the player-piece overlap check.
+            if (_nearestStandingScope <= 0 || Plugin.Enabled == null || !Plugin.Enabled.Value) return true;
             GameObject tree = (UnityEngine.Object)__0 != null ? __0.gameObject : null;
             // Inside the scan, a tree counts as built-on only when it is marked Never Cut.
             // Overlapping pieces alone no longer reject a standing tree, and a destroyed or

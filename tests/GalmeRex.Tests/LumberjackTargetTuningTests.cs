@@ -1,3 +1,4 @@
+using GalmeRex.Example;
 using Solbero;
 using Solbero.Jobs;
 using UnityEngine;
@@ -67,8 +68,9 @@ namespace GalmeRex.Tests
         }
 
         [Fact]
-        public void PieceBuiltOnTreeDoesNotHideItFromLumberjackScan()
+        public void PieceBuiltOnTreeStaysInLumberjackScanWhilePluginEnabled()
         {
+            var enabled = Host.GalmeRex.Config.Bind("General", "Enabled", true, "");
             var settler = Lumberjack();
             var tree = At<TreeBase>("tree", 15f);
             var piece = new GameObject("platform").AddComponent<Piece>();
@@ -80,8 +82,12 @@ namespace GalmeRex.Tests
                 var job = new LumberjackJob();
                 job.FindTree(settler, 2);
                 Assert.Same(tree, job._tree.GameObject);
+
+                enabled.Value = false;
+                job.FindTree(settler, 2);
+                Assert.Null(job._tree);
             }
-            finally { Object.Destroy(settler.gameObject); Object.Destroy(tree); Object.Destroy(piece.gameObject); }
+            finally { enabled.Value = true; Object.Destroy(settler.gameObject); Object.Destroy(tree); Object.Destroy(piece.gameObject); }
         }
     }
 }
