@@ -71,6 +71,32 @@ namespace GalmeRex.Tests
         }
 
         [Fact]
+        public void TreeOutsideFrithIsManagedInsideAllowedLumberjackWorkArea()
+        {
+            using (var scene = new Scene())
+            {
+                var settler = new GameObject("lumberjack").AddComponent<SettlerController>();
+                try
+                {
+                    scene.Tree.transform.position = new Vector3(60, 0, 0);
+                    settler.transform.position = new Vector3(10, 0, 0);
+                    settler.CurrentRole = SettlerRole.Lumberjack;
+                    var area = new WorkAnchor { Position = new Vector3(60, 0, 0), Radius = 10f };
+                    settler._workAnchors.Add(area);
+
+                    scene.PressCtrlE();
+                    Assert.True(scene.TreeZdo.GetBool(Key));
+
+                    area.Forbidden = true;
+                    GalmeRex.Example.Host.RunFrames(1, 0.5f);
+                    scene.PressCtrlE();
+                    Assert.True(scene.TreeZdo.GetBool(Key));
+                }
+                finally { UnityEngine.Object.Destroy(settler.gameObject); }
+            }
+        }
+
+        [Fact]
         public void OwnerRejectsToggleFromPeerThatDoesNotOwnTheRequester()
         {
             using (var scene = new Scene())
