@@ -31,12 +31,17 @@ namespace Solbero
 
         public string CurrentStatusText { get { return _status; } }
 
+        /// <summary>Set by Hold: the settler was told to stand still.</summary>
+        public bool _holding;
+
         /// <summary>Stops where it stands.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Hold()
         {
+            _holding = true;
             Goal = null;
             _moveTarget = null;
+            _body?.SetMoveDir(Vector3.zero);
             SettlerAI ai = Ai;
             if (ai == null) return;
             ai._requestedTarget = transform.position;
