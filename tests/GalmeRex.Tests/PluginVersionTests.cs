@@ -42,11 +42,19 @@ namespace GalmeRex.Tests
             ZDO zdo = settler.AddComponent<ZNetView>().GetZDO();
             settler.AddComponent<SettlerController>();
             zdo.Set("isl_status_id", 29);
+            // A chest whose Solbero sorting fields an older GalmeRex mirrored away.
+            GameObject chest = new GameObject("chest");
+            ZDO chestZdo = chest.AddComponent<ZNetView>().GetZDO();
+            chest.AddComponent<Container>();
+            chestZdo.Set("pho_bo_inn_mirror", true);
+            chestZdo.Set("pho_bo_inn_b_cfg", true);
+            chestZdo.Set("pho_bo_inn_b_items", "$item_wood");
             Host.RunFrames(30);
             lines.Add("solbero=" + typeof(SettlerController).Assembly.GetName().Version);
             lines.Add("enabled=" + Host.GalmeRex.enabled);
             lines.Add("patched=" + Harmony.GetAllPatchedMethods().Count());
             lines.Add("inn_status=" + zdo.GetString("inn_status") + " restored=" + zdo.GetInt("isl_020_strings_restored_v1"));
+            lines.Add("chest-restored=" + chestZdo.GetBool("inn_sort_configured") + " " + chestZdo.GetString("inn_sort_items"));
             lines.Add("bo-loaded=" + AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "ChestCategories"));
             lines.Add("bo-setting=" + File.ReadAllText(Path.Combine(configDir, Plugin.Guid + ".cfg")).Contains("IntegrateWithSolbero"));
             lines.Add("chest-rules-patched=" + typeof(ChestSortRules).GetMethods().Count(m => Harmony.GetPatchInfo(m) != null));
@@ -69,6 +77,7 @@ namespace GalmeRex.Tests
             Assert.Contains("enabled=False", log);
             Assert.Contains("patched=0", log);
             Assert.Contains("inn_status= restored=0", log);
+            Assert.Contains("chest-restored=False ", log);
             Assert.DoesNotContain(log, l => l.Contains("[SUMMARY]"));
         }
 
@@ -81,6 +90,7 @@ namespace GalmeRex.Tests
             Assert.Contains("enabled=True", log);
             Assert.Contains("patched=0", log);
             Assert.Contains("inn_status=$inn_doing_chopping restored=7", log);
+            Assert.Contains("chest-restored=True $item_wood", log);
             Assert.DoesNotContain(log, l => l.Contains("[SUMMARY]"));
         }
 
@@ -96,6 +106,8 @@ namespace GalmeRex.Tests
             Assert.Contains("bo-loaded=False", log);
             Assert.Contains("bo-setting=False", log);
             Assert.Contains("chest-rules-patched=0", log);
+            // The rollback setting restores mirrored chest sorting fields without Better Organisation.
+            Assert.Contains("chest-restored=True $item_wood", log);
             Assert.Contains(log, l => l.Contains("[COMPAT] Solbero 0.1.9.x contract confirmed"));
         }
 
