@@ -20,9 +20,3 @@ namespace Solbero
         }
     }
 }
-
-namespace kg_ItemDrawers
-{
-    /// <summary>Stand-in for the ItemDrawers mod's drawer component.</summary>
-    public class DrawerComponent : MonoBehaviour { }
-}

@@ -32,7 +32,9 @@ namespace Solbero
             public GameObject GameObject { get { return _gameObject != null ? _gameObject : Drawer != null ? Drawer.gameObject : null; } }
             /// <summary>Shared name of the item the drawer holds.</summary>
             public string ItemName { get { return _itemName ?? Item?.m_shared.m_name; } }
-            public int Amount { get; set; }
+            private int _amount;
+            /// <summary>How many it holds (kept in the drawer's record when it has one).</summary>
+            public int Amount { get { return Record != null ? Record.GetInt(AmountKey) : _amount; } set { if (Record != null) Record.Set(AmountKey, value); else _amount = value; } }
             public int Capacity { get; } = int.MaxValue;
 
             public bool IsValid { get { return GameObject != null && GameObject.activeInHierarchy; } }
