@@ -306,8 +306,22 @@ namespace UnityEngine.UI
 
     public class Button : Behaviour
     {
-        public UnityEvent onClick { get; set; } = new UnityEvent();
+        private UnityEvent _onClick = new UnityEvent();
+        private Button _onClickOwner;
+        /// <summary>Listeners added at run time are not copied by Instantiate: a clone starts with none.</summary>
+        public UnityEvent onClick
+        {
+            get { if (!ReferenceEquals(_onClickOwner, this)) { _onClick = new UnityEvent(); _onClickOwner = this; } return _onClick; }
+            set { _onClick = value; _onClickOwner = this; }
+        }
         public bool interactable { get; set; } = true;
+        public Graphic targetGraphic { get; set; }
+    }
+
+    public class LayoutElement : Behaviour
+    {
+        public float preferredWidth { get; set; } = -1f;
+        public float preferredHeight { get; set; } = -1f;
     }
 }
 
