@@ -287,14 +287,6 @@ namespace UnityEngine.Events
         public void AddListener(Action call) { _listeners.Add(call); }
         public void RemoveAllListeners() { _listeners.Clear(); }
         public void Invoke() { foreach (Action a in _listeners.ToArray()) a(); }
-
-        /// <summary>A copy with the same listeners, as an instantiated object gets.</summary>
-        internal UnityEvent Copy()
-        {
-            UnityEvent copy = new UnityEvent();
-            copy._listeners.AddRange(_listeners);
-            return copy;
-        }
     }
 }
 
@@ -326,14 +318,24 @@ namespace UnityEngine.UI
     public class LayoutElement : Behaviour
     {
         public float flexibleHeight { get; set; } = -1f;
+        public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
     }
 
     public class Button : Behaviour
     {
-        public UnityEvent onClick { get; set; } = new UnityEvent();
+        private UnityEvent _onClick = new UnityEvent();
+        private Button _onClickOwner;
+        /// <summary>Listeners added at run time are not copied by Instantiate: a clone starts with none.</summary>
+        public UnityEvent onClick
+        {
+            get { if (!ReferenceEquals(_onClickOwner, this)) { _onClick = new UnityEvent(); _onClickOwner = this; } return _onClick; }
+            set { _onClick = value; _onClickOwner = this; }
+        }
         public bool interactable { get; set; } = true;
+        public Graphic targetGraphic { get; set; }
     }
+
 }
 
 namespace UnityEngine.Serialization
