@@ -18,9 +18,7 @@ namespace Solbero
         {
             SettlerAI ai = Ai;
             if (ai == null) return;
-            ai._requestedTarget = point;
-            ai._stopDistance = stopDistance;
-            ai._run = run;
+            ai.MoveTo(point, stopDistance, run);
         }
     }
 }
