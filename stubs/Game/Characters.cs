@@ -305,6 +305,7 @@ public class BaseAI : MonoBehaviour
         m_character?.SetMoveDir(Vector3.zero);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected bool FindPath(Vector3 target)
     {
         m_lastFindPathTime = Time.time;
