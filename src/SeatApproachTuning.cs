@@ -103,7 +103,8 @@ namespace GalmeRex
             _seatReservationsField = _settlerSeatsType != null ? AccessTools.Field(_settlerSeatsType, "SeatReservations") : null;
             // GoTo is matched by shape rather than by exact parameter types because the fourth
             // parameter is an Solbero enum with no compile-time type here. GoToPrefix reads that
-            // enum by name from __args[3].
+            // enum by name from __3 (an __args array would write GoTo's original arguments back
+            // over other prefixes' changes, such as CivilianPaceTuning's run request).
             MethodInfo gotoMethod = _settlerControllerType.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 .FirstOrDefault(m =>
                 {
@@ -211,9 +212,9 @@ namespace GalmeRex
             get { return Plugin.Enabled != null && Plugin.Enabled.Value; }
         }
 
-        private static void GoToPrefix(object __instance, ref Vector3 point, ref float stopDistance, object[] __args)
+        private static void GoToPrefix(object __instance, ref Vector3 point, ref float stopDistance, object __3)
         {
-            object kindValue = __args != null && __args.Length > 3 ? __args[3] : null;
+            object kindValue = __3;
             if (!Active || __instance == null || kindValue == null) return;
             string kind = kindValue.ToString();
             // Movement toward a chair must not release the seat being approached. Only non-seat
