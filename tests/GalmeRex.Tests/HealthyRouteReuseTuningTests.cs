@@ -66,5 +66,26 @@ namespace GalmeRex.Tests
             }
             finally { Object.Destroy(ai.gameObject); }
         }
+
+        [Fact]
+        public void PeriodicSameTargetPathRefreshIsHeldWhileTheBodyClosesOnTheWaypoint()
+        {
+            SettlerAI ai = Worker();
+            MethodInfo findPath = typeof(BaseAI).GetMethod("FindPath", BindingFlags.Instance | BindingFlags.NonPublic);
+            FieldInfo lastTarget = typeof(BaseAI).GetField("m_lastFindPathTarget", BindingFlags.Instance | BindingFlags.NonPublic);
+            try
+            {
+                ai.MoveTo(new Vector3(10, 0, 0), 1f, false);
+                ai.DriveAI(0.1f);
+                GalmeRex.Example.Host.RunFrames(1, 0.5f);
+
+                Assert.True((bool)findPath.Invoke(ai, new object[] { new Vector3(10.1f, 0, 0) }));
+                Assert.Equal(new Vector3(10, 0, 0), lastTarget.GetValue(ai));
+
+                findPath.Invoke(ai, new object[] { new Vector3(20, 0, 0) });
+                Assert.Equal(new Vector3(20, 0, 0), lastTarget.GetValue(ai));
+            }
+            finally { Object.Destroy(ai.gameObject); }
+        }
     }
 }
