@@ -509,9 +509,11 @@ namespace GalmeRex
                 // Anything the Caretaker already held is left untouched.
                 if (returnFetched && settler != null) ReturnFetchedIngredients(settler, state);
                 ReleaseClaim(state, key);
+                // Only a crafting job's fetch fields are cleared; a job that never crafted keeps
+                // them for its own Exit (which releases its source reservation with them).
+                ClearFetchFields(job);
             }
             StateByJob.Remove(key);
-            ClearFetchFields(job);
         }
 
         private static void ReturnFetchedIngredients(object settler, CraftState state)
