@@ -43,10 +43,14 @@ namespace Solbero
             ai.StopMoving();
         }
 
+        /// <summary>Within reach, and no solid collider of a third object lies in between.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanInteractWith(GameObject target, float reach)
         {
-            return target != null && Vector3.Distance(transform.position, target.transform.position) <= reach;
+            if (target == null || Vector3.Distance(transform.position, target.transform.position) > reach) return false;
+            Vector3 to = target.transform.position - transform.position;
+            return to.magnitude < 0.01f || !Physics.RaycastAll(transform.position, to, to.magnitude, ~0, QueryTriggerInteraction.Ignore)
+                .Any(h => h.collider.transform.root != target.transform.root && h.collider.transform.root != transform.root);
         }
 
         /// <summary>The shared name of the sorting cargo carried (a stack tagged inn_sort_cargo).</summary>
