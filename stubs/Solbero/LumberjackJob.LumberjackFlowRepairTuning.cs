@@ -10,8 +10,6 @@ namespace Solbero.Jobs
         public ChopTarget _tree;
         /// <summary>Where the target tree stood when last seen.</summary>
         public Vector3 _treeLastSeenAt;
-        /// <summary>The loose wood drop the settler is gathering.</summary>
-        public ItemDrop _loose;
         /// <summary>Where the last swing aimed.</summary>
         public Vector3 _aim;
 
@@ -22,15 +20,6 @@ namespace Solbero.Jobs
             if (_tree == null || !_tree.IsValid()) return;
             _treeLastSeenAt = _tree.Center;
             _aim = _tree.ClosestPoint(settler.transform.position);
-        }
-
-        /// <summary>Picks up the loose drop when the settler may collect it.</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void GatherLoose(SettlerController settler)
-        {
-            if (_loose == null || !settler.Collectable(_loose, false)) return;
-            settler.PickUp(_loose);
-            _loose = null;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -11,7 +11,7 @@ namespace Solbero
         public const float CollectionRadius = 30f;
         public readonly HashSet<ItemDrop> _dropBlacklist = new HashSet<ItemDrop>();
         /// <summary>When the next drop / chop-target scan is due.</summary>
-        public float _nextDropScan = float.MaxValue, _nextChopScan = float.MaxValue;
+        public float _nextChopScan = float.MaxValue;
 
         /// <summary>Whether the settler may take the drop: not blacklisted and, unless it is the
         /// settler's own work, outside the settlement's collection area.</summary>
@@ -29,7 +29,6 @@ namespace Solbero
             Object.Destroy(drop.gameObject);
         }
 
-        public void ForceDropScan() { _nextDropScan = 0f; }
         public void ForceChopScan() { _nextChopScan = 0f; }
         public void BlacklistDrop(ItemDrop drop) { _dropBlacklist.Add(drop); }
     }

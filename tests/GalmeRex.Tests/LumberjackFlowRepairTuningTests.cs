@@ -77,6 +77,7 @@ namespace GalmeRex.Tests
             var go = new GameObject("settler");
             try
             {
+                go.transform.position = new Vector3(6, 0, 5);
                 var settler = go.AddComponent<SettlerController>();
                 var job = new LumberjackJob { _tree = new ChopTarget(felled), _treeLastSeenAt = new Vector3(5, 0, 5), _loose = drop };
                 Assert.False(settler.Collectable(drop, false));
