@@ -57,6 +57,7 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public Vector3 linearVelocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
     }
 
     public class Collision
