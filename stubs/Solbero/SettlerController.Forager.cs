@@ -1,0 +1,34 @@
+// Stand-in for Solbero's SettlerController: distances and the forage target search.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace Solbero
+{
+    public partial class SettlerController
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public float DistanceTo3D(Vector3 point) { return Vector3.Distance(transform.position, point); }
+
+        /// <summary>A pickable that can be picked now and yields an item.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool IsForageTarget(Pickable pickable)
+        {
+            return pickable != null && pickable.m_itemPrefab != null && pickable.CanBePicked();
+        }
+
+        /// <summary>The nearest forage target in the scene.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool TryFindForageTarget(out Pickable target)
+        {
+            target = null;
+            float best = float.MaxValue;
+            foreach (Pickable p in Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None))
+            {
+                if (p == null || !IsForageTarget(p)) continue;
+                float d = DistanceTo3D(p.transform.position);
+                if (d < best) { best = d; target = p; }
+            }
+            return target != null;
+        }
+    }
+}
