@@ -109,9 +109,8 @@ namespace GalmeRex
             harmony.Patch(pickTick,
                 prefix: new HarmonyMethod(typeof(ForagerChaseTuning), nameof(PickTickPrefix)),
                 postfix: new HarmonyMethod(typeof(ForagerChaseTuning), nameof(PickTickPostfix)));
-            // Low: runs after SeatApproachTuning's __args prefix, whose write-back would undo the anchor.
             harmony.Patch(goTo,
-                prefix: new HarmonyMethod(typeof(ForagerChaseTuning), nameof(GoToPrefix)) { priority = Priority.Low });
+                prefix: new HarmonyMethod(typeof(ForagerChaseTuning), nameof(GoToPrefix)));
             harmony.Patch(distance,
                 postfix: new HarmonyMethod(typeof(ForagerChaseTuning), nameof(DistanceTo3DPostfix)));
             VerboseLogBridge.LogVerbose(_log,

@@ -6,9 +6,6 @@ namespace Solbero
 {
     public partial class SettlerController
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public float DistanceTo3D(Vector3 point) { return Vector3.Distance(transform.position, point); }
-
         /// <summary>A pickable that can be picked now and yields an item.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool IsForageTarget(Pickable pickable)
