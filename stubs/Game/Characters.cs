@@ -357,6 +357,8 @@ public class BaseAI : MonoBehaviour
 public class MonsterAI : BaseAI
 {
     protected Character m_targetCreature;
+
+    public Character GetTargetCreature() { return m_targetCreature; }
 }
 
 public static class Utils
