@@ -3,6 +3,6 @@ namespace Solbero
 {
     public partial class SettlerWork
     {
-        public enum TargetKind { Work, Storage, Seat }
+        public enum TargetKind { Work, Storage, Seat, Chase }
     }
 }

@@ -11,6 +11,7 @@ namespace Solbero
         private void Awake()
         {
             InnConfig.DebugLog = Config.Bind("Debug", "DebugLog", false, "Write Solbero's verbose log lines.");
+            InnConfig.WorkRadius = Config.Bind("Work", "WorkRadius", 30f, "Radius of the work grounds around a settler's home.");
             Logger.LogInfo("Solbero stand-in loaded.");
         }
     }

@@ -23,18 +23,18 @@ namespace GalmeRex.Tests
             go.AddComponent<Humanoid>();
             SettlerController settler = go.AddComponent<SettlerController>();
             settler.CurrentRole = role;
-            settler.HomePosition = Origin;
+            settler.HomePosition = go.transform.position;
             SettlerAI ai = go.AddComponent<SettlerAI>();
             ai._controller = settler;
             return ai;
         }
 
         /// <summary>A creature; a monster has its own AI and a network view with a ZDO.</summary>
-        internal static Character Creature(string name, Vector3 offset, bool monster = true)
+        internal static Character Creature(string name, Vector3 offset, bool monster = true, bool networked = true)
         {
             GameObject go = new GameObject(name);
             go.transform.position = Origin + offset;
-            if (monster) go.AddComponent<ZNetView>();
+            if (monster && networked) go.AddComponent<ZNetView>();
             Character creature = go.AddComponent<Character>();
             creature.m_name = name;
             if (monster) go.AddComponent<MonsterAI>().m_faction = 1;
