@@ -11,8 +11,8 @@ namespace Solbero
         public float _stopDistance = 0.5f;
         public bool _run;
         /// <summary>Active door and recovery routes (null when none).</summary>
-        public object _doorRoute;
-        public object _recoveryRoute;
+        public DoorRoute _doorRoute;
+        public RecoveryRoute _recoveryRoute;
 
         /// <summary>One AI step: path toward the requested target; true once there.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

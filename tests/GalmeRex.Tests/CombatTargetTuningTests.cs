@@ -49,6 +49,11 @@ namespace GalmeRex.Tests
             return GalmeRex.Example.Host.GalmeRex.Config.Bind(section, key, default(T), ""); // the bound entry
         }
 
+        internal static void Near(Vector3 expected, Vector3 actual)
+        {
+            Assert.True((expected - actual).magnitude < 0.001f, "expected " + expected + ", got " + actual);
+        }
+
         internal static void Destroy(params Component[] parts)
         {
             foreach (Component c in parts) if (c != null) UnityEngine.Object.Destroy(c.gameObject);

@@ -41,7 +41,7 @@ namespace GalmeRex.Tests
             try
             {
                 CombatKit.SetTarget(hunter, deer);
-                hunter._doorRoute = new object();
+                hunter._doorRoute = new SettlerAI.DoorRoute();
                 hunter._unreachableSince = 5f;
                 hunter.HoldAgainstUnreachableTarget(0.1f, deer.transform.position, false);
                 Assert.Equal(0f, hunter._unreachableSince);
@@ -90,7 +90,7 @@ namespace GalmeRex.Tests
             try
             {
                 CombatKit.SetTarget(ai, deer);
-                ai._doorRoute = new object();
+                ai._doorRoute = new SettlerAI.DoorRoute();
                 ai._moveTarget = Vector3.zero;
                 ai.CommandCombatMove(deer.transform.position + new Vector3(2f, 0f, 1f), 1f, true);
                 Assert.Equal(Vector3.zero, ai._moveTarget);
