@@ -64,11 +64,11 @@ namespace Solbero
             return normals;
         }
 
-        /// <summary>Opens the door unless a try is not due yet.</summary>
+        /// <summary>Opens the door unless a try is not due yet or a hostile is near the gate.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryOpenDoor(Door door)
         {
-            if (door == null || Time.time < _nextDoorTry) return false;
+            if (door == null || Time.time < _nextDoorTry || HostileNearDoor(door, 5f)) return false;
             _nextDoorTry = Time.time + 1f;
             door.SetState(1);
             return true;

@@ -1,0 +1,10 @@
+// Stand-in for Solbero's settler controller: the movement states combat reads.
+namespace Solbero
+{
+    public partial class SettlerController
+    {
+        public bool IsSneaking { get; set; }
+        /// <summary>A badly wounded settler retreats instead of fighting on.</summary>
+        public bool WoundedRetreatActive { get; set; }
+    }
+}
