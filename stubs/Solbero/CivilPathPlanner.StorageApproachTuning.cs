@@ -17,7 +17,8 @@ namespace Solbero
             return true;
         }
 
-        /// <summary>True if a path exists and no solid collider blocks any of its legs.</summary>
+        /// <summary>True if a path exists and no solid collider blocks any of its legs (creatures,
+        /// which move, do not).</summary>
         public static bool HasRoute(Vector3 from, Vector3 to, Pathfinding.AgentType agentType)
         {
             List<Vector3> path = new List<Vector3>();
@@ -25,7 +26,8 @@ namespace Solbero
             for (int i = 1; i < path.Count; i++)
             {
                 Vector3 leg = path[i] - path[i - 1];
-                if (leg.magnitude > 0.001f && Physics.RaycastAll(path[i - 1], leg, leg.magnitude, ~0, QueryTriggerInteraction.Ignore).Any()) return false;
+                if (leg.magnitude > 0.001f && Physics.RaycastAll(path[i - 1], leg, leg.magnitude, ~0, QueryTriggerInteraction.Ignore)
+                        .Any(h => h.collider.GetComponentInParent<Character>() == null)) return false;
             }
             return true;
         }

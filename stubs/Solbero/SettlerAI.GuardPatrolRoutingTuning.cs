@@ -9,14 +9,6 @@ namespace Solbero
 {
     public partial class SettlerAI : MonsterAI
     {
-        /// <summary>A physical route of points walked in order until ExpiresAt.</summary>
-        public class RecoveryRoute
-        {
-            public List<Vector3> Points = new List<Vector3>();
-            public int Index;
-            public float ExpiresAt;
-        }
-
         /// <summary>Seconds between two recovery-route searches, and how long a route lasts.</summary>
         public const float RecoverySearchInterval = 2f;
         public const float RecoveryRouteSeconds = 8f;
@@ -51,7 +43,7 @@ namespace Solbero
             m_path.Clear();
         }
 
-        /// <summary>Starts a recovery route to the requested target: a complete one if nothing
+        /// <summary>Starts a recovery route to the move target: a complete one if nothing
         /// blocks the way, else (when allowShortOf) one pulled back short of the obstacle.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryBeginRecoveryRoute(bool allowShortOf)
@@ -59,11 +51,12 @@ namespace Solbero
             if (Time.time < _nextRecoveryRouteSearch) return false;
             _nextRecoveryRouteSearch = Time.time + RecoverySearchInterval;
             List<Vector3> route = null;
-            if (CivilPathPlanner.HasRoute(transform.position, _requestedTarget, m_pathAgentType))
-                route = new List<Vector3> { _requestedTarget };
-            else if (!allowShortOf || !TryRouteShortOf(_requestedTarget, ref route) || route == null || route.Count == 0)
+            if (CivilPathPlanner.HasRoute(transform.position, _moveTarget, m_pathAgentType))
+                route = new List<Vector3> { _moveTarget };
+            else if (!allowShortOf || !TryRouteShortOf(_moveTarget, ref route) || route == null || route.Count == 0)
                 return false;
             _recoveryRoute = new RecoveryRoute { Points = route, ExpiresAt = Time.time + RecoveryRouteSeconds };
+            _moveTarget = route[0];
             return true;
         }
 

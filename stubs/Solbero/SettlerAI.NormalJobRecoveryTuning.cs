@@ -41,10 +41,12 @@ namespace Solbero
                 && Time.time - _bodyMovedAt > RouteSuspectSeconds;
         }
 
-        /// <summary>Steps 0.3 m sideways from the way to the target unless a collider stands there.</summary>
+        /// <summary>A settler whose path keeps failing steps 0.3 m sideways from the way to the
+        /// target, unless a collider stands there.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryStepOutOfWedge()
         {
+            if (!_pathFailing) return false;
             Vector3 way = _requestedTarget - transform.position;
             way.y = 0f;
             Vector3 spot = transform.position + Vector3.Cross(Vector3.up, way.normalized) * 0.3f;
