@@ -51,6 +51,7 @@ public class Character : MonoBehaviour
     /// <summary>Messages shown to this character, newest last.</summary>
     public readonly List<string> Messages = new List<string>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void Awake()
     {
         s_characters.Add(this);

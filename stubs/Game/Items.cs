@@ -24,6 +24,10 @@ public class HitData
 public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
+    private ZNetView m_nview;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
 
     public class ItemData
     {
@@ -299,11 +303,19 @@ public class CookingStation : MonoBehaviour
 public class Smelter : MonoBehaviour
 {
     public string m_name = "";
+    private ZNetView m_nview;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
 }
 
 public class Fireplace : MonoBehaviour
 {
     public string m_name = "";
+    private ZNetView m_nview;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
     public bool m_canRefill = true;
     public bool m_infiniteFuel;
     public float m_maxFuel = 10f;

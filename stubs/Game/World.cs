@@ -9,6 +9,7 @@ public class Door : MonoBehaviour
 {
     private ZNetView m_nview;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
 
     /// <summary>0 shut; 1 or -1 open to either side.</summary>
@@ -23,6 +24,7 @@ public class Pickable : MonoBehaviour
     private ZNetView m_nview;
     private bool m_picked;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
 
     public bool GetPicked() { return m_picked; }
@@ -63,11 +65,29 @@ public class TreeBase : MonoBehaviour
 
 public class TreeLog : MonoBehaviour { }
 
-public class MineRock5 : MonoBehaviour { }
+public class MineRock5 : MonoBehaviour
+{
+    private ZNetView m_nview;
 
-public class Destructible : MonoBehaviour { }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+}
 
-public class WearNTear : MonoBehaviour { }
+public class Destructible : MonoBehaviour
+{
+    private ZNetView m_nview;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+}
+
+public class WearNTear : MonoBehaviour
+{
+    private ZNetView m_nview;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
+}
 
 public class Bed : MonoBehaviour
 {
