@@ -387,11 +387,17 @@ public class InventoryGui : MonoBehaviour
 public class Localization
 {
     public static Localization instance = new Localization();
+    /// <summary>Words a host has translated, by key without the '$'.</summary>
+    public readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
 
-    /// <summary>Turns "$item_wood" into "Item wood"; other text is kept.</summary>
+    public void AddWord(string key, string value) { m_translations[key] = value; }
+
+    /// <summary>A translated word gives its translation; else "$item_wood" turns into
+    /// "Item wood"; other text is kept.</summary>
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text) || text[0] != '$') return text;
+        if (m_translations.TryGetValue(text.Substring(1), out string word)) return word;
         string bare = text.Substring(1).Replace('_', ' ');
         return bare.Length == 0 ? text : char.ToUpperInvariant(bare[0]) + bare.Substring(1);
     }
