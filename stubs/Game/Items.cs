@@ -250,6 +250,30 @@ public class Piece : MonoBehaviour
     }
 
     public bool IsPlacedByPlayer() { return GetCreator() != 0L; }
+
+    /// <summary>Records who placed the piece.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetCreator(long uid, string creatorName)
+    {
+        m_creator = uid;
+        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
+        if (zdo == null) return;
+        zdo.Set("creator", uid);
+        zdo.Set("creatorName", creatorName ?? "");
+    }
+
+    /// <summary>Drops the recoverable building resources where the piece stands (as it is torn down).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DropResources()
+    {
+        foreach (Requirement req in m_resources)
+        {
+            if (req.m_resItem == null || req.m_recover <= 0) continue;
+            ItemDrop drop = Instantiate(req.m_resItem);
+            drop.transform.position = transform.position;
+            drop.m_itemData.m_stack = req.m_amount;
+        }
+    }
 }
 
 public class CraftingStation : MonoBehaviour
