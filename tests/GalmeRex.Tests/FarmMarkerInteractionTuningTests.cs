@@ -10,7 +10,7 @@ namespace GalmeRex.Tests
         private const string Prompt = "\n[<color=yellow><b>$KEY_Use</b></color>] $inn_field_settings";
 
         [Fact]
-        public void UseOpensThePanelAndHoverShowsCropAndRadius_HoldOrNpcStillCycles()
+        public void UseOpensThePanelAndHoverShowsCropAndRadiusWhileHoldOrNpcUseStaysStock()
         {
             CropKind carrot = new CropKind { SeedlingPrefabName = "sapling_ixcarrot", Label = "$crop_ixcarrot" };
             CropKind turnip = new CropKind { SeedlingPrefabName = "sapling_ixturnip", Label = "$crop_ixturnip" };
@@ -23,7 +23,7 @@ namespace GalmeRex.Tests
                 Assert.Equal(Localization.instance.Localize("$inn_piece_farm_marker\n$inn_field_no_crops" + Prompt), marker.GetHoverText());
                 marker.RPC_SetCrop(0L, 0L, "sapling_ixcarrot");
                 marker.Radius = 7.6f;
-                Assert.Equal(Localization.instance.Localize("$inn_piece_farm_marker\n$inn_field_crop: " + marker.SelectionDisplayName + "  (8 m)" + Prompt), marker.GetHoverText());
+                Assert.Equal(Localization.instance.Localize("$inn_piece_farm_marker\n$inn_field_crop: Crop ixcarrot  (8 m)" + Prompt), marker.GetHoverText());
 
                 Assert.True(marker.Interact(playerGo.GetComponent<Player>(), false, false));
                 Assert.NotNull(FarmFieldPanel.Shown); // stock: no panel, the crop cycles
