@@ -24,6 +24,10 @@ public class HitData
 public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
+    private ZNetView m_nview;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
 
     public class ItemData
     {
@@ -246,6 +250,30 @@ public class Piece : MonoBehaviour
     }
 
     public bool IsPlacedByPlayer() { return GetCreator() != 0L; }
+
+    /// <summary>Records who placed the piece.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetCreator(long uid, string creatorName)
+    {
+        m_creator = uid;
+        ZDO zdo = m_nview != null ? m_nview.GetZDO() : null;
+        if (zdo == null) return;
+        zdo.Set("creator", uid);
+        zdo.Set("creatorName", creatorName ?? "");
+    }
+
+    /// <summary>Drops the recoverable building resources where the piece stands (as it is torn down).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DropResources()
+    {
+        foreach (Requirement req in m_resources)
+        {
+            if (req.m_resItem == null || req.m_recover <= 0) continue;
+            ItemDrop drop = Instantiate(req.m_resItem);
+            drop.transform.position = transform.position;
+            drop.m_itemData.m_stack = req.m_amount;
+        }
+    }
 }
 
 public class CraftingStation : MonoBehaviour
@@ -299,11 +327,19 @@ public class CookingStation : MonoBehaviour
 public class Smelter : MonoBehaviour
 {
     public string m_name = "";
+    private ZNetView m_nview;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
 }
 
 public class Fireplace : MonoBehaviour
 {
     public string m_name = "";
+    private ZNetView m_nview;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { m_nview = GetComponent<ZNetView>(); }
     public bool m_canRefill = true;
     public bool m_infiniteFuel;
     public float m_maxFuel = 10f;
@@ -379,11 +415,17 @@ public class InventoryGui : MonoBehaviour
 public class Localization
 {
     public static Localization instance = new Localization();
+    /// <summary>Words a host has translated, by key without the '$'.</summary>
+    public readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
 
-    /// <summary>Turns "$item_wood" into "Item wood"; other text is kept.</summary>
+    public void AddWord(string key, string value) { m_translations[key] = value; }
+
+    /// <summary>A translated word gives its translation; else "$item_wood" turns into
+    /// "Item wood"; other text is kept.</summary>
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text) || text[0] != '$') return text;
+        if (m_translations.TryGetValue(text.Substring(1), out string word)) return word;
         string bare = text.Substring(1).Replace('_', ' ');
         return bare.Length == 0 ? text : char.ToUpperInvariant(bare[0]) + bare.Substring(1);
     }
