@@ -9,23 +9,6 @@ namespace Solbero
 {
     public partial class FarmMarker
     {
-        /// <summary>Every live farm marker.</summary>
-        public static readonly List<FarmMarker> Instances = new List<FarmMarker>();
-
-        private ZNetView _nview;
-
-        /// <summary>How far from the marker the field reaches (metres).</summary>
-        public float Radius { get; set; } = 10f;
-
-        private void Awake()
-        {
-            _nview = GetComponent<ZNetView>();
-            Instances.Add(this);
-            if (_nview != null && _nview.IsValid()) _nview.Register<long, string>("RPC_SetCrop", RPC_SetCrop);
-        }
-
-        private void OnDestroy() { Instances.Remove(this); }
-
         /// <summary>The crop selected for this field (kept in the ZDO as its seedling name), or null.</summary>
         public CropKind Crop
         {

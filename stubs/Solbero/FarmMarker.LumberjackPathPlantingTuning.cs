@@ -12,7 +12,8 @@ namespace Solbero
         public long _ownerId;
 
         public Vector3 Position { get { return transform.position; } }
-        public float Radius { get { return _radius; } }
+        /// <summary>How far from the marker the field reaches (metres).</summary>
+        public float Radius { get { return _radius; } set { _radius = value; } }
 
         public bool BelongsTo(Vector3 home, long ownerId)
         {

@@ -6,9 +6,17 @@ namespace Solbero
 {
     public partial class FarmMarker : MonoBehaviour
     {
+        /// <summary>Every live farm marker.</summary>
         public static readonly List<FarmMarker> Instances = new List<FarmMarker>();
 
-        private void Awake() { Instances.Add(this); }
+        private ZNetView _nview;
+
+        private void Awake()
+        {
+            _nview = GetComponent<ZNetView>();
+            Instances.Add(this);
+            if (_nview != null && _nview.IsValid()) _nview.Register<long, string>("RPC_SetCrop", RPC_SetCrop);
+        }
 
         private void OnDestroy() { Instances.Remove(this); }
     }

@@ -2,7 +2,7 @@
 // when it was taken (Time.unscaledTime) and whether one was taken at all.
 namespace Solbero
 {
-    public static class SceneObjectCache
+    public static partial class SceneObjectCache
     {
         public static class Entry<T>
         {

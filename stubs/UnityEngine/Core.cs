@@ -95,8 +95,11 @@ namespace UnityEngine
             this.name = name;
             Components.Add(components.Contains(typeof(RectTransform)) ? new RectTransform() : new Transform());
             Components[0].Attach(this);
+            // As with an instantiated prefab, every component exists before any of them wakes.
+            List<Component> added = new List<Component>();
             foreach (Type type in components)
-                if (!typeof(Transform).IsAssignableFrom(type)) AddComponent(type);
+                if (!typeof(Transform).IsAssignableFrom(type)) added.Add(AddComponent(type, false));
+            foreach (Component c in added) Engine.Started(c);
         }
 
         public Transform transform { get { return (Transform)Components[0]; } }
@@ -115,12 +118,14 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
 
-        public Component AddComponent(Type type)
+        public Component AddComponent(Type type) { return AddComponent(type, true); }
+
+        private Component AddComponent(Type type, bool wake)
         {
             Component c = (Component)Activator.CreateInstance(type, true);
             Components.Add(c);
             c.Attach(this);
-            Engine.Started(c);
+            if (wake) Engine.Started(c);
             return c;
         }
 
@@ -153,12 +158,15 @@ namespace UnityEngine
             copy.transform.localPosition = source.transform.localPosition;
             copy.transform.localRotation = source.transform.localRotation;
             copy.transform.localScale = source.transform.localScale;
+            List<Component> clones = new List<Component>();
             foreach (Component c in source.Components.Skip(1))
             {
-                Component clone = copy.AddComponent(c.GetType());
+                Component clone = copy.AddComponent(c.GetType(), false);
+                clones.Add(clone);
                 foreach (FieldInfo f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                     if (f.DeclaringType != typeof(Component) && f.DeclaringType != typeof(Object)) f.SetValue(clone, f.GetValue(c));
             }
+            foreach (Component c in clones) Engine.Started(c);
             foreach (Transform child in source.transform.Children) CloneTree(child.gameObject, copy.transform);
             return copy;
         }

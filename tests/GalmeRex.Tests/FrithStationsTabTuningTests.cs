@@ -61,6 +61,7 @@ namespace GalmeRex.Tests
         public void StationsTabAfterStockListsCoveredStationsAndTogglesTheirUse()
         {
             CookingStation cook = Station<CookingStation>("$piece_cookingstation", new Vector3(12f, 0f, 0f));
+            GalmeRex.Example.Host.RunFrames(1); // the scene registry publishes new stations each frame
             _gui.BuildTabs();
             _gui.OpenTab(1);
             Assert.Equal("inn_panel_tab_stations", Tab(2).name); // stock: Residents, Stock, Jobs
@@ -94,6 +95,7 @@ namespace GalmeRex.Tests
             Station<Fireplace>("Brazier", new Vector3(3f, 0f, 0f)).m_infiniteFuel = true;
             Station<CookingStation>("Wild", new Vector3(4f, 0f, 0f), creator: 0L);
             Station<CookingStation>("Far", new Vector3(80f, 0f, 0f));
+            GalmeRex.Example.Host.RunFrames(1); // the scene registry publishes new stations each frame
             _gui.BuildTabs();
             _gui.OpenTab(1);
 
@@ -107,6 +109,7 @@ namespace GalmeRex.Tests
         {
             Station<Smelter>("Smelter", new Vector3(6f, 0f, 0f));
             _player.m_playerID = 7L;
+            GalmeRex.Example.Host.RunFrames(1); // the scene registry publishes new stations each frame
             _gui.BuildTabs();
             _gui.OpenTab(1);
 
