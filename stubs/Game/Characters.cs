@@ -255,11 +255,20 @@ public class Pathfinding : MonoBehaviour
 
     public int GetAgentID(AgentType agentType) { return (int)agentType; }
 
-    /// <summary>Straight line: the NavMesh stand-in has no obstacles.</summary>
+    /// <summary>NavMesh polygon corners a host lays out; a path bends at those within 0.5 m of its line.</summary>
+    public readonly List<Vector3> m_corners = new List<Vector3>();
+
+    /// <summary>Straight line through the nearby corners: the NavMesh stand-in has no obstacles.</summary>
     public bool GetPath(Vector3 from, Vector3 to, List<Vector3> path, AgentType agentType)
     {
         path.Clear();
         path.Add(from);
+        Vector3 line = to - from;
+        float length2 = Mathf.Max(line.sqrMagnitude, 1e-6f);
+        path.AddRange(m_corners
+            .Select(c => new { c, t = Vector3.Dot(c - from, line) / length2 })
+            .Where(e => e.t > 0f && e.t < 1f && (from + line * e.t - e.c).magnitude <= 0.5f)
+            .OrderBy(e => e.t).Select(e => e.c));
         path.Add(to);
         return true;
     }
