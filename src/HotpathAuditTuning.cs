@@ -140,7 +140,7 @@ namespace GalmeRex
         {
             Type type = AccessTools.TypeByName(typeName);
             if (type == null) { _log.LogWarning("[HOTPATH] Could not bind type " + typeName + " for " + label + "."); return; }
-            MethodInfo[] methods = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)
+            MethodInfo[] methods = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly)
                 .Where(method => method.Name == methodName && !method.IsAbstract && !method.ContainsGenericParameters).ToArray();
             if (methods.Length == 0) { _log.LogWarning("[HOTPATH] Could not bind " + typeName + "." + methodName + " for " + label + "."); return; }
             for (int index = 0; index < methods.Length; index++)
