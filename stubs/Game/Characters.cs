@@ -338,7 +338,7 @@ public class BaseAI : MonoBehaviour
         if (Utils.DistanceXZ(point, transform.position) < dist) { StopMoving(); return true; }
         if (m_path.Count == 0 || (m_path[m_path.Count - 1] - point).magnitude > 0.5f)
             if (!FindPath(point)) return false;
-        while (m_path.Count > 0 && Utils.DistanceXZ(m_path[0], transform.position) < 0.5f) m_path.RemoveAt(0);
+        while (m_path.Count > 0 && Utils.DistanceXZ(m_path[0], transform.position) < (run ? 1f : 0.5f)) m_path.RemoveAt(0);
         if (m_path.Count == 0) { StopMoving(); return true; }
         MoveTowards(m_path[0] - transform.position, run);
         return false;
