@@ -25,6 +25,8 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
+    private void Awake() { }
+
     public class ItemData
     {
         public enum ItemType
@@ -278,6 +280,8 @@ public class CookingStation : MonoBehaviour
 public class Smelter : MonoBehaviour
 {
     public string m_name = "";
+
+    private void Awake() { }
 }
 
 public class Fireplace : MonoBehaviour
@@ -287,6 +291,8 @@ public class Fireplace : MonoBehaviour
     public bool m_infiniteFuel;
     public float m_maxFuel = 10f;
     public ItemDrop m_fuelItem;
+
+    private void Awake() { }
 }
 
 public class Container : MonoBehaviour

@@ -60,11 +60,11 @@ public class TreeBase : MonoBehaviour
 
 public class TreeLog : MonoBehaviour { }
 
-public class MineRock5 : MonoBehaviour { }
+public class MineRock5 : MonoBehaviour { private void Awake() { } }
 
-public class Destructible : MonoBehaviour { }
+public class Destructible : MonoBehaviour { private void Awake() { } }
 
-public class WearNTear : MonoBehaviour { }
+public class WearNTear : MonoBehaviour { private void Awake() { } }
 
 public class Bed : MonoBehaviour
 {
