@@ -60,7 +60,7 @@ namespace Solbero
                 var open = new SortedSet<(float, int)> { (direct, startNode) };
                 float bestDistance = float.MaxValue;
                 int expanded = 0;
-                while (open.Count > 0 && expanded < MaxExpandedNodes && clock.Elapsed.TotalMilliseconds < budgetMs)
+                while (open.Count > 0 && expanded < MaxExpandedNodes)
                 {
                     int node = open.Min.Item2;
                     open.Remove(open.Min);
@@ -91,6 +91,8 @@ namespace Solbero
                             _parents[next] = node;
                             open.Add((cost + DistanceXZ(NodePoint(next, nx, nz, minX, minZ, cell, _heights[next]), goal), next));
                         }
+                    // The budget is checked after each expanded node.
+                    if (clock.Elapsed.TotalMilliseconds >= budgetMs) break;
                 }
                 if (endNode < 0 && allowPartial && bestNode >= 0 && bestNode != startNode && direct - bestDistance >= Mathf.Max(3f, direct * 0.25f))
                 {

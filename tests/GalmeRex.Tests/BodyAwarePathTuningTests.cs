@@ -1,3 +1,4 @@
+using System.Reflection;
 using GalmeRex.Example;
 using Solbero;
 using UnityEngine;
@@ -36,6 +37,14 @@ namespace GalmeRex.Tests
                 Host.RunFrames(1);
                 Assert.Equal(0.5f, capsule.radius, 4);
                 Assert.True(CivilPathPlanner.HasBodyClearance(point, settler.transform));
+
+                // Back on, then the plug-in's shutdown gives the original radius back.
+                active.Value = true;
+                Host.RunFrames(1);
+                Assert.Equal(0.46f, capsule.radius, 4);
+                typeof(GalmeRex.Plugin).Assembly.GetType("GalmeRex.BodyAwarePathTuning")
+                    .GetMethod("Shutdown", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+                Assert.Equal(0.5f, capsule.radius, 4);
             }
             finally
             {
