@@ -20,22 +20,23 @@ namespace GalmeRex.Tests
             Vector3 start = new Vector3(500f, 0f, 500f), goal = new Vector3(510f, 0f, 500f);
             try
             {
+                // Stock Solbero would search the whole grid in this call (1000 ms budget).
                 List<Vector3> path = new List<Vector3>();
-                Assert.False(CivilPathPlanner.TryBuildPath(start, goal, mover.transform, "Worker", ref path, true, 5f));
+                Assert.False(CivilPathPlanner.TryBuildPath(start, goal, mover.transform, "Worker", ref path, true, 1000f));
                 Assert.Null(path);
 
                 bool ready = false;
                 for (int frame = 0; frame < 500 && !ready; frame++)
                 {
                     Host.RunFrames(1, 0.001f);
-                    ready = CivilPathPlanner.TryBuildPath(start, goal, mover.transform, "Worker", ref path, true, 5f);
+                    ready = CivilPathPlanner.TryBuildPath(start, goal, mover.transform, "Worker", ref path, true, 1000f);
                 }
                 Assert.True(ready);
                 Assert.Equal(goal, path[path.Count - 1]);
                 Assert.Contains(path, p => Mathf.Abs(p.z - 500f) > 3f);
 
                 // Start and goal within 1.25 m: answered at once.
-                Assert.True(CivilPathPlanner.TryBuildPath(start, start + new Vector3(1f, 0f, 0f), mover.transform, "Worker", ref path, true, 5f));
+                Assert.True(CivilPathPlanner.TryBuildPath(start, start + new Vector3(1f, 0f, 0f), mover.transform, "Worker", ref path, true, 1000f));
                 Assert.Equal(new[] { start + new Vector3(1f, 0f, 0f) }, path);
             }
             finally
