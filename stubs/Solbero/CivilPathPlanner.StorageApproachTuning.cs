@@ -1,4 +1,5 @@
 // Stand-in for Solbero's CivilPathPlanner: projects points onto walkable ground and checks that a route is clear.
+using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -18,7 +19,9 @@ namespace Solbero
         }
 
         /// <summary>True if a path exists and no solid collider blocks any of its legs (creatures,
-        /// which move, do not).</summary>
+        /// which move, do not); a blocked path is checked once more by the physical planner,
+        /// which may find its way around (a 4 ms search).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool HasRoute(Vector3 from, Vector3 to, Pathfinding.AgentType agentType)
         {
             List<Vector3> path = new List<Vector3>();
@@ -27,7 +30,11 @@ namespace Solbero
             {
                 Vector3 leg = path[i] - path[i - 1];
                 if (leg.magnitude > 0.001f && Physics.RaycastAll(path[i - 1], leg, leg.magnitude, ~0, QueryTriggerInteraction.Ignore)
-                        .Any(h => h.collider.GetComponentInParent<Character>() == null)) return false;
+                        .Any(h => h.collider.GetComponentInParent<Character>() == null))
+                {
+                    List<Vector3> around = null;
+                    return TryBuildPath(from, to, null, "route check", ref around, false, 4f);
+                }
             }
             return true;
         }

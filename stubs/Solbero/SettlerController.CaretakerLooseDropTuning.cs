@@ -38,7 +38,8 @@ namespace Solbero
         public ItemDrop FindNearestCaretakerDrop()
         {
             _nextDropScan = Time.time + 1f;
-            return NearestLoose(d => InSettlementCollectionArea(d.transform.position));
+            // The caretaker's periodic scan reads the shared scene cache (at most 0.5 s old).
+            return NearestLoose(d => InSettlementCollectionArea(d.transform.position), SceneObjectCache.Get<ItemDrop>(0.5f));
         }
 
         /// <summary>The nearest loose wood.</summary>
@@ -66,10 +67,10 @@ namespace Solbero
 
         /// <summary>The nearest loose item within DropSearchRadius that is not set aside and that
         /// the filter accepts.</summary>
-        public ItemDrop NearestLoose(Func<ItemDrop, bool> filter)
+        public ItemDrop NearestLoose(Func<ItemDrop, bool> filter, IEnumerable<ItemDrop> source = null)
         {
-            return LooseDrops()
-                .Where(d => Vector3.Distance(d.transform.position, transform.position) <= DropSearchRadius && !IsSetAside(d) && filter(d))
+            return (source ?? LooseDrops())
+                .Where(d => d != null && d.m_itemData != null && Vector3.Distance(d.transform.position, transform.position) <= DropSearchRadius && !IsSetAside(d) && filter(d))
                 .OrderBy(d => Vector3.Distance(d.transform.position, transform.position)).FirstOrDefault();
         }
 

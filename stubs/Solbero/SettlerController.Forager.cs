@@ -13,13 +13,14 @@ namespace Solbero
             return pickable != null && pickable.m_itemPrefab != null && pickable.CanBePicked();
         }
 
-        /// <summary>The nearest forage target in the scene.</summary>
+        /// <summary>The nearest forage target in the scene, from the shared scene cache (at most
+        /// 1 s old).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryFindForageTarget(out Pickable target)
         {
             target = null;
             float best = float.MaxValue;
-            foreach (Pickable p in Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None))
+            foreach (Pickable p in SceneObjectCache.Get<Pickable>(1f))
             {
                 if (p == null || !IsForageTarget(p)) continue;
                 float d = DistanceTo3D(p.transform.position);

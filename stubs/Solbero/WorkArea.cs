@@ -19,6 +19,7 @@ namespace Solbero
         public static readonly List<Marked> MarkedAreas = new List<Marked>();
 
         /// <summary>The home's work radius, then every area the owner marked for the role.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static List<WorkAnchor> Anchors(Vector3 home, long ownerId, SettlerRole role)
         {
             float radius = InnConfig.WorkRadius != null ? InnConfig.WorkRadius.Value : 30f;

@@ -54,6 +54,7 @@ namespace GalmeRex.Tests
             SettlerController b = Resident(o + new Vector3(6f, 0f, 0f), SettlerRole.Caretaker, o);
             ItemDrop pile = Loose("$item_wood", o);
             ItemDrop next = Loose("$item_stone", o + new Vector3(-8f, 0f, 0f));
+            Host.RunFrames(1); // the scene cache sees the new drops from the next frame
             a.Ai._requestedTarget = o + new Vector3(20f, 0f, 0f);
 
             Assert.Null(a.FindNearestCaretakerDrop()); // stock: the pile; a new cleanup claim waits 0.4 s

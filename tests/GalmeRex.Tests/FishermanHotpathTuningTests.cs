@@ -88,12 +88,13 @@ namespace GalmeRex.Tests
             {
                 far.transform.position = new Vector3(30f, 0f, 0f);
                 SettlerController settler = settlerGo.GetComponent<SettlerController>();
-                Host.RunFrames(1, 6f); // any earlier scan is stale
-                FisherJob job = new FisherJob();
-                Assert.True(job.TryFindMooring(settler));
                 near = new GameObject("dock_near", typeof(Piece));
                 near.transform.position = new Vector3(10f, 0f, 0f);
-                Host.RunFrames(1, 2f);
+                // The last piece scan is 2 s old and saw only the far dock.
+                SceneObjectCache.Entry<Piece>.Items = new[] { far.GetComponent<Piece>() };
+                SceneObjectCache.Entry<Piece>.Initialized = true;
+                SceneObjectCache.Entry<Piece>.RefreshedAt = Time.unscaledTime - 2f;
+                FisherJob job = new FisherJob();
                 Assert.True(job.TryFindMooring(settler));
                 Assert.Equal(30f, job._landing.x); // stock rescans after 1 s and finds the nearer piece
                 enabled.Value = false;

@@ -37,6 +37,7 @@ namespace GalmeRex.Tests
                 Bush(made, "$item_raspberries", 3f);
                 Pickable blue = Bush(made, "$item_blueberries", 10f).GetComponent<Pickable>();
                 SettlerController settler = settlerGo.GetComponent<SettlerController>();
+                GalmeRex.Example.Host.RunFrames(1); // the scene cache sees the new bushes from the next frame
 
                 Assert.True(settler.TryFindForageTarget(out Pickable found));
                 Assert.Same(blue, found); // stock: the raspberry bush 2 m away
