@@ -31,6 +31,7 @@ namespace GalmeRex.Example
             Loader = new GameObject("BepInEx_Manager");
             Solbero = Loader.AddComponent<global::Solbero.SolberoPlugin>();
             if (withBetterOrganisation) StartBetterOrganisation();
+            StartDrawerBridge();
             GalmeRex = Loader.AddComponent<Plugin>();
         }
 
@@ -39,6 +40,12 @@ namespace GalmeRex.Example
         private static void StartBetterOrganisation()
         {
             Loader.AddComponent<global::ChestCategories.ChestCategoriesPlugin>();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void StartDrawerBridge()
+        {
+            Loader.AddComponent<global::SolberoBetrValheimDrawerBridge.BridgePlugin>();
         }
 
         public static void RunFrames(int count, float deltaTime = 0.1f)

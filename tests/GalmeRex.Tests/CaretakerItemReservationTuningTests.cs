@@ -15,7 +15,7 @@ namespace GalmeRex.Tests
         {
             SettlerController settler = CaretakerKit.Settler();
             Container source = CaretakerKit.Chest(new Vector3(2f, 0f, 0f), "$item_wood", 10);
-            GameObject drawerGo = new GameObject("drawer");
+            GameObject drawerGo = new GameObject("drawer", typeof(ZNetView));
             drawerGo.transform.position = CaretakerKit.Origin + new Vector3(0f, 0f, 2f);
             try
             {
@@ -42,7 +42,7 @@ namespace GalmeRex.Tests
         {
             SettlerController settler = CaretakerKit.Settler();
             Container source = CaretakerKit.Chest(new Vector3(2f, 0f, 0f), "$item_wood", 10);
-            GameObject drawerGo = new GameObject("drawer");
+            GameObject drawerGo = new GameObject("drawer", typeof(ZNetView));
             try
             {
                 CaretakerJob job = new CaretakerJob { _chore = CaretakerJob.Chore.SortToDrawer, _sourceChest = source, _target = drawerGo, _wantedItem = "$item_wood", _remaining = 7 };

@@ -12,7 +12,7 @@ namespace GalmeRex.Tests
         public void ManagedCheckIsKeptForTheFramePerSettlerAndDrawer()
         {
             SettlerController settler = CaretakerKit.Settler(), other = CaretakerKit.Settler();
-            GameObject drawerGo = new GameObject("drawer");
+            GameObject drawerGo = new GameObject("drawer", typeof(ZNetView));
             drawerGo.transform.position = CaretakerKit.Origin + new Vector3(2f, 0f, 0f);
             try
             {

@@ -12,7 +12,7 @@ namespace GalmeRex.Tests
         public void WorkerWithoutWorkChestHaulsIntoAMatchingDrawer()
         {
             SettlerController settler = CaretakerKit.Settler(role: SettlerRole.Lumberjack);
-            GameObject near = new GameObject("drawer"), far = new GameObject("drawer");
+            GameObject near = new GameObject("drawer", typeof(ZNetView)), far = new GameObject("drawer", typeof(ZNetView));
             near.transform.position = CaretakerKit.Origin + new Vector3(2f, 0f, 0f);
             far.transform.position = CaretakerKit.Origin + new Vector3(0f, 1f, 6f);
             Container roleChest = null;
@@ -39,6 +39,27 @@ namespace GalmeRex.Tests
                 Assert.Equal(4, roleChest.GetInventory().CountItems("$item_stone"));
             }
             finally { CaretakerKit.Destroy(settler, near.transform, far.transform, roleChest); }
+        }
+
+        [Fact]
+        public void DrawerTheBridgeReportsFullIsSkipped()
+        {
+            SettlerController settler = CaretakerKit.Settler(role: SettlerRole.Lumberjack);
+            GameObject full = new GameObject("drawer", typeof(ZNetView), typeof(kg_ItemDrawers.DrawerComponent));
+            full.transform.position = CaretakerKit.Origin + new Vector3(2f, 0f, 0f);
+            full.GetComponent<kg_ItemDrawers.DrawerComponent>().MaxAmount = 10;
+            full.GetComponent<ZNetView>().GetZDO().Set(kg_ItemDrawers.DrawerComponent.AmountKey, 10);
+            try
+            {
+                ItemDrawerBridge.Target drawer = new ItemDrawerBridge.Target(full, "$item_wood", 100);
+                settler.Inv.AddItem(CaretakerKit.Item("$item_wood", 10));
+                Assert.False(settler.HaulToStorage("$inn_doing_carrying_in")); // no chest either: nothing done
+                Assert.Equal(0, drawer.Amount);
+                full.GetComponent<ZNetView>().GetZDO().Set(kg_ItemDrawers.DrawerComponent.AmountKey, 0);
+                Assert.True(settler.HaulToStorage("$inn_doing_carrying_in"));
+                Assert.Equal(10, drawer.Amount);
+            }
+            finally { CaretakerKit.Destroy(settler, full.transform); }
         }
 
         [Fact]
