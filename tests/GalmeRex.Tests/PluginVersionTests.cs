@@ -58,7 +58,11 @@ namespace GalmeRex.Tests
             lines.Add("bo-loaded=" + AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "ChestCategories"));
             lines.Add("bo-setting=" + File.ReadAllText(Path.Combine(configDir, Plugin.Guid + ".cfg")).Contains("IntegrateWithSolbero"));
             lines.Add("chest-rules-patched=" + typeof(ChestSortRules).GetMethods().Count(m => Harmony.GetPatchInfo(m) != null));
+            // Mirrored just before the end: only the shutdown can restore it.
+            chestZdo.Set("inn_sort_configured", false);
+            chestZdo.Set("pho_bo_inn_mirror", true);
             Host.Stop();
+            lines.Add("restored-at-shutdown=" + chestZdo.GetBool("inn_sort_configured"));
             return lines.ToArray();
         }
     }
@@ -109,6 +113,16 @@ namespace GalmeRex.Tests
             // The rollback setting restores mirrored chest sorting fields without Better Organisation.
             Assert.Contains("chest-restored=True $item_wood", log);
             Assert.Contains(log, l => l.Contains("[COMPAT] Solbero 0.1.9.x contract confirmed"));
+        }
+
+        [Fact]
+        public void BetterOrganisationRestoresMirroredChestSortingAtShutdown()
+        {
+            // From its own copy of the output (solbero-0.1.9.0/), apart from the start without it.
+            string[] log = VersionProbe.Run("0.1.9.0", "");
+            Assert.Contains("bo-loaded=True", log);
+            Assert.Contains("restored-at-shutdown=True", log);
+            Assert.Contains("restored-at-shutdown=False", Rollback019WithoutBetterOrganisation.Value);
         }
 
         [Fact]
