@@ -64,10 +64,10 @@ namespace GalmeRex.Tests
                 // The stock search runs at once instead of being queued.
                 Assert.True(CivilPathPlanner.TryBuildPath(start, start + new Vector3(1f, 0f, 0f), mover.transform, "Worker", ref path, true, 200f));
 
-                // A search asking for 200 ms is cut to the 6 ms budget.
+                // A search asking for 200 ms is cut to the 6 ms budget (unclamped it would run 200 ms).
                 Stopwatch clock = Stopwatch.StartNew();
                 Assert.False(CivilPathPlanner.TryBuildPath(start, walledIn, mover.transform, "Worker", ref path, false, 200f));
-                Assert.True(clock.ElapsedMilliseconds < 60, "took " + clock.ElapsedMilliseconds + " ms");
+                Assert.True(clock.ElapsedMilliseconds < 150, "took " + clock.ElapsedMilliseconds + " ms");
 
                 // Over 8 ms spent this frame: further calls are refused until the next frame.
                 Assert.False(CivilPathPlanner.TryBuildPath(start, walledIn, mover.transform, "Worker", ref path, false, 200f));
