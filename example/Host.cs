@@ -1,6 +1,7 @@
 // The host's part: what the game engine and the plug-in loader do at start. It makes the
 // game's managers, puts Solbero's plug-in and then GalmeRex's Plugin on GameObjects (Awake),
-// runs frames (Update, with Time advancing) and destroys them at the end (OnDestroy).
+// runs frames (Update, LateUpdate, OnRenderObject, with Time advancing) and destroys them at
+// the end (OnDestroy).
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;

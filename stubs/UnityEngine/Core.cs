@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's object model (UnityEngine.Object, GameObject, Component,
 // Transform, MonoBehaviour): objects hold their components, parents and children; a host
-// drives Awake/Update/OnDestroy through Engine. Not the engine: no rendering, no scene files.
+// drives Awake/Update/LateUpdate/OnRenderObject/OnDestroy through Engine. Not the engine: no
+// rendering, no scene files.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -337,7 +338,7 @@ namespace UnityEngine
     }
 
     /// <summary>The host's side of the engine: runs frames, advances Time and calls the
-    /// Awake/Start/Update/OnDestroy messages of live behaviours.</summary>
+    /// Awake/Start/Update/LateUpdate/OnRenderObject/OnDestroy messages of live behaviours.</summary>
     public static class Engine
     {
         internal static readonly List<IEnumerator> Coroutines = new List<IEnumerator>();
@@ -364,7 +365,7 @@ namespace UnityEngine
         }
 
         /// <summary>Runs one frame of length deltaTime: Start for new behaviours, then Update,
-        /// then one step of each coroutine.</summary>
+        /// one step of each coroutine, LateUpdate, and OnRenderObject as the frame is drawn.</summary>
         public static void Frame(float deltaTime = 0.02f)
         {
             Time.deltaTime = deltaTime;
@@ -377,6 +378,9 @@ namespace UnityEngine
                 if (!b.Destroyed && b.isActiveAndEnabled) Call(b, "Update");
             foreach (IEnumerator routine in Coroutines.ToArray())
                 if (!routine.MoveNext()) Coroutines.Remove(routine);
+            foreach (string message in new[] { "LateUpdate", "OnRenderObject" })
+                foreach (Behaviour b in Object.Live.OfType<Behaviour>().ToArray())
+                    if (!b.Destroyed && b.isActiveAndEnabled) Call(b, message);
         }
     }
 

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using GalmeRex.Example;
 using Solbero;
 using UnityEngine;
@@ -20,7 +19,6 @@ namespace GalmeRex.Tests
                 SettlerOverlay overlay = peer.Make<SettlerOverlay>("overlay", Vector3.zero);
                 Host.RunFrames(1);
                 Assert.Contains(far, overlay.Labels);
-                typeof(SettlerOverlay).GetMethod("OnRenderObject", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(overlay, null);
                 Assert.Equal(SettlerController.Instances.Count(s => s != null), overlay.LinesDrawn);
             }
         }

@@ -1,4 +1,3 @@
-using System.Reflection;
 using GalmeRex.Example;
 using UnityEngine;
 using Xunit;
@@ -8,8 +7,6 @@ namespace GalmeRex.Tests
     [Collection("Host")]
     public class SettlerSyncThrottleTests
     {
-        private static readonly MethodInfo OwnerSync = typeof(ZSyncTransform).GetMethod("OwnerSync", BindingFlags.Instance | BindingFlags.NonPublic);
-
         private static ZSyncTransform Settler(PeerScope peer, Vector3 at)
         {
             ZNetView view = peer.Station("Solbero_Settler(Clone)", at, ZDOMan.s_sessionID);
@@ -21,7 +18,7 @@ namespace GalmeRex.Tests
         private static Vector3 Sync(ZSyncTransform sync, float x)
         {
             sync.transform.position = new Vector3(x, 0f, 0f);
-            OwnerSync.Invoke(sync, null);
+            Host.RunFrames(1, 0.02f); // LateUpdate: OwnerSync
             return sync.GetComponent<ZNetView>().GetZDO().GetPosition();
         }
 
@@ -35,8 +32,8 @@ namespace GalmeRex.Tests
                 Assert.Equal(0f, Sync(sync, 0.1f).x);
                 Assert.Equal(0.3f, Sync(sync, 0.3f).x);
                 Assert.Equal(0.3f, Sync(sync, 0.35f).x);
-                Host.RunFrames(1);
-                Assert.Equal(0.35f, Sync(sync, 0.35f).x);
+                Assert.Equal(0.3f, Sync(sync, 0.35f).x); // 0.04 s since 0.3 went out
+                Assert.Equal(0.35f, Sync(sync, 0.35f).x); // 0.06 s: the 20 Hz timer is due
             }
         }
 
