@@ -420,14 +420,12 @@ public class Localization
 
     public void AddWord(string key, string value) { m_translations[key] = value; }
 
-    /// <summary>A translated word gives its translation; else "$item_wood" turns into
-    /// "Item wood"; other text is kept.</summary>
+    /// <summary>A translated word gives its translation; other text, an untranslated
+    /// "$item_wood" among it, is kept.</summary>
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text) || text[0] != '$') return text;
-        if (m_translations.TryGetValue(text.Substring(1), out string word)) return word;
-        string bare = text.Substring(1).Replace('_', ' ');
-        return bare.Length == 0 ? text : char.ToUpperInvariant(bare[0]) + bare.Substring(1);
+        return m_translations.TryGetValue(text.Substring(1), out string word) ? word : text;
     }
 }
 

@@ -83,18 +83,18 @@ namespace GalmeRex.Tests
             job.Tick(settler);
             Assert.Equal("$inn_doing_caretaker_idle", settler.CurrentStatusText); // the stock Tick ran first
             job.Tick(settler);
-            Assert.Equal("Fetching materials for Item arrowwood", settler.CurrentStatusText); // stock: idle again
+            Assert.Equal("Fetching materials for $item_arrowwood", settler.CurrentStatusText); // stock: idle again
             Assert.Equal(Wood, job._wantedItem);
             Assert.Equal(8, job._remaining);
 
             settler.transform.position = _chest.transform.position + Vector3.right;
             job.Tick(settler);
             Assert.Equal(22, _chest.GetInventory().CountItems(Wood));
-            Assert.Equal("Going to craft Item arrowwood", settler.CurrentStatusText);
+            Assert.Equal("Going to craft $item_arrowwood", settler.CurrentStatusText);
 
             settler.transform.position = _bench.transform.position + Vector3.right;
             job.Tick(settler);
-            Assert.Equal("Crafting Item arrowwood", settler.CurrentStatusText);
+            Assert.Equal("Crafting $item_arrowwood", settler.CurrentStatusText);
             Host.RunFrames(1, 2.9f);
             job.Tick(settler);
             Assert.Equal(8, settler.Inv.CountItems(Wood)); // still at work: 3 s at the bench

@@ -41,6 +41,8 @@ namespace GalmeRex.Tests
             {
                 // Stock: every plant and every pickable ready in the radius, "Planted 2, ready 2".
                 Assert.Equal("Planted 3, ready 1  [stale: 1]", FarmFieldPanel.Shown.Describe());
+                Localization.instance.m_translations.Remove("inn_field_state");
+                Assert.Equal("$inn_field_state", FarmFieldPanel.Shown.Describe()); // untranslated: the stock text
             }
             finally
             {

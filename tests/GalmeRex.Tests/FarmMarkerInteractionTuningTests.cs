@@ -23,7 +23,7 @@ namespace GalmeRex.Tests
                 Assert.Equal(Localization.instance.Localize("$inn_piece_farm_marker\n$inn_field_no_crops" + Prompt), marker.GetHoverText());
                 marker.RPC_SetCrop(0L, 0L, "sapling_ixcarrot");
                 marker.Radius = 7.6f;
-                Assert.Equal(Localization.instance.Localize("$inn_piece_farm_marker\n$inn_field_crop: Crop ixcarrot  (8 m)" + Prompt), marker.GetHoverText());
+                Assert.Equal(Localization.instance.Localize("$inn_piece_farm_marker\n$inn_field_crop: $crop_ixcarrot  (8 m)" + Prompt), marker.GetHoverText());
 
                 Assert.True(marker.Interact(playerGo.GetComponent<Player>(), false, false));
                 Assert.NotNull(FarmFieldPanel.Shown); // stock: no panel, the crop cycles

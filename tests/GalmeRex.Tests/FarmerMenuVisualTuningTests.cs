@@ -68,7 +68,7 @@ namespace GalmeRex.Tests
                 List<KeyValuePair<Button, string>> crops = Fill(seedCarrot, carrot);
                 KeyValuePair<Button, string> entry = Assert.Single(crops);
                 Assert.Equal("sapling_carrot", entry.Value);
-                Assert.Equal("Piece carrot", Label(entry).text);
+                Assert.Equal("$piece_carrot", Label(entry).text);
                 Assert.Same(pieceIcon, Icon(entry).sprite);
                 Assert.Equal(32f, Label(entry).rectTransform.offsetMin.x);
                 Assert.DoesNotContain(Object.FindObjectsByType<Button>(FindObjectsSortMode.None), b => b.name == "crop_sapling_seedcarrot");
@@ -86,7 +86,7 @@ namespace GalmeRex.Tests
             try
             {
                 List<KeyValuePair<Button, string>> crops = Fill(seedOnion, leek);
-                Assert.Equal(new[] { "Item onionseeds", "Crop leek" }, crops.Select(e => Label(e).text));
+                Assert.Equal(new[] { "$item_onionseeds", "$crop_leek" }, crops.Select(e => Label(e).text));
                 Assert.Same(seedsIcon, Icon(crops[0]).sprite);
                 Assert.Null(Icon(crops[1]));
                 Assert.Equal(8f, Label(crops[1]).rectTransform.offsetMin.x);
