@@ -310,7 +310,15 @@ public class BaseAI : MonoBehaviour
         return fa != fb;
     }
 
-    public bool CanSeeTarget(Character target) { return target != null; }
+    /// <summary>No solid collider of a third object lies on the line from the eyes (1.6 m up)
+    /// to the target's middle (1 m up).</summary>
+    public bool CanSeeTarget(Character target)
+    {
+        if (target == null) return false;
+        Vector3 eye = transform.position + Vector3.up * 1.6f, to = target.transform.position + Vector3.up - eye;
+        return to.magnitude < 0.01f || !Physics.RaycastAll(eye, to, to.magnitude, ~0, QueryTriggerInteraction.Ignore)
+            .Any(h => h.collider.transform.root != target.transform.root && h.collider.transform.root != transform.root);
+    }
 
     public void StopMoving()
     {

@@ -38,6 +38,10 @@ namespace GalmeRex.Tests
             SettlerAI guard = CombatKit.Settler(SettlerRole.Guard, new Vector3(0f, 0f, 140f));
             Character deer = CombatKit.Creature("Deer", new Vector3(20f, 0f, 120f));
             Character troll = CombatKit.Creature("Troll", new Vector3(10f, 0f, 140f));
+            BoxCollider wall = new GameObject("wall").AddComponent<BoxCollider>();
+            wall.transform.position = CombatKit.Origin + new Vector3(10f, 0f, 120f);
+            wall.size = new Vector3(1f, 4f, 4f);
+            wall.enabled = false;
             try
             {
                 CombatKit.SetTarget(hunter, deer);
@@ -49,6 +53,9 @@ namespace GalmeRex.Tests
 
                 hunter.HoldAgainstUnreachableTarget(0.1f, deer.transform.position, true); // bow, in sight: stock
                 Assert.Equal("$inn_status_defending", hunter._controller.CurrentStatusText);
+                wall.enabled = true;
+                hunter.HoldAgainstUnreachableTarget(0.1f, deer.transform.position, true); // bow, a wall between: held
+                Assert.Equal("$inn_status_fighting", hunter._controller.CurrentStatusText);
 
                 CombatKit.SetTarget(guard, troll);
                 guard.HoldAgainstUnreachableTarget(0.1f, troll.transform.position, false);
@@ -56,7 +63,7 @@ namespace GalmeRex.Tests
                 Assert.Equal("$inn_status_fighting", guard._controller.CurrentStatusText);
                 Assert.Equal(24f, Vector3.Angle(Vector3.forward, guard.transform.forward), 2);
             }
-            finally { CombatKit.Destroy(hunter, guard, deer, troll); }
+            finally { CombatKit.Destroy(hunter, guard, deer, troll, wall); }
         }
 
         [Fact]
