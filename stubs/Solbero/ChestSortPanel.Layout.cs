@@ -1,6 +1,6 @@
 // Stand-in for Solbero's chest-rules panel layout: a column holding a header with help text,
 // the material picker (a grid of material rows) and a footer with the "by hand" button. Open
-// reads the chest's rule and fills the picker with every material it could hold.
+// and Refresh read the chest's rule and lay out the picker with every material it could hold.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -75,10 +75,11 @@ namespace Solbero
                 .Select(d => d.m_itemData.m_shared.m_name).OrderBy(n => !selected.Contains(n)).ToList();
         }
 
-        /// <summary>One row per choice in the grid.</summary>
+        /// <summary>The picker shown, with one row per choice in its grid.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Populate(List<string> choices)
         {
+            _picking.gameObject.SetActive(true);
             for (int i = _grid.childCount - 1; i >= 0; i--) Destroy(_grid.GetChild(i).gameObject);
             _choices = choices ?? new List<string>();
             foreach (string choice in _choices) Child<Text>(choice, _grid).text = choice;

@@ -261,6 +261,7 @@ namespace GalmeRex.Tests
             ui.ToggleEditor(managed);
 
             panel.Open(plain);
+            Assert.True(panel.Picking.gameObject.activeSelf);
             Assert.False(note.gameObject.activeSelf);
             Assert.False(button.gameObject.activeSelf);
             Assert.Empty(panel.Selected);
