@@ -25,8 +25,8 @@ namespace Solbero
                 Item.m_quality = Quality;
             }
 
-            /// <summary>The drawer's networked record, when the target was made from a drawer view.</summary>
-            private ZDO Record { get { return _view != null && _view.IsValid() ? _view.GetZDO() : null; } }
+            /// <summary>The drawer's networked record, when the drawer has a view.</summary>
+            private ZDO Record { get { ZNetView view = _view != null ? _view : View; return view != null && view.IsValid() ? view.GetZDO() : null; } }
 
             public int Quality { get { return Record != null ? Record.GetInt(QualityKey, 1) : Item != null ? Item.m_quality : 1; } }
 

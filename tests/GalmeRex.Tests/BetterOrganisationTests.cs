@@ -160,15 +160,14 @@ namespace GalmeRex.Tests
             GameObject full = new GameObject("full drawer", typeof(ZNetView), typeof(kg_ItemDrawers.DrawerComponent));
             full.transform.position = new Vector3(3, 0, 0);
             _made.Add(full);
-            full.GetComponent<ZNetView>().GetZDO().Set(kg_ItemDrawers.DrawerComponent.AmountKey, 100);
-            new ItemDrawerBridge.Target(full, "$item_stone", 100);
+            ItemDrawerBridge.Target stoneDrawer = new ItemDrawerBridge.Target(full, "$item_stone", 100) { Amount = 99 };
             Container stone = Chest(new Vector3(37, 0, 0), Config(3, "Stone"));
             ItemDrawerBridge.FindTargets(settler);
-            Assert.Equal(3, ChestSortRules.Precision(stone, "$item_stone"));
-            GalmeRex.Example.Host.RunFrames(1);
-            full.GetComponent<ZNetView>().GetZDO().Set(kg_ItemDrawers.DrawerComponent.AmountKey, 99);
-            ItemDrawerBridge.FindTargets(settler);
             Assert.Equal(int.MaxValue, ChestSortRules.Precision(stone, "$item_stone"));
+            GalmeRex.Example.Host.RunFrames(1);
+            Assert.True(stoneDrawer.Add(1, 1));
+            ItemDrawerBridge.FindTargets(settler);
+            Assert.Equal(3, ChestSortRules.Precision(stone, "$item_stone"));
         }
 
         private static ItemDrop.ItemData Stack(string prefab, params string[] keys)

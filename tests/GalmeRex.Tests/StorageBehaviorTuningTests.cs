@@ -42,24 +42,23 @@ namespace GalmeRex.Tests
         }
 
         [Fact]
-        public void DrawerTheBridgeReportsFullIsSkipped()
+        public void DrawerTakesWhatTheBridgeReportsFreeThenIsSkipped()
         {
             SettlerController settler = CaretakerKit.Settler(role: SettlerRole.Lumberjack);
-            GameObject full = new GameObject("drawer", typeof(ZNetView), typeof(kg_ItemDrawers.DrawerComponent));
-            full.transform.position = CaretakerKit.Origin + new Vector3(2f, 0f, 0f);
-            full.GetComponent<kg_ItemDrawers.DrawerComponent>().MaxAmount = 10;
-            full.GetComponent<ZNetView>().GetZDO().Set(kg_ItemDrawers.DrawerComponent.AmountKey, 10);
+            GameObject capped = new GameObject("drawer", typeof(ZNetView), typeof(kg_ItemDrawers.DrawerComponent));
+            capped.transform.position = CaretakerKit.Origin + new Vector3(2f, 0f, 0f);
+            capped.GetComponent<kg_ItemDrawers.DrawerComponent>().MaxAmount = 30;
             try
             {
-                ItemDrawerBridge.Target drawer = new ItemDrawerBridge.Target(full, "$item_wood", 100);
-                settler.Inv.AddItem(CaretakerKit.Item("$item_wood", 10));
-                Assert.False(settler.HaulToStorage("$inn_doing_carrying_in")); // no chest either: nothing done
-                Assert.Equal(0, drawer.Amount);
-                full.GetComponent<ZNetView>().GetZDO().Set(kg_ItemDrawers.DrawerComponent.AmountKey, 0);
+                ItemDrawerBridge.Target drawer = new ItemDrawerBridge.Target(capped, "$item_wood", 100) { Amount = 22 };
+                settler.Inv.AddItem(CaretakerKit.Item("$item_wood", 12));
                 Assert.True(settler.HaulToStorage("$inn_doing_carrying_in"));
-                Assert.Equal(10, drawer.Amount);
+                Assert.Equal(30, drawer.Amount);
+                Assert.Equal(4, settler.Inv.CountItems("$item_wood"));
+                Assert.False(settler.HaulToStorage("$inn_doing_carrying_in")); // full now, no chest either: nothing done
+                Assert.Equal(4, settler.Inv.CountItems("$item_wood"));
             }
-            finally { CaretakerKit.Destroy(settler, full.transform); }
+            finally { CaretakerKit.Destroy(settler, capped.transform); }
         }
 
         [Fact]
