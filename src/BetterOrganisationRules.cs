@@ -175,9 +175,9 @@ namespace GalmeRex
             {
                 ZNetView view = GetContainerView(container);
                 if (view == null || !view.IsValid()) return false;
-                // The cache is keyed by the ZNetView's instance ID, not the Container's, so the
-                // same key must be used here as in RefreshCache.
-                if (!RuleCaches.TryGetValue(view.GetInstanceID(), out RuleCache cache) || cache == null) return false;
+                // The cache is keyed by the Container's instance ID, so the same key must be used
+                // here as in RefreshCache and RemoveRegisteredAt.
+                if (!RuleCaches.TryGetValue(container.GetInstanceID(), out RuleCache cache) || cache == null) return false;
                 priority = cache.Priority;
                 return true;
             }
@@ -228,7 +228,7 @@ namespace GalmeRex
             RegisterContainer(container);
             ZNetView view = GetContainerView(container);
             if (view == null || !view.IsValid() || view.GetZDO() == null) return false;
-            int key = view.GetInstanceID();
+            int key = container.GetInstanceID();
             // A chest seen for the first time is read synchronously here so the first sort query
             // already uses BO rules; later changes are picked up by the rolling refresh, not by
             // this lookup.
@@ -334,9 +334,9 @@ namespace GalmeRex
         {
             if (index < 0 || index >= LiveContainers.Count) return;
             Container c = LiveContainers[index];
-            // Removes by the Container's instance ID, while RuleCaches is keyed by the ZNetView's
-            // ID, so the two keys only match when they share an ID.
-            if (c != null) { try { int id = c.GetInstanceID(); LiveContainerIds.Remove(id); RuleCaches.Remove(id); } catch { } }
+            // A destroyed container compares equal to null but still has its instance ID, which
+            // keys both LiveContainerIds and RuleCaches.
+            if ((object)c != null) { try { int id = c.GetInstanceID(); LiveContainerIds.Remove(id); RuleCaches.Remove(id); } catch { } }
             LiveContainers.RemoveAt(index);
             // Shifting the cursor back keeps it on the same next container after the list closes
             // the gap; without this one entry would be skipped.
@@ -365,7 +365,7 @@ namespace GalmeRex
             if (config == null) return null;
             RuleSnapshot rules = ReadRules(config);
             string signature = ConfigSignature(config, rules);
-            int key = view.GetInstanceID();
+            int key = container.GetInstanceID();
             // An unchanged signature reuses the old accepted set, skipping the full ObjectDB walk
             // in BuildAcceptedSharedNames.
             if (RuleCaches.TryGetValue(key, out RuleCache old) && old.Signature == signature && old.HasAnyRule == rules.HasAnyRule) return old;

@@ -14,7 +14,6 @@ namespace GalmeRex.Tests
     public class BetterOrganisationTests : IDisposable
     {
         private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly List<Container> _chests = new List<Container>();
 
         public BetterOrganisationTests()
         {
@@ -43,7 +42,6 @@ namespace GalmeRex.Tests
             Container chest = go.AddComponent<Container>();
             ChestConfigStore.Put(chest, config);
             _made.Add(go);
-            _chests.Add(chest);
             return chest;
         }
 
@@ -56,11 +54,9 @@ namespace GalmeRex.Tests
 
         public void Dispose()
         {
-            // A chest's rules are cached until the chest is refreshed; clearing its rules and
-            // letting the rolling refresh pass keeps later tests free of this test's chests.
-            foreach (Container chest in _chests) ChestConfigStore.Put(chest, new ChestConfig());
-            GalmeRex.Example.Host.RunFrames(200);
             foreach (GameObject go in _made) UnityEngine.Object.Destroy(go);
+            // The rolling refresh drops the destroyed chests' rules before the next test.
+            GalmeRex.Example.Host.RunFrames(20);
         }
 
         [Fact]
@@ -87,6 +83,21 @@ namespace GalmeRex.Tests
             Assert.Equal(int.MaxValue, ChestSortRules.Precision(catchAll, "$item_wood"));
             // A chest with Solbero's own rule keeps it.
             Assert.True(ChestSortRules.Accepts(native, "$item_wood"));
+        }
+
+        [Fact]
+        public void DestroyedManagedChestStopsSteeringItsItems()
+        {
+            Item("Tin");
+            Container managed = Chest(new Vector3(8, 0, 0), Config(5, "Tin"));
+            Container plain = Chest(new Vector3(9, 0, 0), null);
+            Assert.True(ChestSortRules.Accepts(managed, "$item_tin"));
+            Assert.False(ChestSortRules.Accepts(plain, "$item_tin"));
+
+            UnityEngine.Object.Destroy(managed.gameObject);
+            GalmeRex.Example.Host.RunFrames(20);
+
+            Assert.True(ChestSortRules.Accepts(plain, "$item_tin"));
         }
 
         [Fact]
