@@ -196,7 +196,7 @@ namespace GalmeRex
         {
             // Scans every cached chest, so the cost grows with the number of registered containers
             // on each call.
-            if (!_installed || !_bound || string.IsNullOrEmpty(sharedName)) return false;
+            if (!BetterOrganisationIntegration.Active || !_installed || !_bound || string.IsNullOrEmpty(sharedName)) return false;
             foreach (RuleCache cache in RuleCaches.Values)
                 if (cache != null && cache.HasAnyRule && cache.Accepted != null && cache.Accepted.Contains(sharedName)) return true;
             return false;

@@ -101,6 +101,22 @@ namespace GalmeRex.Tests
         }
 
         [Fact]
+        public void WithTheIntegrationOffAChestWithoutRulesKeepsSolberosAnswer()
+        {
+            Item("Copper");
+            Container managed = Chest(new Vector3(10, 0, 0), Config(5, "Copper"));
+            Container plain = Chest(new Vector3(11, 0, 0), null);
+            Assert.True(ChestSortRules.Accepts(managed, "$item_copper"));
+            var integrate = GalmeRex.Example.Host.GalmeRex.Config.Bind("Better Organisation", "IntegrateWithSolbero", true);
+            try
+            {
+                integrate.Value = false;
+                Assert.True(ChestSortRules.Accepts(plain, "$item_copper"));
+            }
+            finally { integrate.Value = true; }
+        }
+
+        [Fact]
         public void AcceptedSetFollowsLinksExcludesStashAndPriorityBounds()
         {
             CategoryGroup building = new CategoryGroup("building");
