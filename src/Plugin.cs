@@ -1181,7 +1181,7 @@ namespace GalmeRex
                 // string when Solbero is not on the stack.
                 foreach (System.Diagnostics.StackFrame frame in new System.Diagnostics.StackTrace(2, false).GetFrames() ?? Array.Empty<System.Diagnostics.StackFrame>())
                 {
-                    MethodBase method = frame.GetMethod();
+                    MethodBase method = Harmony.GetOriginalMethodFromStackframe(frame);
                     Type type = method != null ? method.DeclaringType : null;
                     if (type == null) continue;
                     if ((type.Assembly?.GetName().Name ?? string.Empty).Equals("Solbero", StringComparison.OrdinalIgnoreCase) ||

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using BepInEx.Configuration;
 using GalmeRex.Example;
 using Solbero;
@@ -268,38 +267,46 @@ namespace GalmeRex.Tests
         }
 
         [Fact]
-        public void SolberoClaimOwnershipIsLoggedAndBlockedForStationClaimOnAClientStation()
+        public void SolberoClaimOwnershipIsLoggedAndCountedWithItsSolberoCaller()
         {
             ConfigEntry<bool> diag = PeerScope.Config("Diagnostics", "Enabled", false);
-            MethodInfo own = typeof(StationClaim).GetMethod("Own", BindingFlags.NonPublic | BindingFlags.Static);
+            ConfigEntry<float> every = PeerScope.Config("Diagnostics", "SummarySeconds", 10f);
             GameObject settlerPrefab = new GameObject("Solbero_Settler");
             ZNetScene.instance.m_prefabs.Add(settlerPrefab);
+            // Runs frames until the next host summary and reads its Solbero claim count.
+            Func<long> claims = () =>
+            {
+                for (int n = PeerScope.Count("[SUMMARY][HOST]"), i = 0; i < 120 && PeerScope.Count("[SUMMARY][HOST]") == n; i++) Host.RunFrames(1);
+                lock (HostFixture.Lines) return long.Parse(System.Text.RegularExpressions.Regex.Match(HostFixture.Lines.Last(l => l.Contains("[SUMMARY][HOST]")), @"clientSolberoClaims=(\d+)").Groups[1].Value);
+            };
             try
             {
                 diag.Value = true;
+                every.Value = 0.5f;
                 using (PeerScope peer = new PeerScope(true, false, 1L))
                 {
+                    long before = claims();
                     ZNetView oven = peer.Station("piece_oven", Vector3.zero, 42L);
-                    own.Invoke(null, new object[] { oven });
-                    Assert.Equal(1L, oven.GetZDO().GetOwner());
-                    Assert.True(HostFixture.Logged("[CLAIM][HOST] Solbero ClaimOwnership prefab=piece_oven id=" + oven.GetZDO().m_uid + " owner=42->1 caller=Solbero.StationClaim.Own"));
+                    Assert.True(Ownership.Take(oven));
+                    Assert.True(HostFixture.Logged("[CLAIM][HOST] Solbero ClaimOwnership prefab=piece_oven id=" + oven.GetZDO().m_uid + " owner=42->1 caller=Solbero.Ownership.Take"));
+                    Assert.Equal(before + 1, claims());
 
                     ZNetView settler = peer.Station("settler", Vector3.zero, 1L);
                     settler.GetZDO().SetPrefab("Solbero_Settler".GetStableHashCode());
                     settler.GetZDO().SetOwner(7L);
                     Assert.True(HostFixture.Logged("[OWNER][HOST] Solbero_Settler id=" + settler.GetZDO().m_uid + " 1->7 requested=7"));
                 }
-                using (PeerScope peer = new PeerScope(false, false, 5L, 1L))
+                using (PeerScope peer = new PeerScope(true, true, 1L, 42L))
                 {
-                    peer.LocalPlayer(Vector3.zero);
-                    ZNetView oven = peer.Station("piece_oven", Vector3.zero, 77L);
-                    own.Invoke(null, new object[] { oven });
-                    Assert.Equal(77L, oven.GetZDO().GetOwner());
+                    ZNetView chest = peer.Station("piece_chest", Vector3.zero, 42L);
+                    Assert.False(Ownership.Take(chest));
+                    Assert.True(HostFixture.Logged("[BLOCK] Solbero server object takeover prefab=piece_chest id=" + chest.GetZDO().m_uid + " owner=42 is a connected peer; caller=Solbero.Ownership.Take"));
                 }
             }
             finally
             {
                 diag.Value = false;
+                every.Value = 10f;
                 ZNetScene.instance.m_prefabs.Remove(settlerPrefab);
                 UnityEngine.Object.Destroy(settlerPrefab);
             }
