@@ -1890,6 +1890,7 @@ namespace GalmeRex
         {
             ZPackage package = new ZPackage();
             int count = ids == null ? 0 : Mathf.Min(MaxEntries, ids.Count);
+            if (count == 0) return string.Empty;
             package.Write(count);
             for (int i = 0; i < count; i++)
             {

@@ -36,6 +36,27 @@ namespace GalmeRex.Tests
         }
 
         [Fact]
+        public void ConfiguredFarmerWithNoMarkersMovesOnceAndReadsBackEmpty()
+        {
+            Frithstone stone = ResidentSetup.Stone(8004);
+            SettlerController ida = ResidentSetup.Resident("Ida", 8004, "res4");
+            try
+            {
+                ZDO resident = ResidentSetup.Zdo(ida);
+                ResidentSetup.Raw(ZDOExtraData.s_ints, resident, "inn_farmer_markers_configured", 1);
+                ResidentSetup.Raw(ZDOExtraData.s_strings, resident, "inn_farmer_markers", "");
+
+                ida.RunOwnerTick();
+
+                Assert.Equal(new byte[] { 1, 3, 0, 0, 0, 0, 0, 0 }, ResidentSetup.Zdo(stone).GetByteArray("isl_ra_res4"));
+                Assert.False(ResidentSetup.HasRaw(ZDOExtraData.s_ints, resident, "inn_farmer_markers_configured"));
+                Assert.False(ResidentSetup.HasRaw(ZDOExtraData.s_strings, resident, "inn_farmer_markers"));
+                Assert.Equal("", resident.GetString("inn_farmer_markers", "x"));
+            }
+            finally { ResidentSetup.Destroy(ida, stone); }
+        }
+
+        [Fact]
         public void RemoteStoneGetsTheWriteByRpcAndOnlyItsOwnerAppliesWellFormedPayloads()
         {
             Frithstone stone = ResidentSetup.Stone(8002);
