@@ -19,7 +19,10 @@ namespace GalmeRex.Tests
         public void StalledCaretakerWithinReachDepositsIntoTheChest()
         {
             SettlerController settler = CaretakerKit.Settler();
-            Container chest = CaretakerKit.Chest(new Vector3(2.5f, 0f, 0f));
+            Container chest = CaretakerKit.Chest(new Vector3(1.8f, 0f, 0f));
+            // The only walkable ground is where the settler stands: 1.8 m from the chest, inside
+            // the 2.8 m reach but never within stock's 1.5 m arrival distance.
+            UnityEngine.AI.NavMesh.Ground.Add(CaretakerKit.Origin);
             try
             {
                 CaretakerJob job = Sort(settler, chest.gameObject, CaretakerJob.Chore.SortToChest);
@@ -36,7 +39,7 @@ namespace GalmeRex.Tests
                 Assert.Equal(4, chest.GetInventory().CountItems("$item_wood"));
                 Assert.Equal(0, settler.Inv.CountItems("$item_wood"));
             }
-            finally { CaretakerKit.Destroy(settler, chest); }
+            finally { UnityEngine.AI.NavMesh.Ground.Clear(); CaretakerKit.Destroy(settler, chest); }
         }
 
         [Fact]
