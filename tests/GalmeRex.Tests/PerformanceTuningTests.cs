@@ -22,6 +22,7 @@ namespace GalmeRex.Tests
             try
             {
                 SettlerController controller = settler.GetComponent<SettlerController>();
+                controller.HomePosition = settler.transform.position; // the drop lies in the settlement
                 SceneObjectCache.Entry<Pickable>.Items = new Pickable[0];
                 SceneObjectCache.Entry<Pickable>.Initialized = true;
                 float stale = SceneObjectCache.Entry<Pickable>.RefreshedAt = Time.unscaledTime - 1.8f;
