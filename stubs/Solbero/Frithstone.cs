@@ -1,4 +1,5 @@
-// Stand-in for Solbero's Frithstone: the settlement stone; it keeps a list of the live stones.
+// Stand-in for Solbero's Frithstone: the settlement stone; it keeps a list of the live stones, and
+// using it opens the settlement panel for it.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -20,5 +21,14 @@ namespace Solbero
         }
 
         private void OnDestroy() { Instances.Remove(this); }
+
+        /// <summary>Using the stone opens the settlement panel for it (holding the key does not).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool Interact(Humanoid user, bool hold, bool alt)
+        {
+            if (hold) return false;
+            UI.SolberoGui.Open(this);
+            return true;
+        }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for Solbero's settlement panel (Solbero.UI.SolberoGui): a tab bar over one body per tab
-// for the panel's Frithstone, the open tab, and the static helpers it builds lists, grids, notes and
-// buttons with.
+// for the panel's Frithstone (opened by using the stone), the open tab, and the static helpers it
+// builds lists, grids, notes and buttons with.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,6 +33,21 @@ namespace Solbero.UI
         /// <summary>The button under the pointer, whose tooltip shows.</summary>
         private Button _over;
         private Frithstone _frithstone;
+
+        /// <summary>The panel, made the first time a stone opens it.</summary>
+        public static SolberoGui Instance { get; private set; }
+
+        /// <summary>Shows the panel for the stone: its tabs built afresh, the first one open.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static SolberoGui Open(Frithstone stone)
+        {
+            if (Instance == null) Instance = new GameObject("SolberoGui").AddComponent<SolberoGui>();
+            Instance._frithstone = stone;
+            Instance.gameObject.SetActive(true);
+            Instance.BuildTabs();
+            Instance.OpenTab(0);
+            return Instance;
+        }
 
         private void Awake()
         {

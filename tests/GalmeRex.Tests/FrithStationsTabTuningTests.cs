@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using HarmonyLib;
 using Solbero;
 using Solbero.UI;
 using UnityEngine;
@@ -10,24 +9,33 @@ using Xunit;
 
 namespace GalmeRex.Tests
 {
-    /// <summary>Player 42 is local at the origin, where it founded a frith; the panel shows that frith.</summary>
+    /// <summary>Player 42 is local at the origin, where it founded a frith; using the stone opens the
+    /// panel for that frith.</summary>
     [Collection("Host")]
     public class FrithStationsTabTuningTests : IDisposable
     {
         private readonly List<GameObject> _made = new List<GameObject>();
         private readonly Player _oldLocal = Player.m_localPlayer;
         private readonly Player _player;
-        private readonly SolberoGui _gui;
+        private readonly Frithstone _frith;
+        private SolberoGui _gui;
 
         public FrithStationsTabTuningTests()
         {
             _player = Make("player", Vector3.zero, typeof(ZNetView), typeof(Player)).GetComponent<Player>();
             _player.m_playerID = 42L;
             Player.m_localPlayer = _player;
-            Frithstone frith = Make("frith", Vector3.zero, typeof(ZNetView), typeof(Frithstone)).GetComponent<Frithstone>();
-            frith.OwnerId = 42L;
-            _gui = Make("panel", Vector3.zero, typeof(SolberoGui)).GetComponent<SolberoGui>();
-            Traverse.Create(_gui).Field("_frithstone").SetValue(frith);
+            _frith = Make("frith", Vector3.zero, typeof(ZNetView), typeof(Frithstone)).GetComponent<Frithstone>();
+            _frith.OwnerId = 42L;
+        }
+
+        /// <summary>The player uses the stone, then picks the Stock tab.</summary>
+        private void OpenPanelAtStock()
+        {
+            Assert.True(_frith.Interact(_player, false, false));
+            _gui = SolberoGui.Instance;
+            _made.Add(_gui.gameObject);
+            Tab(1).onClick.Invoke();
         }
 
         public void Dispose()
@@ -62,8 +70,7 @@ namespace GalmeRex.Tests
         {
             CookingStation cook = Station<CookingStation>("$piece_cookingstation", new Vector3(12f, 0f, 0f));
             GalmeRex.Example.Host.RunFrames(1); // the scene registry publishes new stations each frame
-            _gui.BuildTabs();
-            _gui.OpenTab(1);
+            OpenPanelAtStock();
             Assert.Equal("inn_panel_tab_stations", Tab(2).name); // stock: Residents, Stock, Jobs
             Assert.Equal("Stations", Label(Tab(2)));
 
@@ -71,12 +78,12 @@ namespace GalmeRex.Tests
             Transform stationsBody = Child("Body/inn_panel_tab_stations_body");
             Assert.True(stationsBody.gameObject.activeSelf);
             Assert.False(Child("Body/inn_panel_tab_stock_body").gameObject.activeSelf);
-            Assert.Equal(-1, Traverse.Create(_gui).Field("_open").GetValue<int>());
             Button tile = Tiles().Single();
             Assert.Equal("Piece cookingstation\n12 m", Label(tile));
             _player.transform.position = new Vector3(6f, 0f, 0f);
             _gui.Refresh();
             Assert.Equal("Piece cookingstation\n6 m", Label(tile));
+            Assert.Equal(Color.white, Tab(1).GetComponentInChildren<Text>().color); // Stock no longer counts as open
 
             tile.onClick.Invoke();
             Assert.True(cook.GetComponent<ZNetView>().GetZDO().GetBool("inn_lagfix_ignore_station"));
@@ -96,8 +103,7 @@ namespace GalmeRex.Tests
             Station<CookingStation>("Wild", new Vector3(4f, 0f, 0f), creator: 0L);
             Station<CookingStation>("Far", new Vector3(80f, 0f, 0f));
             GalmeRex.Example.Host.RunFrames(1); // the scene registry publishes new stations each frame
-            _gui.BuildTabs();
-            _gui.OpenTab(1);
+            OpenPanelAtStock();
 
             Tab(2).onClick.Invoke();
 
@@ -110,8 +116,7 @@ namespace GalmeRex.Tests
             Station<Smelter>("Smelter", new Vector3(6f, 0f, 0f));
             _player.m_playerID = 7L;
             GalmeRex.Example.Host.RunFrames(1); // the scene registry publishes new stations each frame
-            _gui.BuildTabs();
-            _gui.OpenTab(1);
+            OpenPanelAtStock();
 
             Assert.False(Tab(2).interactable);
             Tab(2).onClick.Invoke();
