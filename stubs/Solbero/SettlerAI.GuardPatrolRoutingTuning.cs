@@ -43,18 +43,21 @@ namespace Solbero
             m_path.Clear();
         }
 
-        /// <summary>Starts a recovery route to the move target: a complete one if nothing
-        /// blocks the way, else (when allowShortOf) one pulled back short of the obstacle.</summary>
+        /// <summary>Starts a recovery route to the move target: the complete one the physical
+        /// planner builds for this settler, else (when allowShortOf) one pulled back short of the
+        /// obstacle.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryBeginRecoveryRoute(bool allowShortOf)
         {
             if (Time.time < _nextRecoveryRouteSearch) return false;
             _nextRecoveryRouteSearch = Time.time + RecoverySearchInterval;
             List<Vector3> route = null;
-            if (CivilPathPlanner.HasRoute(transform.position, _moveTarget, m_pathAgentType))
-                route = new List<Vector3> { _moveTarget };
-            else if (!allowShortOf || !TryRouteShortOf(_moveTarget, ref route) || route == null || route.Count == 0)
-                return false;
+            if (!CivilPathPlanner.TryBuildPath(transform.position, _moveTarget, transform, name + " (recovery)", ref route, false, 6f) || route == null || route.Count == 0)
+            {
+                route = null;
+                if (!allowShortOf || !TryRouteShortOf(_moveTarget, ref route) || route == null || route.Count == 0)
+                    return false;
+            }
             _recoveryRoute = new RecoveryRoute { Points = route, ExpiresAt = Time.time + RecoveryRouteSeconds };
             _moveTarget = route[0];
             return true;

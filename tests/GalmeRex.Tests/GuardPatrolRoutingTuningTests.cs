@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using GalmeRex.Example;
 using Solbero;
 using UnityEngine;
 using Xunit;
@@ -43,17 +45,34 @@ namespace GalmeRex.Tests
         }
 
         [Fact]
-        public void PatrolWithAnOpenWayStartsTheCompleteRoute()
+        public void PatrolBehindAWallWalksTheCompleteRouteAroundItOnceThePlannerPublishes()
         {
             SettlerController guard = Guard();
+            GameObject wall = new GameObject("wall");
+            wall.transform.position = new Vector3(0, 0, 5);
+            wall.AddComponent<BoxCollider>().size = new Vector3(8, 2, 0.4f);
             try
             {
+                float began = Time.time;
+                // The patrol job asks for its post every frame; the planner works between frames.
                 guard.GoTo(Post, 1f, false, SettlerWork.TargetKind.PatrolPost, "", "");
+                Assert.Null(guard._ai._recoveryRoute);
+                while (guard._ai._recoveryRoute == null && Time.time - began < 3f)
+                {
+                    Host.RunFrames(1, 0.02f);
+                    guard.GoTo(Post, 1f, false, SettlerWork.TargetKind.PatrolPost, "", "");
+                }
 
-                Assert.Equal(new[] { Post }, guard._ai._recoveryRoute.Points);
-                Assert.Equal(Post, guard._ai._requestedTarget);
+                List<Vector3> route = guard._ai._recoveryRoute.Points;
+                Assert.Equal(Post, route[route.Count - 1]);
+                Assert.Contains(route, p => Mathf.Abs(p.x) > 4f); // round the wall's end
+                Assert.Equal(route[0], guard._ai._moveTarget);
             }
-            finally { Object.Destroy(guard.gameObject); }
+            finally
+            {
+                Object.Destroy(guard.gameObject);
+                Object.Destroy(wall);
+            }
         }
     }
 }
