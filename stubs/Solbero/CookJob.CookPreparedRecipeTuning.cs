@@ -21,8 +21,7 @@ namespace Solbero.Jobs
         public void Tick(SettlerController settler)
         {
             if (_errand != Errand.Nothing) return;
-            Container chest = settler.ResolveStorage();
-            ItemDrop raw = PickSomethingToCook(settler, chest, out CookingStation station, out bool blocked);
+            ItemDrop raw = Survey(settler, out Container chest);
             if (raw == null)
             {
                 settler.SetStatus(IdleStatus(chest));
@@ -69,7 +68,7 @@ namespace Solbero.Jobs
         /// <summary>Takes the wanted items from the chest when in reach, otherwise walks to it.</summary>
         public FetchResult Fetch(SettlerController settler, Container source)
         {
-            if (source == null || string.IsNullOrEmpty(_wantedItem) || source.GetInventory().CountItems(_wantedItem) < _wantedCount) return FetchResult.GaveUp;
+            if (source == null || string.IsNullOrEmpty(_wantedItem) || !SettlementStorage.HasSupply(source, _wantedItem, _wantedCount)) return FetchResult.GaveUp;
             if (!settler.CanInteractWith(source.gameObject, 2.8f))
             {
                 settler.Approach(source.gameObject, 1.5f, true);

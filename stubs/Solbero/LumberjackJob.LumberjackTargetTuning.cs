@@ -8,11 +8,7 @@ namespace Solbero.Jobs
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void FindTree(SettlerController settler, int maxSize)
         {
-            var anchors = settler.Anchors();
-            int tier = 0;
-            float distanceSqr = 0f;
-            _tree = settler.NearestFelled(anchors, maxSize) ?? settler.NearestStanding(anchors, maxSize, ref tier, ref distanceSqr);
-            if (_tree != null) _treeLastSeenAt = _tree.Center;
+            if (settler.TryFindChopTarget(settler.Anchors(), maxSize, out _tree)) _treeLastSeenAt = _tree.Center;
         }
 
         /// <summary>Whether the job still holds a valid target.</summary>

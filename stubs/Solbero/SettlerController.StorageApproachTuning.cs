@@ -95,7 +95,7 @@ namespace Solbero
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ApproachStorage(GameObject storage, bool run)
         {
-            if (!SearchStoragePost(storage, out Vector3 post))
+            if (!TryFindStoragePost(storage, out Vector3 post))
             {
                 Approach(storage, 1f, run);
                 return;
