@@ -1,6 +1,4 @@
-using System.Reflection;
 using GalmeRex.Example;
-using HarmonyLib;
 using Solbero;
 using UnityEngine;
 using Xunit;
@@ -10,49 +8,37 @@ namespace GalmeRex.Tests
     [Collection("Host")]
     public class HotpathAuditTuningTests
     {
-        [Fact]
-        public void EnabledAuditLogsSlowCallsAndSummaries()
+        /// <summary>Runs in the audited start: a slow synchronous route check (the incremental planner
+        /// is off there, so it searches its whole 4 ms budget), a forage search and a storage
+        /// approach by Ada, then frames until the first summary.</summary>
+        public static void AdaWorks()
         {
-            var config = Host.GalmeRex.Config;
-            var audit = config.Bind("Diagnostics", "HotpathAuditEnabled", false);
-            var diagnostics = config.Bind("Diagnostics", "Enabled", false);
-            var incremental = config.Bind("Performance", "PhysicalPlannerIncrementalEnabled", true);
-            GameObject settler = new GameObject("Ada", typeof(SettlerController));
+            SettlerController ada = new GameObject("Ada", typeof(SettlerController)).GetComponent<SettlerController>();
             GameObject block = new GameObject("audit-block", typeof(BoxCollider));
             Vector3 start = new Vector3(-300f, 0f, -300f), walledIn = new Vector3(-270f, 0f, -300f);
             block.transform.position = walledIn;
             block.GetComponent<BoxCollider>().size = new Vector3(4f, 4f, 4f);
-            try
-            {
-                // The audit is read at start, so start it as a restart with the setting on would.
-                audit.Value = true;
-                diagnostics.Value = true;
-                object log = AccessTools.Field(typeof(GalmeRex.Plugin), "Log").GetValue(null);
-                object harmony = AccessTools.Field(typeof(GalmeRex.Plugin), "_harmony").GetValue(Host.GalmeRex);
-                typeof(GalmeRex.Plugin).Assembly.GetType("GalmeRex.HotpathAuditTuning")
-                    .GetMethod("Initialize", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new[] { config, log, harmony });
+            Host.RunFrames(21); // a slow call is reported at most once per 2 s, counted from the start
+            CivilPathPlanner.HasRoute(start, walledIn, Pathfinding.AgentType.Humanoid);
+            ada.TryFindForageTarget(out Pickable _);
+            GameObject chest = new GameObject("chest", typeof(Container));
+            chest.transform.position = new Vector3(6f, 0f, 0f);
+            ada.ApproachStorage(chest, false);
+            Host.RunFrames(80);
+        }
 
-                // A synchronous route check that searches for its whole 4 ms budget is slow.
-                incremental.Value = false;
-                Host.RunFrames(1);
-                Assert.False(CivilPathPlanner.HasRoute(start, walledIn, Pathfinding.AgentType.Humanoid));
-                Assert.True(HostFixture.Logged("[HOTPATH-SLOW] nav.HasRouteSync "));
-                settler.GetComponent<SettlerController>().TryFindForageTarget(out Pickable _);
+        [Fact]
+        public void AuditOnInTheCfgAtStartBindsEveryMemberAndLogsSlowCallsAndSummaries()
+        {
+            string[] log = VersionProbe.Run(null, "[Diagnostics]\nEnabled = true\nHotpathAuditEnabled = true\n[Performance]\nPhysicalPlannerIncrementalEnabled = false\n", true, AdaWorks);
 
-                Host.RunFrames(101);
-                Assert.True(HostFixture.Logged("[HOTPATH] 10s methods: "));
-                Assert.True(HostFixture.Logged("nav.HasRouteSync 1x total="));
-                Assert.True(HostFixture.Logged("search.Forage 1x total="));
-                Assert.True(HostFixture.Logged("@Ada"));
-            }
-            finally
-            {
-                audit.Value = false;
-                diagnostics.Value = false;
-                incremental.Value = true;
-                Object.Destroy(settler);
-                Object.Destroy(block);
-            }
+            Assert.DoesNotContain(log, l => l.Contains("[HOTPATH] Could not bind"));
+            Assert.Contains(log, l => l.Contains("[HOTPATH-SLOW] nav.HasRouteSync "));
+            string summary = Assert.Single(log, l => l.Contains("[HOTPATH] 10s methods: "));
+            Assert.Contains("nav.HasRouteSync 1x total=", summary);
+            Assert.Contains("search.Forage 1x total=", summary);
+            Assert.Contains("storage.FindPost 1x total=", summary);
+            Assert.Contains("@Ada", summary);
         }
     }
 }

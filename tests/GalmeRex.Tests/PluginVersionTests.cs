@@ -13,10 +13,11 @@ namespace GalmeRex.Tests
 {
     /// <summary>Starts the example host once more inside a new AppDomain whose base directory holds
     /// the Solbero stand-in built under another version (solbero-&lt;version&gt;/, made by the test
-    /// project's BuildOtherSolberoVersions target), and returns its log lines and what it saw.</summary>
+    /// project's BuildOtherSolberoVersions target), runs inDomain there after the start when given (a
+    /// static method, as it crosses the AppDomain), and returns its log lines and what it saw.</summary>
     public sealed class VersionProbe : MarshalByRefObject
     {
-        public static string[] Run(string solberoVersion, string config, bool withBetterOrganisation = true)
+        public static string[] Run(string solberoVersion, string config, bool withBetterOrganisation = true, Action inDomain = null)
         {
             string bin = Path.GetDirectoryName(new Uri(typeof(VersionProbe).Assembly.CodeBase).LocalPath);
             string dir = solberoVersion == null ? bin : Path.Combine(bin, "solbero-" + solberoVersion);
@@ -24,12 +25,12 @@ namespace GalmeRex.Tests
             try
             {
                 VersionProbe probe = (VersionProbe)domain.CreateInstanceAndUnwrap(typeof(VersionProbe).Assembly.FullName, typeof(VersionProbe).FullName);
-                return probe.Start(config, withBetterOrganisation);
+                return probe.Start(config, withBetterOrganisation, inDomain);
             }
             finally { AppDomain.Unload(domain); }
         }
 
-        public string[] Start(string config, bool withBetterOrganisation)
+        public string[] Start(string config, bool withBetterOrganisation, Action inDomain)
         {
             List<string> lines = new List<string>();
             ManualLogSource.LineWritten += (level, source, text) => lines.Add("[" + level + ":" + source + "] " + text);
@@ -37,6 +38,7 @@ namespace GalmeRex.Tests
             Directory.CreateDirectory(configDir);
             File.WriteAllText(Path.Combine(configDir, Plugin.Guid + ".cfg"), config);
             Host.Start(configDir, withBetterOrganisation);
+            inDomain?.Invoke();
             // A resident whose status was compacted to id 29 by GalmeRex on 0.1.9.
             GameObject settler = new GameObject("Solbero_Settler(Clone)");
             ZDO zdo = settler.AddComponent<ZNetView>().GetZDO();
