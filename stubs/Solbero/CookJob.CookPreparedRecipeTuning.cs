@@ -51,7 +51,7 @@ namespace Solbero.Jobs
             foreach (CookingStation cooker in Object.FindObjectsByType<CookingStation>(FindObjectsSortMode.None))
             {
                 if (!settler.InSettlementArea(cooker.transform.position)) continue;
-                CookingStation.ItemConversion conversion = cooker.m_conversion.FirstOrDefault(c => c.m_from != null && chest.GetInventory().CountItems(c.m_from.m_itemData.m_shared.m_name) > 0);
+                CookingStation.ItemConversion conversion = cooker.m_conversion.FirstOrDefault(c => c.m_from != null && SettlementStorage.HasSupply(chest, c.m_from.m_itemData.m_shared.m_name, 1));
                 if (conversion == null) continue;
                 station = cooker;
                 return conversion.m_from;

@@ -15,9 +15,7 @@ namespace Solbero
             if (_field == null) return "";
             Vector3 center = _field.transform.position;
             float radius = _field.Radius;
-            int planted = 0, ready = 0;
-            foreach (Plant plant in FindObjectsByType<Plant>(FindObjectsSortMode.None))
-                if (Utils.DistanceXZ(plant.transform.position, center) <= radius) planted++;
+            int planted = Jobs.FarmerJob.CropsInGround(center, radius), ready = 0;
             foreach (Pickable pickable in FindObjectsByType<Pickable>(FindObjectsSortMode.None))
                 if (Utils.DistanceXZ(pickable.transform.position, center) <= radius && pickable.CanBePicked()) ready++;
             return string.Format(Localization.instance.Localize("$inn_field_state"), planted, ready);
