@@ -59,10 +59,11 @@ namespace GalmeRex.Tests
                 Assert.Null(guard._ai._recoveryRoute);
                 while (guard._ai._recoveryRoute == null && Time.time - began < 3f)
                 {
-                    Host.RunFrames(1, 0.02f);
+                    Host.RunFrames(1, 0.01f);
                     guard.GoTo(Post, 1f, false, SettlerWork.TargetKind.PatrolPost, "", "");
                 }
 
+                Assert.NotNull(guard._ai._recoveryRoute);
                 List<Vector3> route = guard._ai._recoveryRoute.Points;
                 Assert.Equal(Post, route[route.Count - 1]);
                 Assert.Contains(route, p => Mathf.Abs(p.x) > 4f); // round the wall's end
