@@ -21,8 +21,7 @@ namespace Solbero.Jobs
         public void Tick(SettlerController settler)
         {
             if (_errand != Errand.Nothing) return;
-            Container chest = settler.ResolveStorage();
-            ItemDrop raw = PickSomethingToCook(settler, chest, out CookingStation station, out bool blocked);
+            ItemDrop raw = Survey(settler, out Container chest);
             if (raw == null)
             {
                 settler.SetStatus(IdleStatus(chest));
@@ -52,7 +51,7 @@ namespace Solbero.Jobs
             foreach (CookingStation cooker in Object.FindObjectsByType<CookingStation>(FindObjectsSortMode.None))
             {
                 if (!settler.InSettlementArea(cooker.transform.position)) continue;
-                CookingStation.ItemConversion conversion = cooker.m_conversion.FirstOrDefault(c => c.m_from != null && chest.GetInventory().CountItems(c.m_from.m_itemData.m_shared.m_name) > 0);
+                CookingStation.ItemConversion conversion = cooker.m_conversion.FirstOrDefault(c => c.m_from != null && SettlementStorage.HasSupply(chest, c.m_from.m_itemData.m_shared.m_name, 1));
                 if (conversion == null) continue;
                 station = cooker;
                 return conversion.m_from;
@@ -69,7 +68,7 @@ namespace Solbero.Jobs
         /// <summary>Takes the wanted items from the chest when in reach, otherwise walks to it.</summary>
         public FetchResult Fetch(SettlerController settler, Container source)
         {
-            if (source == null || string.IsNullOrEmpty(_wantedItem) || source.GetInventory().CountItems(_wantedItem) < _wantedCount) return FetchResult.GaveUp;
+            if (source == null || string.IsNullOrEmpty(_wantedItem) || !SettlementStorage.HasSupply(source, _wantedItem, _wantedCount)) return FetchResult.GaveUp;
             if (!settler.CanInteractWith(source.gameObject, 2.8f))
             {
                 settler.Approach(source.gameObject, 1.5f, true);
