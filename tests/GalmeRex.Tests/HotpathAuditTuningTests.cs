@@ -11,7 +11,7 @@ namespace GalmeRex.Tests
         /// <summary>Runs in the audited start: a slow synchronous route check (the incremental planner
         /// is off there, so it searches its whole 4 ms budget), a forage search and a storage
         /// approach by Ada, then frames until the first summary.</summary>
-        public static void AdaWorks()
+        internal static void AdaWorks()
         {
             SettlerController ada = new GameObject("Ada", typeof(SettlerController)).GetComponent<SettlerController>();
             GameObject block = new GameObject("audit-block", typeof(BoxCollider));
