@@ -442,11 +442,12 @@ namespace GalmeRex
             // The inn_sort_cargo tag makes normal Caretaker return-to-storage carry this item, and
             // makes CountInFlightSortingCargo count it toward stock while it is carried.
             output.m_customData["inn_sort_cargo"] = "1";
-            // Space is checked before any ingredient is removed, so a full pack waits here with
-            // ingredients intact instead of losing them.
+            // Space is checked before any ingredient is removed, so a full pack abandons the craft
+            // with ingredients intact instead of losing them.
             if (!inventory.CanAddItem(output, output.m_stack))
             {
                 SetStatus(settler, "No room for crafted " + Friendly(state.Plan.OutputName));
+                DropState(job, settler, true);
                 return true;
             }
 

@@ -108,6 +108,31 @@ namespace GalmeRex.Tests
         }
 
         [Fact]
+        public void FullPackAtTheBenchAbandonsTheCraftAndReturnsTheIngredients()
+        {
+            CaretakerJob job = Caretaker(7L, out SettlerController settler);
+            settler.Inv = new Inventory("Settler", null, 1, 1); // the 8 wood fill it: no slot for the arrows
+            settler.transform.position = _chest.transform.position + Vector3.right;
+            job.Tick(settler);
+            job.Tick(settler);
+            Assert.Equal(8, settler.Inv.CountItems(Wood));
+            settler.transform.position = _bench.transform.position + Vector3.right;
+            job.Tick(settler);
+            Host.RunFrames(1, 3.1f);
+            job.Tick(settler);
+            job.Tick(settler);
+            Assert.Equal("$inn_doing_caretaker_idle", settler.CurrentStatusText); // not held at the bench: the stock Tick runs
+            ItemDrop.ItemData wood = settler.Inv.GetAllItems().Single();
+            Assert.Equal(8, wood.m_stack);
+            Assert.Equal("1", wood.m_customData["inn_sort_cargo"]); // handed back to storage
+
+            CaretakerJob other = Caretaker(7L, out SettlerController otherSettler);
+            other.Tick(otherSettler);
+            other.Tick(otherSettler);
+            Assert.Equal(Wood, other._wantedItem); // the claim on the arrows was released
+        }
+
+        [Fact]
         public void ReservedIngredientsInFlightOutputAndAnotherCaretakersClaimKeepItIdle()
         {
             SettlementProduction.Targets[Wood] = 25; // only 5 of the 30 wood above the reserve
