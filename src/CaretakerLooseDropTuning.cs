@@ -856,6 +856,10 @@ namespace GalmeRex
             // (measured horizontally) counts, so a drop next to a claimed item is treated as
             // already claimed.
             Claim pile = FindPileClaim(position, now, priority, family);
+            // A live claim on this very drop always counts, whatever its family.
+            Claim exact;
+            if (pile == null && Claims.TryGetValue(key, out exact) && ClaimAlive(exact, now))
+                pile = exact;
             // Distance is measured to the existing pile's anchor when there is one, so every
             // contender for the same pile is measured against one point.
             float distance = HorizontalDistance(((Component)settler).transform.position, pile != null ? pile.Anchor : position);

@@ -114,6 +114,19 @@ namespace GalmeRex.Tests
         }
 
         [Fact]
+        public void ASpecialistOfAnotherRoleLeavesAClaimedDropAlone()
+        {
+            Vector3 o = new Vector3(700f, 0f, -300f);
+            ItemDrop wood = Loose("$item_wood", o);
+            SettlerController lumberjack = Resident(o + new Vector3(5f, 0f, 0f), SettlerRole.Lumberjack, o);
+            SettlerController miner = Resident(o + new Vector3(-1f, 0f, 0f), SettlerRole.Miner, o);
+            Assert.Same(wood, lumberjack.FindNearestWoodDrop()); // the lumberjack claims the wood (priority 3)
+            Assert.Equal(0, miner.CollectNearbyWhere(d => true)); // same priority, other role: stock 1, it pockets the wood
+            Assert.True(wood != null);
+            Assert.Same(wood, lumberjack.FindNearestWoodDrop()); // still the lumberjack's
+        }
+
+        [Fact]
         public void TwoResidentsOfOneRoleDoNotChaseTheSameDrop()
         {
             Vector3 o = new Vector3(700f, 0f, -400f);
