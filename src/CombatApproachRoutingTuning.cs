@@ -400,7 +400,7 @@ namespace GalmeRex
             // never open persistent doors.
             if (IsGuard(_controllerField?.GetValue(__instance)))
             {
-                __result = false;
+                __result = true;
                 return false;
             }
 

@@ -92,5 +92,25 @@ namespace GalmeRex.Tests
             }
             finally { CombatKit.Destroy(stone, door, ai, boar, wolf); }
         }
+
+        [Fact]
+        public void AGuardLeavesTheShutFrithDoorItsRouteCrossesShut()
+        {
+            Vector3 at = new Vector3(0f, 0f, -920f);
+            Frithstone stone = PersistentGatewayLinksTuningTests.Stone(at);
+            Door door = PersistentGatewayLinksTuningTests.Door(at + new Vector3(2f, 0f, 0f));
+            door.transform.rotation = Quaternion.LookRotation(Vector3.right);
+            door.gameObject.AddComponent<BoxCollider>();
+            SettlerAI ai = Fighter(at);
+            ai._controller.CurrentRole = SettlerRole.Guard;
+            Character boar = CombatKit.Creature("Boar", at + new Vector3(6f, 0f, 0f));
+            try
+            {
+                CombatKit.SetTarget(ai, boar);
+                ai.DriveCombat(0.02f); // a fighter opens it here; a guard never opens a persistent door
+                Assert.Equal(0, door.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state, 0));
+            }
+            finally { CombatKit.Destroy(stone, door, ai, boar); }
+        }
     }
 }
