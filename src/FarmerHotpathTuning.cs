@@ -499,7 +499,10 @@ namespace GalmeRex
                 // looking up a fiddlehead crop gives null.
                 if (instruction.opcode == OpCodes.Ret && _cropType != null && _filterCropFindResult != null)
                 {
-                    yield return new CodeInstruction(OpCodes.Call, _filterCropFindResult);
+                    CodeInstruction filterCall = new CodeInstruction(OpCodes.Call, _filterCropFindResult);
+                    filterCall.labels.AddRange(instruction.labels);
+                    instruction.labels.Clear();
+                    yield return filterCall;
                     yield return new CodeInstruction(OpCodes.Castclass, _cropType);
                 }
                 yield return instruction;
