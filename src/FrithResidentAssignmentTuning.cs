@@ -1176,6 +1176,9 @@ namespace GalmeRex
             {
                 // Never discard an unrecognizable stock/old payload on a write.
                 WriteLegacyFrith(frith, identity, kind, configured, data);
+                // The r103 fields now hold this section, so a readable compact copy of it is
+                // dropped and cannot resurface.
+                ClearCompactSection(frith, identity, kind);
                 return;
             }
             if (kind == AssignmentKind.FarmerTargets)
@@ -1233,6 +1236,38 @@ namespace GalmeRex
             }
             // Only successful compact path removes stock/r103 storage.
             CleanupLegacyFrithFields(frith, identity);
+        }
+
+        private static void ClearCompactSection(
+            ZDO frith,
+            string identity,
+            AssignmentKind kind)
+        {
+            if (!TryReadCompactRecord(frith, identity, out AssignmentRecord compact))
+            {
+                return;
+            }
+            if (kind == AssignmentKind.FarmerTargets)
+            {
+                compact.TargetsPresent = false;
+                compact.FarmerTargets = string.Empty;
+            }
+            else if (kind == AssignmentKind.Farmer)
+            {
+                compact.FarmerPresent = false;
+                compact.FarmerConfigured = false;
+                compact.FarmerMarkers.Clear();
+            }
+            else
+            {
+                compact.GuardPresent = false;
+                compact.GuardConfigured = false;
+                compact.GuardRoute.Clear();
+            }
+            if (TryEncodeRecord(compact, out byte[] encoded))
+            {
+                StoreCompactBlob(frith, identity, encoded, compact.Empty);
+            }
         }
 
         private static void WriteLegacyFrith(

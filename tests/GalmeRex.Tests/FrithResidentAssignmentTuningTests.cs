@@ -107,5 +107,28 @@ namespace GalmeRex.Tests
             }
             finally { ResidentSetup.Destroy(gus, stone); }
         }
+
+        [Fact]
+        public void ClearedFarmerBesideAnUnreadableGuardRouteDoesNotComeBackFromTheCompactRecord()
+        {
+            const string TorchRoute = "AQAAAAEAAAAAAIA/AAAAQAAAQEARcGllY2VfZ3JvdW5kdG9yY2hjAAAAAAAAAA=="; // {1, 1, (1,2,3), piece_groundtorch, 99}
+            Frithstone stone = ResidentSetup.Stone(8005);
+            SettlerController hal = ResidentSetup.Resident("Hal", 8005, "res5");
+            try
+            {
+                ZDO resident = ResidentSetup.Zdo(hal), frith = ResidentSetup.Zdo(stone);
+                frith.Set("isl_ra_res5", new byte[] { 1, 3, 2, 1, 7, 0, 0, 0, 0, 0, 0, 0, 100, 0, 0, 0, 101, 0, 0, 0, 0, 0, 0, 0 });
+                ResidentSetup.Raw(ZDOExtraData.s_ints, frith, "isl_gc_res5", 1);
+                ResidentSetup.Raw(ZDOExtraData.s_strings, frith, "isl_gr_res5", TorchRoute); // not a patrol route: stays r103
+                Assert.Equal(TwoMarkers, resident.GetString("inn_farmer_markers", ""));
+
+                stone.Net.InvokeRPC(Rpc, "1|res5|0|"); // a peer's UI clears the farmer markers
+
+                Assert.Equal("", resident.GetString("inn_farmer_markers", ""));
+                Assert.False(resident.GetBool("inn_farmer_markers_configured", false));
+                Assert.Equal(TorchRoute, resident.GetString("inn_guard_patrol_route", ""));
+            }
+            finally { ResidentSetup.Destroy(hal, stone); }
+        }
     }
 }
