@@ -230,7 +230,7 @@ internal static class PlannerBudgetTuning
         SearchContext s = _active;
         Stopwatch sw = Stopwatch.StartNew();
         int before = s.Expanded;
-        string actor = s.Actor;
+        string actor = string.IsNullOrEmpty(s.Actor) ? "<unnamed>" : s.Actor;
         string phase = s.Phase.ToString();
         float slice = Mathf.Clamp(_sliceMs.Value, 0.25f, 4f);
         try
@@ -339,7 +339,7 @@ internal static class PlannerBudgetTuning
             _active = new SearchContext
             {
                 Start = __0, Goal = __1, Mover = __2, MoverId = moverId, HunterPreyId = preyToken,
-                Actor = string.IsNullOrEmpty(__3) ? "<unnamed>" : __3, AllowPartial = __5, Strict = strictPatrol,
+                Actor = __3, AllowPartial = __5, Strict = strictPatrol,
                 StandingRetry = false, Phase = SearchPhase.GatherBodies, RequestedAt = Time.unscaledTime,
                 DirectDistance = DistanceXZ(__0, __1)
             };

@@ -47,6 +47,29 @@ namespace GalmeRex.Tests
         }
 
         [Fact]
+        public void CallerWithAnEmptyNameGetsItsRouteWhenItAsksAgain()
+        {
+            GameObject mover = new GameObject("planner-unnamed");
+            Vector3 start = new Vector3(300f, 0f, -300f), goal = new Vector3(306f, 0f, -300f);
+            try
+            {
+                List<Vector3> path = null;
+                bool ready = false;
+                for (int frame = 0; frame < 500 && !ready; frame++)
+                {
+                    ready = CivilPathPlanner.TryBuildPath(start, goal, mover.transform, "", ref path, true, 1000f);
+                    if (!ready) Host.RunFrames(1, 0.001f);
+                }
+                Assert.True(ready);
+                Assert.Equal(goal, path[path.Count - 1]);
+            }
+            finally
+            {
+                Object.Destroy(mover);
+            }
+        }
+
+        [Fact]
         public void FallbackClampsEachSearchAndRefusesCallsPastTheFrameCeiling()
         {
             var incremental = Host.GalmeRex.Config.Bind("Performance", "PhysicalPlannerIncrementalEnabled", true);
