@@ -561,7 +561,7 @@ namespace GalmeRex
                 int free = DrawerFreeSpace(target);
                 // A free-space value of -1 means unknown, so the whole stack is offered; for
                 // example, a stack of 50 with 20 free sends 20.
-                int wanted = free > 0 ? Mathf.Min(item.m_stack, free) : item.m_stack;
+                int wanted = free >= 0 ? Mathf.Min(item.m_stack, free) : item.m_stack;
                 if (wanted <= 0)
                 {
                     break;
