@@ -1481,8 +1481,8 @@ namespace GalmeRex
                 // be someone else.
                 return true;
             }
-            object own2 = _myZdoidProperty.GetValue(settler, null);
-            return !(own2 is ZDOID) || (ZDOID)own2 != claimant;
+            object ownZdoid = _myZdoidProperty.GetValue(settler, null);
+            return !(ownZdoid is ZDOID) || (ZDOID)ownZdoid != claimant;
         }
 
         private static Bed ResolveBed(ZDOID id)

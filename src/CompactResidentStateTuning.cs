@@ -652,20 +652,20 @@ namespace GalmeRex
             try
             {
                 if (!(_zdoStrings.GetValue(null) is IDictionary all) || !all.Contains(zdo.m_uid)) return false;
-                var by = all[zdo.m_uid]; if (by == null) return false;
-                var remove = AccessTools.Method(by.GetType(), "Remove", new[] { typeof(int) });
+                var table = all[zdo.m_uid]; if (table == null) return false;
+                var remove = AccessTools.Method(table.GetType(), "Remove", new[] { typeof(int) });
                 if (remove == null) return false;
                 // Entries in the per-object table are keyed by the stable hash of the field name,
                 // so the hash has to match the one the game uses for the same key.
-                object raw = remove.Invoke(by, new object[] { StableHash(key) });
+                object raw = remove.Invoke(table, new object[] { StableHash(key) });
                 bool removed = raw is bool && (bool)raw;
                 // Only a boolean true from Remove counts as a removal. A missing key, or a return
                 // value of any other type, reports false and leaves the data revision as it was.
                 if ((raw is bool ? 1 : 0) == 0 || !removed) return false;
-                var count = AccessTools.Property(by.GetType(), "Count");
+                var count = AccessTools.Property(table.GetType(), "Count");
                 // An object whose string table becomes empty is dropped from the outer map, so it
                 // no longer carries an empty per-object table.
-                if (count != null && Convert.ToInt32(count.GetValue(by, null)) == 0) all.Remove(zdo.m_uid);
+                if (count != null && Convert.ToInt32(count.GetValue(table, null)) == 0) all.Remove(zdo.m_uid);
                 // The data revision is bumped so the removal counts as a change to the object,
                 // just like a normal Set would.
                 BumpDataRevision(zdo); return true;
@@ -680,14 +680,14 @@ namespace GalmeRex
             try
             {
                 if (!(_zdoInts.GetValue(null) is IDictionary all) || !all.Contains(zdo.m_uid)) return false;
-                var by = all[zdo.m_uid]; if (by == null) return false;
-                var remove = AccessTools.Method(by.GetType(), "Remove", new[] { typeof(int) });
+                var table = all[zdo.m_uid]; if (table == null) return false;
+                var remove = AccessTools.Method(table.GetType(), "Remove", new[] { typeof(int) });
                 if (remove == null) return false;
-                object raw = remove.Invoke(by, new object[] { StableHash(key) });
+                object raw = remove.Invoke(table, new object[] { StableHash(key) });
                 bool removed = raw is bool && (bool)raw;
                 if ((raw is bool ? 1 : 0) == 0 || !removed) return false;
-                var count = AccessTools.Property(by.GetType(), "Count");
-                if (count != null && Convert.ToInt32(count.GetValue(by, null)) == 0) all.Remove(zdo.m_uid);
+                var count = AccessTools.Property(table.GetType(), "Count");
+                if (count != null && Convert.ToInt32(count.GetValue(table, null)) == 0) all.Remove(zdo.m_uid);
                 BumpDataRevision(zdo); return true;
             }
             catch (Exception ex) { LogOnce("remove-int:" + key, ex); return false; }
@@ -699,14 +699,14 @@ namespace GalmeRex
             try
             {
                 if (!(_zdoByteArrays.GetValue(null) is IDictionary all) || !all.Contains(zdo.m_uid)) return false;
-                var by = all[zdo.m_uid]; if (by == null) return false;
-                var remove = AccessTools.Method(by.GetType(), "Remove", new[] { typeof(int) });
+                var table = all[zdo.m_uid]; if (table == null) return false;
+                var remove = AccessTools.Method(table.GetType(), "Remove", new[] { typeof(int) });
                 if (remove == null) return false;
-                object raw = remove.Invoke(by, new object[] { StableHash(key) });
+                object raw = remove.Invoke(table, new object[] { StableHash(key) });
                 bool removed = raw is bool && (bool)raw;
                 if ((raw is bool ? 1 : 0) == 0 || !removed) return false;
-                var count = AccessTools.Property(by.GetType(), "Count");
-                if (count != null && Convert.ToInt32(count.GetValue(by, null)) == 0) all.Remove(zdo.m_uid);
+                var count = AccessTools.Property(table.GetType(), "Count");
+                if (count != null && Convert.ToInt32(count.GetValue(table, null)) == 0) all.Remove(zdo.m_uid);
                 BumpDataRevision(zdo); return true;
             }
             catch (Exception ex) { LogOnce("remove-byte-array:" + key, ex); return false; }

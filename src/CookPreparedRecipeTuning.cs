@@ -276,10 +276,10 @@ namespace GalmeRex {
                 Quaternion rot = state.Station.transform.rotation;
                 // The six-argument Create overload is tried first; if it does not exist, the
                 // two-argument overload is used.
-                MethodInfo create7 = t.GetMethod("Create", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public,
+                MethodInfo create6 = t.GetMethod("Create", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public,
                     null, new[] { typeof(Vector3), typeof(Quaternion), typeof(Transform), typeof(float), typeof(int), typeof(ZDOID) }, null);
-                if (create7 != null) {
-                    create7.Invoke(effects, new object[] { pos, rot, null, 1f, -1, default(ZDOID) });
+                if (create6 != null) {
+                    create6.Invoke(effects, new object[] { pos, rot, null, 1f, -1, default(ZDOID) });
                     return;
                 }
                 MethodInfo create2 = t.GetMethod("Create", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public,

@@ -471,8 +471,8 @@ internal static class FavouriteFoodTuning
 	{
 		// The key combines stage, exception type and message, so each distinct failure is logged
 		// once for the life of the process.
-		string item = stage + ":" + ex.GetType().FullName + ":" + ex.Message;
-		if (LoggedFailures.Add(item))
+		string key = stage + ":" + ex.GetType().FullName + ":" + ex.Message;
+		if (LoggedFailures.Add(key))
 		{
 			_log.LogWarning((object)("[FAVOURITE-FOOD] " + stage + " hook failed open; stock meal behavior continues. " + ex.GetType().Name + ": " + ex.Message));
 		}
