@@ -388,7 +388,7 @@ namespace GalmeRex
             }
 
             int aiId = aiComponent.gameObject.GetInstanceID();
-            int doorId = ((Component)__0).gameObject.GetInstanceID();
+            int doorId = __0.gameObject.GetInstanceID();
             if (aiId != _combatDoorAiId || doorId != _combatDoorId)
             {
                 return true;
@@ -405,7 +405,7 @@ namespace GalmeRex
             }
 
             Character firedTarget = _targetCreatureField?.GetValue(__instance) as Character;
-            Vector3 doorway = ((Component)__0).transform.position;
+            Vector3 doorway = __0.transform.position;
             // Counts every living enemy of self except self and the current target, using XZ
             // distance to the door transform against the caller's radius __1. A single match keeps
             // the veto.
@@ -417,7 +417,7 @@ namespace GalmeRex
                     continue;
                 }
 
-                if (DistanceXZ(((Component)candidate).transform.position, doorway) <= __1)
+                if (DistanceXZ(candidate.transform.position, doorway) <= __1)
                 {
                     __result = true;
                     return false;
@@ -470,7 +470,7 @@ namespace GalmeRex
             }
 
             int aiId = aiComponent.gameObject.GetInstanceID();
-            int doorId = ((Component)door).gameObject.GetInstanceID();
+            int doorId = door.gameObject.GetInstanceID();
             try
             {
                 // Depth and ids must be set before the reflected TryOpenDoor call, because
@@ -616,7 +616,7 @@ namespace GalmeRex
                     continue;
                 }
 
-                int doorId = ((Component)door).gameObject.GetInstanceID();
+                int doorId = door.gameObject.GetInstanceID();
                 // The seen set skips colliders that belong to a door already examined, since one
                 // door can have several colliders.
                 if (!seen.Add(doorId) || !PersistentGatewayLinksTuning.IsPersistentDoor(door) ||
@@ -877,7 +877,7 @@ namespace GalmeRex
                 return false;
             }
 
-            ZNetView view = ((Component)door).GetComponent<ZNetView>();
+            ZNetView view = door.GetComponent<ZNetView>();
             if (view == null || !view.IsValid())
             {
                 return false;

@@ -873,7 +873,7 @@ namespace GalmeRex
             {
                 // Zeroing the character's move direction stops motion this frame; StopMoving is
                 // the fallback when no Character is found.
-                Character character = ((Component)ai).GetComponent<Character>();
+                Character character = ai.GetComponent<Character>();
                 if (character != null)
                 {
                     character.SetMoveDir(Vector3.zero);

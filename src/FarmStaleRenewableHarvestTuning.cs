@@ -32,7 +32,7 @@ internal static class FarmStaleRenewableHarvestTuning
 			_farmCropProperty = ((farmMarkerType != null) ? AccessTools.Property(farmMarkerType, "Crop") : null);
 			if (farmerJobType == null || farmMarkerType == null || sameCropFamilyMethod == null || setPickedMethod == null || _farmInstancesField == null || _farmRadiusProperty == null || _farmCropProperty == null)
 			{
-				_log?.LogWarning((object)"[FARM-STALE] Stale renewable harvest bindings unavailable; farmers retain stock crop-family targeting.");
+				_log?.LogWarning("[FARM-STALE] Stale renewable harvest bindings unavailable; farmers retain stock crop-family targeting.");
 				return;
 			}
 			harmony.Patch((MethodBase)sameCropFamilyMethod, (HarmonyMethod)null, new HarmonyMethod(typeof(FarmStaleRenewableHarvestTuning), "SameCropFamilyPostfix", null) { priority = 0 }, (HarmonyMethod)null, (HarmonyMethod)null);
@@ -44,7 +44,7 @@ internal static class FarmStaleRenewableHarvestTuning
 		}
 		catch (Exception ex)
 		{
-			_log?.LogWarning((object)("[FARM-STALE] Setup failed; stock crop-family harvesting retained. " + ex.GetType().Name + ": " + ex.Message));
+			_log?.LogWarning("[FARM-STALE] Setup failed; stock crop-family harvesting retained. " + ex.GetType().Name + ": " + ex.Message);
 		}
 	}
 
@@ -72,7 +72,7 @@ internal static class FarmStaleRenewableHarvestTuning
 		}
 		try
 		{
-			Vector3 position = ((Component)__instance).transform.position;
+			Vector3 position = __instance.transform.position;
 			if (!(_farmInstancesField.GetValue(null) is IEnumerable enumerable))
 			{
 				return;
@@ -137,7 +137,7 @@ internal static class FarmStaleRenewableHarvestTuning
 		}
 		catch (Exception ex)
 		{
-			_log?.LogWarning((object)("[FARM-STALE] Could not remove one harvested stale renewable: " + ex.GetType().Name + ": " + ex.Message));
+			_log?.LogWarning("[FARM-STALE] Could not remove one harvested stale renewable: " + ex.GetType().Name + ": " + ex.Message);
 		}
 	}
 
@@ -169,11 +169,11 @@ internal static class FarmStaleRenewableHarvestTuning
 	/// </summary>
 	private static bool HasNoPlantRoot(Pickable pickable)
 	{
-		Transform root = ((Component)pickable).transform.root;
+		Transform root = pickable.transform.root;
 		if (root == null)
 		{
 			return true;
 		}
-		return ((Component)root).GetComponentInChildren<Plant>(true) == null;
+		return root.GetComponentInChildren<Plant>(true) == null;
 	}
 }

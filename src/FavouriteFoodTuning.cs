@@ -109,7 +109,7 @@ internal static class FavouriteFoodTuning
 		_needsType = AccessTools.TypeByName("Solbero.SettlerNeeds");
 		if ((object)_controllerType == null || (object)_mealsType == null || (object)_needsType == null)
 		{
-			_log.LogWarning((object)"[FAVOURITE-FOOD] Required Solbero meal/needs types were not found; favourite foods disabled.");
+			_log.LogWarning("[FAVOURITE-FOOD] Required Solbero meal/needs types were not found; favourite foods disabled.");
 			return;
 		}
 		_mealSettlerField = AccessTools.Field(_mealsType, "_settler");
@@ -123,7 +123,7 @@ internal static class FavouriteFoodTuning
 		MethodInfo settleMethod = _needsType.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault((MethodInfo m) => m.Name == "Settle" && m.GetParameters().Length == 4);
 		if ((object)_mealSettlerField == null || _needsSettlerField == null || _controllerNviewField == null || _controllerInventoryField == null || findFoodSourceMethod == null || foodValueMethod == null || findCarriedFoodMethod == null || tryStartEatingMethod == null || settleMethod == null)
 		{
-			_log.LogWarning((object)"[FAVOURITE-FOOD] One or more Solbero bindings were unavailable; favourite foods disabled.");
+			_log.LogWarning("[FAVOURITE-FOOD] One or more Solbero bindings were unavailable; favourite foods disabled.");
 			return;
 		}
 		try
@@ -138,7 +138,7 @@ internal static class FavouriteFoodTuning
 		}
 		catch (Exception ex)
 		{
-			_log.LogError((object)$"[FAVOURITE-FOOD] Failed to install favourite-food hooks: {ex}");
+			_log.LogError($"[FAVOURITE-FOOD] Failed to install favourite-food hooks: {ex}");
 		}
 	}
 
@@ -162,9 +162,9 @@ internal static class FavouriteFoodTuning
 	private static void RefreshPool()
 	{
 		ObjectDB instance = ObjectDB.instance;
-		if (!((UnityEngine.Object)(object)instance == (UnityEngine.Object)null))
+		if (!(instance == null))
 		{
-			int instanceID = ((UnityEngine.Object)instance).GetInstanceID();
+			int instanceID = instance.GetInstanceID();
 			if (_poolObjectDbId != instanceID || FavouritePool.Count <= 0)
 			{
 				_poolObjectDbId = instanceID;
@@ -176,7 +176,7 @@ internal static class FavouriteFoodTuning
 				{
 					string prefabName = CheapFoodPrefabs[i];
 					GameObject itemPrefab = instance.GetItemPrefab(prefabName);
-					ItemDrop itemDrop = ((!((UnityEngine.Object)(object)itemPrefab != (UnityEngine.Object)null)) ? null : itemPrefab.GetComponent<ItemDrop>());
+					ItemDrop itemDrop = ((!(itemPrefab != null)) ? null : itemPrefab.GetComponent<ItemDrop>());
 					ItemDrop.ItemData itemData = ((itemDrop != null) ? itemDrop.m_itemData : null);
 					if (!IsNutritiousFood(itemData))
 					{
@@ -288,7 +288,7 @@ internal static class FavouriteFoodTuning
 
 	private static void ReportFavouriteOnce(object controller, ZDO zdo, string favourite)
 	{
-		if ((object)_log != null && zdo != null && !string.IsNullOrEmpty(favourite))
+		if (_log != null && zdo != null && !string.IsNullOrEmpty(favourite))
 		{
 			string item = zdo.m_uid.ToString();
 			if (ReportedAssignments.Add(item))
@@ -474,7 +474,7 @@ internal static class FavouriteFoodTuning
 		string key = stage + ":" + ex.GetType().FullName + ":" + ex.Message;
 		if (LoggedFailures.Add(key))
 		{
-			_log.LogWarning((object)("[FAVOURITE-FOOD] " + stage + " hook failed open; stock meal behavior continues. " + ex.GetType().Name + ": " + ex.Message));
+			_log.LogWarning("[FAVOURITE-FOOD] " + stage + " hook failed open; stock meal behavior continues. " + ex.GetType().Name + ": " + ex.Message);
 		}
 	}
 }

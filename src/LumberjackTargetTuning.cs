@@ -228,18 +228,18 @@ namespace GalmeRex
             // Outside a NearestStanding scan, or with the plugin off, the stock CarriesSomethingBuilt
             // runs unchanged, so other callers keep the player-piece overlap check.
             if (_nearestStandingScope <= 0 || Plugin.Enabled == null || !Plugin.Enabled.Value) return true;
-            GameObject tree = (UnityEngine.Object)__0 != null ? __0.gameObject : null;
+            GameObject tree = __0 != null ? __0.gameObject : null;
             // Inside the scan, a tree counts as built-on only when it is marked Never Cut.
             // Overlapping pieces alone no longer reject a standing tree, and a destroyed or
             // missing tree reports false.
-            __result = (UnityEngine.Object)tree != null && TreeNeverCutTuning.IsNeverCut(tree);
+            __result = tree != null && TreeNeverCutTuning.IsNeverCut(tree);
             return false;
         }
         static bool ChoppablePrefix(GameObject __0, ref bool __result)
         {
             // Never Cut trees are rejected before stock validity runs. Unmarked or null objects
             // keep stock behaviour.
-            if ((UnityEngine.Object)__0 != null && TreeNeverCutTuning.IsNeverCut(__0)) { __result = false; return false; }
+            if (__0 != null && TreeNeverCutTuning.IsNeverCut(__0)) { __result = false; return false; }
             return true;
         }
 
@@ -291,7 +291,7 @@ namespace GalmeRex
             try
             {
                 GameObject tree = _gameObjectProperty.GetValue(target, null) as GameObject;
-                return (UnityEngine.Object)tree != null && TreeNeverCutTuning.IsNeverCut(tree);
+                return tree != null && TreeNeverCutTuning.IsNeverCut(tree);
             }
             catch { return false; }
         }
@@ -302,7 +302,7 @@ namespace GalmeRex
             try
             {
                 GameObject gameObject = _gameObjectProperty.GetValue(target, null) as GameObject;
-                if ((UnityEngine.Object)gameObject == null) return null;
+                if (gameObject == null) return null;
                 // The tree component is searched for on the object itself, then on its parents,
                 // then on its children including inactive ones, because a chop target's GameObject
                 // may be a sub-part of the tree.
@@ -326,7 +326,7 @@ namespace GalmeRex
         {
             // Only marking a tree matters here. Unmarking needs no cleanup, because later
             // selection simply accepts the tree again.
-            if (!never || (UnityEngine.Object)tree == null || _treeField == null) return;
+            if (!never || tree == null || _treeField == null) return;
             int cleared = 0;
             for (int i = ActiveLumberjackJobs.Count - 1; i >= 0; i--)
             {
@@ -338,7 +338,7 @@ namespace GalmeRex
                     TreeBase committed = TreeOfTarget(_treeField.GetValue(job));
                     // Matching is by reference to the same TreeBase, so another tree at the same
                     // spot is not affected.
-                    if ((UnityEngine.Object)committed == null || !object.ReferenceEquals((object)committed, (object)tree)) continue;
+                    if (committed == null || !object.ReferenceEquals(committed, tree)) continue;
                     ClearTreeTarget(job);
                     cleared++;
                 }

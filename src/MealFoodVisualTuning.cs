@@ -314,7 +314,7 @@ namespace GalmeRex
                 // This is intentionally fail-safe. On a remote/human client, the
                 // owner's fallback decision is recreated locally from ZDO without
                 // touching the owner-only native right-hand VisEquipment contract.
-                MealVisualState remoteState = States.GetOrCreateValue((object)__instance);
+                MealVisualState remoteState = States.GetOrCreateValue(__instance);
                 remoteState.UseFallback = true;
                 // The name is recorded after EnsureFallback, which compares it with the copy
                 // already shown, so a switch to another food rebuilds the copy.

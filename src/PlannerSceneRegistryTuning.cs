@@ -431,19 +431,19 @@ namespace GalmeRex
                 if (CookingStations.Enabled)
                 {
                     var stations =
-                        ((Component)__instance).GetComponentsInChildren<CookingStation>(true);
+                        __instance.GetComponentsInChildren<CookingStation>(true);
                     for (int i = 0; i < stations.Length; i++)
                         Register(CookingStations, stations[i]);
                 }
                 if (Chairs.Enabled)
                 {
-                    var chairs = ((Component)__instance).GetComponentsInChildren<Chair>(true);
+                    var chairs = __instance.GetComponentsInChildren<Chair>(true);
                     for (int i = 0; i < chairs.Length; i++)
                         Register(Chairs, chairs[i]);
                 }
                 if (Beds.Enabled)
                 {
-                    var beds = ((Component)__instance).GetComponentsInChildren<Bed>(true);
+                    var beds = __instance.GetComponentsInChildren<Bed>(true);
                     for (int i = 0; i < beds.Length; i++)
                         Register(Beds, beds[i]);
                 }
@@ -456,7 +456,7 @@ namespace GalmeRex
             if (!Chairs.Enabled || __instance == null) return;
             try
             {
-                var chairs = ((Component)__instance).GetComponentsInChildren<Chair>(true);
+                var chairs = __instance.GetComponentsInChildren<Chair>(true);
                 for (int i = 0; i < chairs.Length; i++) Register(Chairs, chairs[i]);
             }
             catch { }

@@ -19,19 +19,19 @@ namespace GalmeRex {
                 Type simulationType = AccessTools.TypeByName("Solbero.SettlerSimulation");
                 MethodInfo watchedMethod = simulationType != null ? AccessTools.Method(simulationType, "Watched", null, null) : null;
                 if (watchedMethod == null || watchedMethod.ReturnType != typeof(bool)) {
-                    _log?.LogWarning((object)"[FULL-DISTANCE-AI] SettlerSimulation.Watched binding unavailable; Solbero's stock 32m/44m watched/unwatched split remains active.");
+                    _log?.LogWarning("[FULL-DISTANCE-AI] SettlerSimulation.Watched binding unavailable; Solbero's stock 32m/44m watched/unwatched split remains active.");
                     return;
                 }
                 // Priority 800 runs this prefix ahead of default-priority prefixes on the same
                 // method.
                 harmony.Patch(watchedMethod, prefix: new HarmonyMethod(typeof(FullDistanceSimulationTuning), nameof(WatchedPrefix), null) { priority = 800 });
                 _active = true;
-                if ((object)_log != null) {
+                if (_log != null) {
                     VerboseLogBridge.LogVerbose(_log, "[FULL-DISTANCE-AI] Removed Solbero's hard-coded 32m/44m reduced-simulation split. Loaded settlers now use normal path/recovery movement at every player distance; Valheim zone unloading and network ownership are unchanged.");
                 }
             } catch (Exception ex) {
                 _active = false;
-                _log?.LogWarning((object)("[FULL-DISTANCE-AI] Setup failed; Solbero's stock watched/unwatched movement remains active. " + ex.GetType().Name + ": " + ex.Message));
+                _log?.LogWarning("[FULL-DISTANCE-AI] Setup failed; Solbero's stock watched/unwatched movement remains active. " + ex.GetType().Name + ": " + ex.Message);
             }
         }
 
@@ -91,7 +91,7 @@ namespace GalmeRex {
             get {
                 // Both the global plugin switch and this feature's config entry must be on; a null
                 // entry counts as off.
-                return (object)Plugin.Enabled != null && Plugin.Enabled.Value && (object)_enabled != null && _enabled.Value;
+                return Plugin.Enabled != null && Plugin.Enabled.Value && _enabled != null && _enabled.Value;
             }
         }
 
@@ -101,7 +101,7 @@ namespace GalmeRex {
             _controllerType = AccessTools.TypeByName("Solbero.SettlerController");
             _aiType = AccessTools.TypeByName("Solbero.SettlerAI");
             if (_controllerType == null || _aiType == null) {
-                _log.LogWarning((object)"[PATROL-ROUTE] SettlerController/SettlerAI not found; strict patrol routing disabled.");
+                _log.LogWarning("[PATROL-ROUTE] SettlerController/SettlerAI not found; strict patrol routing disabled.");
                 return;
             }
             _controllerAiField = AccessTools.Field(_controllerType, "_ai");
@@ -142,7 +142,7 @@ namespace GalmeRex {
             // Any missing binding disables the whole feature; no patch is applied with a partial
             // set.
             if (_goToMethod == null || _moveToMethod == null || _tryBeginRecoveryRouteMethod == null || _tryRouteShortOfMethod == null || _clearMoveMethod == null || _controllerAiField == null || _recoveryRouteField == null) {
-                _log.LogWarning((object)"[PATROL-ROUTE] Exact Solbero patrol movement bindings incomplete; strict patrol routing disabled.");
+                _log.LogWarning("[PATROL-ROUTE] Exact Solbero patrol movement bindings incomplete; strict patrol routing disabled.");
                 return;
             }
             harmony.Patch(_goToMethod,
@@ -381,7 +381,7 @@ namespace GalmeRex {
         }
 
         private static void LogRoute(int id, Component component, Vector3 target, string message) {
-            if ((object)_log == null || component == null) {
+            if (_log == null || component == null) {
                 return;
             }
             float now = Time.unscaledTime;
@@ -396,7 +396,7 @@ namespace GalmeRex {
         }
 
         private static void LogProblem(int id, string message, Exception ex) {
-            if ((object)_log == null) {
+            if (_log == null) {
                 return;
             }
             float now = Time.unscaledTime;
@@ -405,7 +405,7 @@ namespace GalmeRex {
                 return;
             }
             LogAfter[id] = now + 4f;
-            _log.LogWarning((object)("[PATROL-ROUTE] " + message + ex.GetType().Name + ": " + ex.Message));
+            _log.LogWarning("[PATROL-ROUTE] " + message + ex.GetType().Name + ": " + ex.Message);
         }
 
         private sealed class PatrolState {
