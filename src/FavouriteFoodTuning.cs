@@ -290,8 +290,7 @@ internal static class FavouriteFoodTuning
 	{
 		if (_log != null && zdo != null && !string.IsNullOrEmpty(favourite))
 		{
-			string item = zdo.m_uid.ToString();
-			if (ReportedAssignments.Add(item))
+			if (ReportedAssignments.Add(zdo.m_uid.ToString()))
 			{
 				VerboseLogBridge.LogVerbose(_log, "[FAVOURITE-FOOD] " + ControllerName(controller) + " favourite is " + favourite + " (hidden from resident UI).");
 			}
@@ -314,8 +313,7 @@ internal static class FavouriteFoodTuning
 		}
 		try
 		{
-			object value = _mealSettlerField.GetValue(__instance);
-			_scoringFavourite = FavouriteFor(value);
+			_scoringFavourite = FavouriteFor(_mealSettlerField.GetValue(__instance));
 		}
 		catch (Exception ex)
 		{
@@ -427,8 +425,7 @@ internal static class FavouriteFoodTuning
 		}
 		try
 		{
-			object value = _needsSettlerField.GetValue(__instance);
-			ZDO zdo = ControllerZdo(value);
+			ZDO zdo = ControllerZdo(_needsSettlerField.GetValue(__instance));
 			if (zdo != null)
 			{
 				// The reason is re-added after Settle only on the day it was earned, since Settle

@@ -888,16 +888,14 @@ namespace GalmeRex
                 Collider drawerCollider = target.GetComponentInChildren<Collider>(true);
                 if (drawerCollider != null)
                 {
-                    Bounds b = drawerCollider.bounds;
-                    drawerPoint = b.center;
+                    drawerPoint = drawerCollider.bounds.center;
                 }
                 else
                 {
                     Renderer r = target.GetComponentInChildren<Renderer>(true);
                     if (r != null)
                     {
-                        Bounds b = r.bounds;
-                        drawerPoint = b.center;
+                        drawerPoint = r.bounds.center;
                     }
                 }
             }
