@@ -331,7 +331,7 @@ internal static class FavouriteFoodTuning
 	{
 		if (Active && !string.IsNullOrEmpty(_scoringFavourite) && __0 != null && __0.m_shared != null && string.Equals(__0.m_shared.m_name, _scoringFavourite, StringComparison.Ordinal))
 		{
-			__result -= 20000f;
+			__result -= FavouriteScoreBonus;
 		}
 	}
 
@@ -404,7 +404,7 @@ internal static class FavouriteFoodTuning
 						}
 						// A missing happiness value counts as 70. The result is clamped to 0..100,
 						// for example 99 + 2 gives 100.
-						zdo.Set("inn_happiness", Mathf.Clamp(zdo.GetFloat("inn_happiness", 70f) + 2f, 0f, 100f));
+						zdo.Set("inn_happiness", Mathf.Clamp(zdo.GetFloat("inn_happiness", 70f) + HappinessBonus, 0f, 100f));
 						AddFavouriteReason(zdo);
 						VerboseLogBridge.LogVerbose(_log, "[FAVOURITE-FOOD] " + ControllerName(settler) + " ate favourite food " + favourite + " (+2 happiness; morale reason added).");
 					}

@@ -1074,7 +1074,7 @@ internal static class FrithDrawerCraftingTuning
         ClearSnapshot();
         _cachedStone = stone;
         _cachedPlayerPosition = playerPosition;
-        _cachedUntil = Time.unscaledTime + 0.5f;
+        _cachedUntil = Time.unscaledTime + CacheSeconds;
 
         IEnumerable drawers = null;
         if (_allDrawersInRange != null && stone is Component stoneComponent && stoneComponent != null)
@@ -1204,7 +1204,7 @@ internal static class FrithDrawerCraftingTuning
             return false;
         }
 
-        _retryApiAt = Time.unscaledTime + 5f;
+        _retryApiAt = Time.unscaledTime + ApiRetrySeconds;
         try
         {
             _apiType = Type.GetType("API.ItemDrawers_API, kg_ItemDrawers", false);
@@ -1251,7 +1251,7 @@ internal static class FrithDrawerCraftingTuning
         _allDrawers = null;
         _allDrawersInRange = null;
         _apiDrawerView = null;
-        _retryApiAt = Time.unscaledTime + 5f;
+        _retryApiAt = Time.unscaledTime + ApiRetrySeconds;
         InvalidateCache();
     }
 
