@@ -268,7 +268,8 @@ namespace GalmeRex
                 {
                     // Replaces the float constant with a call that takes the planner's Transform
                     // argument, so the stack still holds a single float. Arg 1 is the Transform
-                    // because the patch matches the instance method (Vector3, Transform).
+                    // because the patch matches the static method (Vector3, Transform): arg 0 is
+                    // the Vector3 and arg 1 the Transform.
                     yield return new CodeInstruction(OpCodes.Ldarg_1);
                     yield return new CodeInstruction(OpCodes.Call, getRadius);
                     replaced = true;

@@ -159,9 +159,9 @@ namespace GalmeRex
                 // patching.
                 HarmonyMethod prefix = new HarmonyMethod(typeof(HotpathAuditTuning), method.IsStatic ? "TimingStaticPrefix" : "TimingInstancePrefix");
                 HarmonyMethod postfix = new HarmonyMethod(typeof(HotpathAuditTuning), "TimingPostfix");
-                // The prefix runs as early as possible and the postfix as late as possible, so the
-                // measured span also covers the other Harmony patches on the same method, not only
-                // the original body.
+                // The prefix runs at VeryHigh priority (Priority.First would be earlier) and the
+                // postfix as late as possible, so the measured span also covers the other Harmony
+                // patches on the same method, not only the original body.
                 prefix.priority = Priority.VeryHigh; postfix.priority = Priority.Last;
                 harmony.Patch(method, prefix: prefix, postfix: postfix);
             }
