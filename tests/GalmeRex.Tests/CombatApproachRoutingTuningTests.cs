@@ -68,14 +68,20 @@ namespace GalmeRex.Tests
             finally { CombatKit.Destroy(walker, stuck, boar, wolf); }
         }
 
+        private static Door ShutDoorAcrossTheRoute(Vector3 at)
+        {
+            Door door = PersistentGatewayLinksTuningTests.Door(at + new Vector3(2f, 0f, 0f));
+            door.transform.rotation = Quaternion.LookRotation(Vector3.right);
+            door.gameObject.AddComponent<BoxCollider>();
+            return door;
+        }
+
         [Fact]
         public void FightingOpensTheShutFrithDoorItsRouteCrossesDespiteItsOwnTarget()
         {
             Vector3 at = new Vector3(0f, 0f, -880f);
             Frithstone stone = PersistentGatewayLinksTuningTests.Stone(at);
-            Door door = PersistentGatewayLinksTuningTests.Door(at + new Vector3(2f, 0f, 0f));
-            door.transform.rotation = Quaternion.LookRotation(Vector3.right);
-            door.gameObject.AddComponent<BoxCollider>();
+            Door door = ShutDoorAcrossTheRoute(at);
             SettlerAI ai = Fighter(at);
             Character boar = CombatKit.Creature("Boar", at + new Vector3(6f, 0f, 0f));
             Character wolf = CombatKit.Creature("Wolf", at + new Vector3(3f, 0f, 3f));
@@ -98,9 +104,7 @@ namespace GalmeRex.Tests
         {
             Vector3 at = new Vector3(0f, 0f, -920f);
             Frithstone stone = PersistentGatewayLinksTuningTests.Stone(at);
-            Door door = PersistentGatewayLinksTuningTests.Door(at + new Vector3(2f, 0f, 0f));
-            door.transform.rotation = Quaternion.LookRotation(Vector3.right);
-            door.gameObject.AddComponent<BoxCollider>();
+            Door door = ShutDoorAcrossTheRoute(at);
             SettlerAI ai = Fighter(at);
             ai._controller.CurrentRole = SettlerRole.Guard;
             Character boar = CombatKit.Creature("Boar", at + new Vector3(6f, 0f, 0f));

@@ -10,6 +10,18 @@ namespace GalmeRex.Tests
     [Collection("Host")]
     public class PlannerBudgetTuningTests
     {
+        /// <summary>Asks again after each frame, as Solbero does, until the route is handed out
+        /// (at most 500 frames).</summary>
+        private static bool AskEachFrameUntilReady(Vector3 start, Vector3 goal, Transform mover, string actor, ref List<Vector3> path)
+        {
+            for (int frame = 0; frame < 500; frame++)
+            {
+                Host.RunFrames(1, 0.001f);
+                if (CivilPathPlanner.TryBuildPath(start, goal, mover, actor, ref path, true, 1000f)) return true;
+            }
+            return false;
+        }
+
         [Fact]
         public void SearchIsSpreadOverFramesAndTheRouteIsHandedOutLater()
         {
@@ -25,13 +37,7 @@ namespace GalmeRex.Tests
                 Assert.False(CivilPathPlanner.TryBuildPath(start, goal, mover.transform, "Worker", ref path, true, 1000f));
                 Assert.Null(path);
 
-                bool ready = false;
-                for (int frame = 0; frame < 500 && !ready; frame++)
-                {
-                    Host.RunFrames(1, 0.001f);
-                    ready = CivilPathPlanner.TryBuildPath(start, goal, mover.transform, "Worker", ref path, true, 1000f);
-                }
-                Assert.True(ready);
+                Assert.True(AskEachFrameUntilReady(start, goal, mover.transform, "Worker", ref path));
                 Assert.Equal(goal, path[path.Count - 1]);
                 Assert.Contains(path, p => Mathf.Abs(p.z - 500f) > 3f);
 
@@ -54,12 +60,8 @@ namespace GalmeRex.Tests
             try
             {
                 List<Vector3> path = null;
-                bool ready = false;
-                for (int frame = 0; frame < 500 && !ready; frame++)
-                {
-                    ready = CivilPathPlanner.TryBuildPath(start, goal, mover.transform, "", ref path, true, 1000f);
-                    if (!ready) Host.RunFrames(1, 0.001f);
-                }
+                bool ready = CivilPathPlanner.TryBuildPath(start, goal, mover.transform, "", ref path, true, 1000f)
+                             || AskEachFrameUntilReady(start, goal, mover.transform, "", ref path);
                 Assert.True(ready);
                 Assert.Equal(goal, path[path.Count - 1]);
             }
