@@ -346,7 +346,7 @@ namespace GalmeRex
                 }
 
                 _holdMethod.Invoke(__instance, null);
-                int deposited = DepositMatchingStacks(inventory, choice.Target);
+                int deposited = DepositMatchingStacks(__instance, inventory, choice.Target);
                 // Nothing moved, so the drawer is skipped for 3 s and the original chest haul runs
                 // this tick; without the backoff the same full or refusing drawer would be picked
                 // again at once.
@@ -547,12 +547,12 @@ namespace GalmeRex
         /// the removed amount is put back as a clone and the loop stops. Returns the total moved,
         /// with 0 when nothing went in.
         /// </summary>
-        private static int DepositMatchingStacks(Inventory inventory, object target)
+        private static int DepositMatchingStacks(object settler, Inventory inventory, object target)
         {
             int deposited = 0;
             foreach (ItemDrop.ItemData item in inventory.GetAllItems().ToList())
             {
-                if (item == null || item.m_stack <= 0 || item.m_equipped ||
+                if (item == null || item.m_stack <= 0 || item.m_equipped || !IsDepositable(settler, item) ||
                     !Convert.ToBoolean(_canStoreMethod.Invoke(null, new object[] { item, target })))
                 {
                     continue;

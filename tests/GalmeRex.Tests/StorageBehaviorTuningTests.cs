@@ -62,6 +62,27 @@ namespace GalmeRex.Tests
         }
 
         [Fact]
+        public void DrawerHaulLeavesTheStackTheSettlerKeeps()
+        {
+            SettlerController settler = CaretakerKit.Settler(role: SettlerRole.Lumberjack);
+            GameObject near = new GameObject("drawer", typeof(ZNetView));
+            near.transform.position = CaretakerKit.Origin + new Vector3(2f, 0f, 0f);
+            try
+            {
+                ItemDrawerBridge.Target drawer = new ItemDrawerBridge.Target(near, "$item_wood", 100);
+                ItemDrop.ItemData kept = CaretakerKit.Item("$item_wood", 1);
+                kept.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool; // equipable: not depositable
+                kept.m_shared.m_maxStackSize = 1;
+                settler.Inv.AddItem(kept);
+                settler.Inv.AddItem(CaretakerKit.Item("$item_wood", 10));
+                Assert.True(settler.HaulToStorage("$inn_doing_carrying_in"));
+                Assert.Equal(10, drawer.Amount);
+                Assert.Contains(kept, settler.Inv.GetAllItems());
+            }
+            finally { CaretakerKit.Destroy(settler, near.transform); }
+        }
+
+        [Fact]
         public void CaretakerWaitsForAnOpenChestItStillNeeds()
         {
             SettlerController settler = CaretakerKit.Settler();
